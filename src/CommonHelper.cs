@@ -892,5 +892,20 @@ namespace Kingdee.BOS.App.KDSCaculateService
 
             return rtnFlexItemInfo;
         }
+
+        /// <summary>
+        /// 笛卡尔积：每个组合从每个列表中依次取一个值
+        /// </summary>
+        /// <param name="lists"></param>
+        /// <returns></returns>
+        public static List<List<string>> CartesianProduct(List<List<string>> lists)
+        {
+            List<List<string>> result = new List<List<string>>() { new List<string>() };
+            foreach (var list in lists)
+            {
+                result = result.SelectMany(r => list.Select(v => new List<string>(r) { v })).ToList();
+            }
+            return result;
+        }
     }
 }

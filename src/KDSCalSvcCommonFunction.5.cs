@@ -16,6 +16,7 @@ using Kingdee.BOS.KDSReportCommon.Enums;
 using Kingdee.BOS.KDSReportEntity.Entity;
 using Kingdee.BOS.KDSReportEntity.BusinessClass;
 using Kingdee.BOS.KDSReportCommon.Util;
+using ObjectUtils = Kingdee.BOS.Util.ObjectUtils;
 using Kingdee.BOS.KDSReportEntity.SpreadSheetFormulaEntity;
 using Kingdee.BOS.KDSReportCommon.CRF_Spread;
 using FarPoint.Win.Spread;

@@ -23,7 +23,7 @@ using Kingdee.BOS.KDSReportCommon.BusinessClass;
 using Kingdee.BOS.Core.Metadata;
 using System.Security;
 using Kingdee.BOS.Core.BusinessFlow;
-using Kingdee.BOS.App.KDSCaculateService.Orbit;
+using Kingdee.BOS.App.KDSCaculateService.Verification;
 
 namespace Kingdee.BOS.App.KDSCaculateService
 {

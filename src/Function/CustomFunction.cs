@@ -197,7 +197,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
             {
                 // When the memory database is enabled, aggregation runs through
                 // MemoryTable.Compute; otherwise it uses DataTable.Select with LINQ.
-                if (CommonHelper.IsUseMemoryDB(_ctx))
+                if (Kingdee.BOS.App.KDSCaculateService.CommonHelper.IsUseMemoryDB(_ctx))
                     memoryDt = new MemoryTable(dtFuncData);
                 foreach (var itmCurFunc in keyFunctionArgsMaps)
                 {

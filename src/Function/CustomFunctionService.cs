@@ -10,6 +10,7 @@ using Kingdee.BOS.App.Plugin;
 using Kingdee.BOS.BusinessEntity.ServiceHelper;
 using Kingdee.BOS.KDSReportEntity.Entity;
 using Kingdee.BOS.KDSReportEntity.OuterFunc;
+using CustomFunc = Kingdee.BOS.KDSReportEntity.OuterFunc.CustomFunc;
 using Kingdee.BOS.Log;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;

@@ -11,6 +11,7 @@ using Kingdee.BOS.KDSReportCommon;
 using Kingdee.BOS.KDSReportEntity.Model;
 using Kingdee.BOS.KDSReportEntity.Entity;
 using Kingdee.BOS.KDSReportCommon.Util;
+using ObjectUtils = Kingdee.BOS.Util.ObjectUtils;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.Orm.Metadata.EntityElement;
 using System.Text;

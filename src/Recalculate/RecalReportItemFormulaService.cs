@@ -27,8 +27,8 @@ using Kingdee.BOS.JSON;
 using Kingdee.BOS.App.LogService;
 using Kingdee.BOS.Core.Log;
 
-using static Kingdee.BOS.App.KDSCaculateService.Utils.KDSCalSvcCommonFunction;
-using Kingdee.BOS.App.KDSCaculateService.Utils;
+using static Kingdee.BOS.App.KDSCaculateService.KDSCalSvcCommonFunction;
+using Kingdee.BOS.App.KDSCaculateService;
 using System.Diagnostics;
 using Kingdee.BOS.KDSReportCommon;
 using System.Runtime.InteropServices;
@@ -53,7 +53,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Recalculate
         {
             EKDSheet ekdSheet = report[sheetIndex];
             EKDSheetRecalulateResult rectlResult = new EKDSheetRecalulateResult();
-            bool sheetLockStatue = CommonHelper.SheetLockStatu(report.FRptType);
+            bool sheetLockStatue = Kingdee.BOS.KDSReportCommon.CommonHelper.SheetLockStatu(report.FRptType);
 
             // A locked sheet is skipped only when its report type honours locking and the context
             // does not allow locked sheets to be recalculated. The failure is stored on the sheet

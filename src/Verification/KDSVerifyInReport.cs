@@ -1,5 +1,5 @@
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.Context;
+using Kingdee.BOS;
 using Kingdee.BOS.KDSReportCommon.Exceptions;
 using Kingdee.BOS.KDSReportEntity.Entity;
 using Kingdee.BOS.KDSReportEntity.Expressions;
@@ -223,8 +223,8 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
                 this.VerifyResult.AddVerifyFormula(verifyArgs);
             }
 
-            var result = new Tuple<bool, bool>(v_IsSuccess, v_IsAllowNextStep);
-            return result;
+            var sheetResult = new Tuple<bool, bool>(v_IsSuccess, v_IsAllowNextStep);
+            return sheetResult;
         }
 
         private Tuple<bool, string> VerifyFormulaInSheet(Expression expr)

@@ -1,4 +1,4 @@
-using Kingdee.BOS.KDSCaculateService.FunctionAssembly;
+using Kingdee.BOS.App.KDSCaculateService.Recalculate;
 using Kingdee.BOS.KDSReportCommon.Exceptions;
 using Kingdee.BOS.KDSReportCommon.Util;
 using Kingdee.BOS.KDSReportEntity.Entity;
