@@ -170,11 +170,30 @@ namespace Kingdee.BOS.KDSReportEntity.Expressions
             this.CalContext = calContext;
         }
 
+        /// <summary>
+        /// For providers that read the cells of something else than a workbook, such as a sheet of
+        /// the spreadsheet engine.
+        /// </summary>
+        protected ReferenceValuesProvider()
+        {
+        }
+
         public KDSCalContext CalContext { get; private set; }
 
         public int DecimalPlaces { get; set; }
 
+        /// <summary>
+        /// The value of one cell, named as A1 or $A$1.
+        /// </summary>
         public virtual object GetValue(string reference)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The values of the cells of a range such as A1:B3, row by row.
+        /// </summary>
+        public virtual object[] GetRangeValues(string range)
         {
             throw new NotImplementedException();
         }

@@ -207,15 +207,26 @@ namespace Kingdee.BOS.KDSReportCommon
         /// </summary>
         public static bool SheetLockStatu(KDSEnums.enuReportType reportType)
         {
-            throw new NotImplementedException();
+            return reportType != KDSEnums.enuReportType.Template;
         }
 
         /// <summary>
-        /// The first and last accounting period that a report of the given cycle and period covers.
+        /// The first and last accounting period that a report of the given cycle and period covers:
+        /// a quarter covers three periods, a half year six, a year twelve, other cycles their period.
         /// </summary>
         public static Tuple<int, int> GetReportGLPeriodByCycle(int cycle, int period)
         {
-            throw new NotImplementedException();
+            switch ((KDSEnums.enuCycle)cycle)
+            {
+                case KDSEnums.enuCycle.QUARTER:
+                    return new Tuple<int, int>(period * 3 - 2, period * 3);
+                case KDSEnums.enuCycle.HYEAR:
+                    return new Tuple<int, int>(period * 6 - 5, period * 6);
+                case KDSEnums.enuCycle.YEAR:
+                    return new Tuple<int, int>(1, 12);
+                default:
+                    return new Tuple<int, int>(period, period);
+            }
         }
     }
 
