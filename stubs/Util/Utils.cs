@@ -56,11 +56,14 @@ namespace Kingdee.BOS.Util
 
         /// <summary>
         /// The table expression, with one column FID, that SQL joins to a table-valued parameter:
-        /// kind 1 holds integers, kind 2 text.
+        /// kind 1 holds integers, kind 2 text. The parameter (an array in a udt_inttable or
+        /// udt_varchartable SqlParam) reaches SQLite as JSON text, which json_each reads as rows.
+        /// The count only sized the plan on the original database and is not needed here.
         /// </summary>
         public static string GetSqlWithCardinality(int count, string paramName, int kind, bool distinct)
         {
-            throw new NotImplementedException();
+            string name = paramName.StartsWith("@") ? paramName : "@" + paramName;
+            return string.Format("(SELECT {0}CAST(value AS {1}) AS FID FROM json_each({2}))", distinct ? "DISTINCT " : "", kind == 2 ? "TEXT" : "INTEGER", name);
         }
     }
 
