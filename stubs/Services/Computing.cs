@@ -1,8 +1,13 @@
 // Stand-in for the host compute-task service (Kingdee.BOS.Computing): a submitted task runs in
-// process on a background thread, through the executor type it names.
+// process on a background thread, through the executor type it names; tasks are kept in a
+// process-wide store.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
 using Kingdee.BOS;
+using Kingdee.BOS.Core.Log;
 
 namespace Kingdee.BOS.Computing
 {
@@ -34,6 +39,8 @@ namespace Kingdee.BOS.Computing
     [Serializable]
     public class ComputeTask
     {
+        private byte[] _serializedProperties;
+
         public ComputeTask()
         {
             Properties = new Dictionary<string, object>();
@@ -58,11 +65,37 @@ namespace Kingdee.BOS.Computing
         public Dictionary<string, object> Properties { get; set; }
 
         /// <summary>
-        /// Makes the properties travel with the task: they are kept as a serialised copy.
+        /// Makes the properties travel with the task: they are kept as a serialised copy, from
+        /// which the running task gets its own properties. Compression is not needed in process.
         /// </summary>
         public void SerializeProperties(bool compress)
         {
-            throw new NotImplementedException();
+            using (MemoryStream stream = new MemoryStream())
+            {
+                new BinaryFormatter().Serialize(stream, Properties);
+                _serializedProperties = stream.ToArray();
+            }
+        }
+
+        /// <summary>
+        /// A copy of the task with its own property dictionary; with runCopy, the properties are
+        /// read back from the serialised copy when there is one.
+        /// </summary>
+        internal ComputeTask Copy(bool runCopy)
+        {
+            ComputeTask copy = (ComputeTask)MemberwiseClone();
+            if (runCopy && _serializedProperties != null)
+            {
+                using (MemoryStream stream = new MemoryStream(_serializedProperties))
+                {
+                    copy.Properties = (Dictionary<string, object>)new BinaryFormatter().Deserialize(stream);
+                }
+            }
+            else
+            {
+                copy.Properties = new Dictionary<string, object>(Properties ?? new Dictionary<string, object>());
+            }
+            return copy;
         }
     }
 
@@ -75,21 +108,85 @@ namespace Kingdee.BOS.Computing
         void UpdateTask(Context ctx, ComputeTask task, bool notify);
     }
 
+    /// <summary>
+    /// Runs each submitted task at once on a background thread of its own (priorities are not
+    /// needed) and keeps every task, by ComputeId, for the life of the process.
+    /// </summary>
     public class ComputeService : IComputeService
     {
+        private static readonly Dictionary<string, ComputeTask> _tasks = new Dictionary<string, ComputeTask>();
+
         public void SubmitTask(Context ctx, ComputeTask task)
         {
-            throw new NotImplementedException();
+            task.ComputeId = Guid.NewGuid().ToString("N");
+            task.Status = ComputeStatus.Submitted;
+            ComputeTask running = task.Copy(true);
+            Store(task.Copy(false));
+            Thread thread = new Thread(() => Run(ctx, running));
+            thread.IsBackground = true;
+            thread.Start();
         }
 
+        /// <summary>
+        /// The tasks asked for, as copies, in the order asked; an unknown id gives a task with
+        /// status Unknow.
+        /// </summary>
         public ComputeTask[] GetTaskWithResult(Context ctx, string[] computeIds)
         {
-            throw new NotImplementedException();
+            ComputeTask[] result = new ComputeTask[computeIds.Length];
+            lock (_tasks)
+            {
+                for (int i = 0; i < computeIds.Length; i++)
+                {
+                    ComputeTask task;
+                    result[i] = _tasks.TryGetValue(computeIds[i] ?? "", out task)
+                        ? task.Copy(false)
+                        : new ComputeTask { ComputeId = computeIds[i], Status = ComputeStatus.Unknow };
+                }
+            }
+            return result;
         }
 
+        /// <summary>
+        /// Stores the task as it is now, with its properties (an executor adds its result there).
+        /// </summary>
         public void UpdateTask(Context ctx, ComputeTask task, bool notify)
         {
-            throw new NotImplementedException();
+            Store(task.Copy(false));
+        }
+
+        private static void Store(ComputeTask task)
+        {
+            lock (_tasks)
+            {
+                _tasks[task.ComputeId] = task;
+            }
+        }
+
+        private static void SetStatus(string computeId, ComputeStatus status, string errorMessage)
+        {
+            lock (_tasks)
+            {
+                _tasks[computeId].Status = status;
+                _tasks[computeId].ErrorMessage = errorMessage;
+            }
+        }
+
+        private static void Run(Context ctx, ComputeTask task)
+        {
+            task.Status = ComputeStatus.Running;
+            SetStatus(task.ComputeId, ComputeStatus.Running, null);
+            try
+            {
+                IComputeTaskExecutor executor = (IComputeTaskExecutor)Activator.CreateInstance(task.ExecutorType);
+                executor.Execute(new ComputeContext(task));
+                SetStatus(task.ComputeId, ComputeStatus.Finished, null);
+            }
+            catch (Exception ex)
+            {
+                SetStatus(task.ComputeId, ComputeStatus.Error, ex.Message);
+                new Kingdee.BOS.App.Log().WriteLog(ctx, new LogObject { OperateName = "ComputeTask " + task.Title, Description = ex.ToString() });
+            }
         }
     }
 }

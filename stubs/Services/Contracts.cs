@@ -59,16 +59,52 @@ namespace Kingdee.BOS.Contracts
         private static readonly ConcurrentDictionary<Type, Func<object>> _services = new ConcurrentDictionary<Type, Func<object>>();
 
         /// <summary>
-        /// Serves a contract with the given implementation from now on.
+        /// The stand-in that serves each contract unless a host registers another.
+        /// </summary>
+        private static readonly Dictionary<Type, Type> _defaults = new Dictionary<Type, Type>
+        {
+            { typeof(IViewService), typeof(Kingdee.BOS.App.Core.ViewService) },
+            { typeof(ITemporaryTableService), typeof(Kingdee.BOS.App.Data.TemporaryTableService) },
+            { typeof(Kingdee.BOS.Computing.IComputeService), typeof(Kingdee.BOS.Computing.ComputeService) },
+            { typeof(IUserParameterService), typeof(Kingdee.BOS.App.Core.UserParameterService) },
+            { typeof(ITimeService), typeof(Kingdee.BOS.App.Core.TimeService) },
+            { typeof(IPermissionService), typeof(Kingdee.BOS.App.Security.PermissionService) },
+            { typeof(IKDSReportInfoService), typeof(Kingdee.BOS.App.Core.KDSReportInfoService) },
+            { typeof(IKDSReportUpdateService), typeof(Kingdee.BOS.App.Core.KDSReportUpdateService) },
+            { typeof(Kingdee.BOS.Contracts.Report.IKDSFunctionInfoService), typeof(Kingdee.BOS.App.Core.KDSFunctionInfoService) },
+        };
+
+        /// <summary>
+        /// Serves a contract with the given implementation from now on; null goes back to the
+        /// stand-in.
         /// </summary>
         public static void Register<T>(Func<T> create) where T : class
         {
+            Func<object> removed;
+            if (create == null)
+            {
+                _services.TryRemove(typeof(T), out removed);
+                return;
+            }
             _services[typeof(T)] = () => create();
         }
 
+        /// <summary>
+        /// A new instance of the implementation that serves the contract.
+        /// </summary>
         public static T GetService<T>(Context ctx) where T : class
         {
-            throw new NotImplementedException();
+            Func<object> create;
+            if (_services.TryGetValue(typeof(T), out create))
+            {
+                return (T)create();
+            }
+            Type type;
+            if (_defaults.TryGetValue(typeof(T), out type))
+            {
+                return (T)Activator.CreateInstance(type);
+            }
+            throw new KDException("", string.Format("No service serves the contract {0}.", typeof(T).FullName));
         }
 
         public static IViewService GetViewService(Context ctx)
