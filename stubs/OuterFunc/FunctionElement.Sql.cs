@@ -92,7 +92,8 @@ namespace Kingdee.BOS.KDSReportEntity.OuterFunc
                 {
                     continue;
                 }
-                AddColumn(columns, param.ParamFieldSQL.Replace(".", "_"), param.ParamFieldSQL);
+                // Dates come as 'yyyy-MM-dd HH:mm:ss' text, which the caller's quoted date literals compare with.
+                AddColumn(columns, param.ParamFieldSQL.Replace(".", "_"), param.Parameter.Type == 4 ? "datetime(" + param.ParamFieldSQL + ")" : param.ParamFieldSQL);
                 string pkField = GetCheckObjectPKFieldName(param.Rules, GetCheckObjectKey(param.Rules));
                 if (!string.IsNullOrWhiteSpace(pkField) && param.ParamFieldSQL.Contains("."))
                 {
@@ -102,7 +103,7 @@ namespace Kingdee.BOS.KDSReportEntity.OuterFunc
             }
             if (PriceTable.Contains(DataSourceFormId))
             {
-                AddColumn(columns, "t1_FEFFECTIVEDATE", "t1.FEFFECTIVEDATE");
+                AddColumn(columns, "t1_FEFFECTIVEDATE", "datetime(t1.FEFFECTIVEDATE)");
             }
 
             ConditionWriter writer = new ConditionWriter(sqlParams, parameterRowIndex);
@@ -201,11 +202,11 @@ namespace Kingdee.BOS.KDSReportEntity.OuterFunc
             if (text.IndexOf(DeptParamName, StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 Dictionary<long, string> departments = new Dictionary<long, string>();
-                using (IDataReader reader = DBUtils.ExecuteReader(ctx, "SELECT FDEPTID, FNUMBER FROM T_BD_DEPARTMENT"))
+                using (IDataReader reader = DBUtils.ExecuteReader(ctx, "SELECT FDEPTID FROM T_BD_DEPARTMENT"))
                 {
                     while (reader.Read())
                     {
-                        departments[Convert.ToInt64(reader[0])] = Convert.ToString(reader[1]);
+                        departments[Convert.ToInt64(reader[0])] = string.Empty;
                     }
                 }
                 writer.AddIdList(DeptParamName, departments);
