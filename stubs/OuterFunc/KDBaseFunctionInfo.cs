@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Kingdee.BOS.KDSReportEntity.Expressions;
+using Kingdee.BOS.Resource;
 
 namespace Kingdee.BOS.KDSReportEntity.OuterFunc
 {
@@ -21,14 +22,15 @@ namespace Kingdee.BOS.KDSReportEntity.OuterFunc
         public virtual bool NeedDataCache { get; set; }
 
         /// <summary>
-        /// Checks the argument count, then hands the arguments to EvaluateFunction.
+        /// Checks the argument count, then hands the arguments to EvaluateFunction. A wrong count
+        /// gives the same error text CustomFunction gives for one.
         /// </summary>
         public override object Evaluate(object[] args)
         {
             int count = args == null ? 0 : args.Length;
             if (count < MinArgs || count > MaxArgs)
             {
-                return "#VALUE!";
+                return ResManager.LoadKDString("#公式的参数个数与函数的参数个数不匹配！", "002407030024479", SubSystemType.BOS);
             }
             return EvaluateFunction(args ?? new object[0]);
         }
@@ -63,19 +65,24 @@ namespace Kingdee.BOS.KDSReportEntity.OuterFunc
         }
 
         /// <summary>
-        /// The key of a parsed call, from its evaluated arguments with the quotes removed, so that
-        /// it equals GenCacheKey of the values the spreadsheet hands the function.
+        /// The key of a parsed call, from its evaluated arguments (their ExpressionResult, or the
+        /// literal's value when not yet evaluated) with the quotes removed, so that it equals
+        /// GenCacheKey of the values the function is handed when the formula is evaluated.
         /// </summary>
         public virtual string GenCacheKey(FunctionExpression funcExp)
         {
             ExpressionEvaluator evaluator = new ExpressionEvaluator();
-            object[] args = funcExp.Expressions.Select(p => (object)Convert.ToString(p.ExpressionResult ?? evaluator.Evaluate(p)).Replace("\"", "")).ToArray();
+            object[] args = funcExp.Expressions
+                .Select(p => (object)Convert.ToString(p.ExpressionResult ?? evaluator.Evaluate(p)).Replace("\"", ""))
+                .ToArray();
             return GenCacheKey(args);
         }
     }
 
     /// <summary>
-    /// A function defined by data: its name is given, its argument counts come from its definition.
+    /// A function defined by data (a CR_CustomFunction row): its name is given. Its argument counts
+    /// are left open (0 to any): the definition may fill left-out arguments from defaults
+    /// (FunctionElement.SetDefaultValue, "@ReturnValPos"), and data-service plug-ins check their own.
     /// </summary>
     [Serializable]
     public class CustomFunctionInfo : KDBaseFunctionInfo, ICustomFunction
