@@ -1,11 +1,20 @@
 // Stand-in for the spreadsheet control (FarPoint.Win.Spread and FarPoint.Win.Spread.Model): a plain
-// in-memory grid of cells, each with value, formula, tag and style, and a calc engine that
-// evaluates cell formulas with the same parser as the platform formula engine.
+// in-memory grid of cells, each with value, formula, tag and style, a calc engine that evaluates
+// cell formulas with the same parser as the platform formula engine (see CalcEngine.cs), and an XML
+// form of a workbook that SpreadSerializer writes and FpSpread.Open reads.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml;
+using System.Xml.Linq;
+using FarPoint.CalcEngine;
 using FarPoint.Win.Spread.Model;
+using Kingdee.BOS.KDSReportEntity.Expressions;
 
 namespace FarPoint.Win.Spread
 {
@@ -22,19 +31,30 @@ namespace FarPoint.Win.Spread
         public SheetViewCollection Sheets { get; private set; }
 
         /// <summary>
-        /// Reads the sheets that SpreadSerializer.SaveXml wrote.
+        /// Reads the sheets that SpreadSerializer.SaveXml wrote; they replace the current ones.
         /// </summary>
         public void Open(Stream stream)
         {
-            throw new NotImplementedException();
+            SheetViewCollection sheets = new SheetViewCollection();
+            foreach (XElement element in XDocument.Load(stream).Root.Elements("Sheet"))
+            {
+                sheets.Add(SpreadSerializer.ReadSheet(element));
+            }
+            Sheets = sheets;
         }
 
         /// <summary>
-        /// Loads the formulas and calculates them, sheet by sheet.
+        /// Loads the formulas; with recalculate, every sheet is calculated.
         /// </summary>
         public void LoadFormulas(bool recalculate)
         {
-            throw new NotImplementedException();
+            if (recalculate)
+            {
+                foreach (SheetView sheet in Sheets)
+                {
+                    sheet.RecalculateAll();
+                }
+            }
         }
 
         public void Dispose()
@@ -195,7 +215,11 @@ namespace FarPoint.Win.Spread
         /// </summary>
         public Cell this[string name]
         {
-            get { throw new NotImplementedException(); }
+            get
+            {
+                int row, column;
+                return CellName.TryParse(name, out row, out column) ? new Cell(_sheet, row, column, row, column) : null;
+            }
         }
     }
 
@@ -255,7 +279,7 @@ namespace FarPoint.Win.Spread
         /// </summary>
         public void ResetFormula()
         {
-            throw new NotImplementedException();
+            ((DefaultSheetDataModel)_sheet.Models.Data).ResetFormulas(RowIndex, ColumnIndex, RowIndex2, ColumnIndex2);
         }
     }
 
@@ -296,13 +320,180 @@ namespace FarPoint.Win.Spread
     }
 
     /// <summary>
-    /// Writes a workbook as XML that FpSpread.Open reads back.
+    /// Writes a workbook as XML that FpSpread.Open reads back: sheets with their names, sizes and
+    /// frozen counts, cells with value, formula, tag and style, column widths and row heights.
+    /// Values are kept with their type when they are plain values (text, numbers, dates, flags).
     /// </summary>
     public static class SpreadSerializer
     {
         public static void SaveXml(FpSpread spread, Stream stream, bool dataOnly)
         {
-            throw new NotImplementedException();
+            XElement root = new XElement("Spread");
+            foreach (SheetView sheet in spread.Sheets)
+            {
+                root.Add(WriteSheet(sheet));
+            }
+            XmlWriterSettings settings = new XmlWriterSettings { Encoding = new UTF8Encoding(false), CloseOutput = false };
+            using (XmlWriter writer = XmlWriter.Create(stream, settings))
+            {
+                new XDocument(root).Save(writer);
+            }
+        }
+
+        private static XElement WriteSheet(SheetView sheet)
+        {
+            DefaultSheetDataModel model = (DefaultSheetDataModel)sheet.Models.Data;
+            XElement element = new XElement("Sheet",
+                new XAttribute("Name", sheet.SheetName ?? string.Empty),
+                new XAttribute("RowCount", model.RowCount),
+                new XAttribute("ColumnCount", model.ColumnCount),
+                new XAttribute("FrozenRowCount", sheet.FrozenRowCount),
+                new XAttribute("FrozenColumnCount", sheet.FrozenColumnCount),
+                new XAttribute("AutoCalculation", model.AutoCalculation));
+            foreach (KeyValuePair<int, float> width in model.ColumnWidths)
+            {
+                element.Add(new XElement("Column", new XAttribute("Index", width.Key), new XAttribute("Width", width.Value)));
+            }
+            foreach (KeyValuePair<int, float> height in model.RowHeights)
+            {
+                element.Add(new XElement("Row", new XAttribute("Index", height.Key), new XAttribute("Height", height.Value)));
+            }
+            foreach (Tuple<int, int, CellData> cell in model.CellList())
+            {
+                XElement cellElement = new XElement("Cell", new XAttribute("Row", cell.Item1), new XAttribute("Col", cell.Item2));
+                if (!string.IsNullOrEmpty(cell.Item3.Formula))
+                {
+                    cellElement.Add(new XAttribute("Formula", cell.Item3.Formula));
+                }
+                WriteValue(cellElement, "Value", cell.Item3.Value);
+                WriteValue(cellElement, "Tag", cell.Item3.Tag);
+                if (cell.Item3.Style != null)
+                {
+                    foreach (var property in typeof(CellStyle).GetProperties())
+                    {
+                        WriteValue(cellElement, property.Name, property.GetValue(cell.Item3.Style));
+                    }
+                }
+                element.Add(cellElement);
+            }
+            return element;
+        }
+
+        internal static SheetView ReadSheet(XElement element)
+        {
+            DefaultSheetDataModel model = new DefaultSheetDataModel((int)element.Attribute("RowCount"), (int)element.Attribute("ColumnCount"));
+            foreach (XElement column in element.Elements("Column"))
+            {
+                model.SetColumnWidth((int)column.Attribute("Index"), (float)column.Attribute("Width"));
+            }
+            foreach (XElement row in element.Elements("Row"))
+            {
+                model.SetRowHeight((int)row.Attribute("Index"), (float)row.Attribute("Height"));
+            }
+            foreach (XElement cellElement in element.Elements("Cell"))
+            {
+                int row = (int)cellElement.Attribute("Row");
+                int column = (int)cellElement.Attribute("Col");
+                model.SetValue(row, column, ReadValue(cellElement.Element("Value")));
+                model.SetFormula(row, column, (string)cellElement.Attribute("Formula"));
+                model.SetTag(row, column, ReadValue(cellElement.Element("Tag")));
+                foreach (var property in typeof(CellStyle).GetProperties())
+                {
+                    XElement styleElement = cellElement.Element(property.Name);
+                    if (styleElement != null)
+                    {
+                        property.SetValue(model.GetStyle(row, column), ReadValue(styleElement));
+                    }
+                }
+            }
+            model.AutoCalculation = (bool)element.Attribute("AutoCalculation");
+            return new SheetView(model)
+            {
+                SheetName = (string)element.Attribute("Name"),
+                FrozenRowCount = (int)element.Attribute("FrozenRowCount"),
+                FrozenColumnCount = (int)element.Attribute("FrozenColumnCount")
+            };
+        }
+
+        /// <summary>
+        /// Writes a plain value with its type; other objects are not kept.
+        /// </summary>
+        private static void WriteValue(XElement parent, string name, object value)
+        {
+            if (value == null || !(value is IConvertible) || value is DBNull)
+            {
+                return;
+            }
+            string text;
+            if (value is DateTime)
+            {
+                text = ((DateTime)value).ToString("o", CultureInfo.InvariantCulture);
+            }
+            else if (value is double || value is float)
+            {
+                text = ((IFormattable)value).ToString("R", CultureInfo.InvariantCulture);
+            }
+            else
+            {
+                text = Convert.ToString(value, CultureInfo.InvariantCulture);
+            }
+            Type type = value.GetType();
+            string typeName = type.Assembly == typeof(object).Assembly ? type.FullName : type.AssemblyQualifiedName;
+            parent.Add(new XElement(name, new XAttribute("Type", typeName), text));
+        }
+
+        private static object ReadValue(XElement element)
+        {
+            if (element == null)
+            {
+                return null;
+            }
+            Type type = Type.GetType((string)element.Attribute("Type"), true);
+            if (type == typeof(DateTime))
+            {
+                return DateTime.Parse(element.Value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+            }
+            return type.IsEnum ? Enum.Parse(type, element.Value) : Convert.ChangeType(element.Value, type, CultureInfo.InvariantCulture);
+        }
+    }
+
+    /// <summary>
+    /// Cell names in A1 form ("B3", "$B$3") and ranges of them ("A1:B3").
+    /// </summary>
+    internal static class CellName
+    {
+        private static readonly Regex NamePattern = new Regex(@"^\$?([A-Za-z]{1,3})\$?([0-9]{1,7})$");
+
+        public static bool TryParse(string name, out int row, out int column)
+        {
+            row = column = -1;
+            Match match = NamePattern.Match((name ?? string.Empty).Trim());
+            if (!match.Success || int.Parse(match.Groups[2].Value) < 1)
+            {
+                return false;
+            }
+            column = match.Groups[1].Value.ToUpperInvariant().Aggregate(0, (sum, letter) => sum * 26 + letter - 'A' + 1) - 1;
+            row = int.Parse(match.Groups[2].Value) - 1;
+            return true;
+        }
+
+        /// <summary>
+        /// The corners of a range, first row and column before last.
+        /// </summary>
+        public static bool TryParseRange(string range, out int row, out int column, out int row2, out int column2)
+        {
+            row = column = row2 = column2 = -1;
+            string[] parts = (range ?? string.Empty).Split(':');
+            if (parts.Length != 2 || !TryParse(parts[0], out row, out column) || !TryParse(parts[1], out row2, out column2))
+            {
+                return false;
+            }
+            int top = Math.Min(row, row2), left = Math.Min(column, column2);
+            row2 = Math.Max(row, row2);
+            column2 = Math.Max(column, column2);
+            row = top;
+            column = left;
+            return true;
         }
     }
 }
@@ -323,113 +514,414 @@ namespace FarPoint.Win.Spread.Model
         public object Formatter { get; set; }
 
         public object CellType { get; set; }
+
+        internal CellStyle Copy()
+        {
+            return (CellStyle)MemberwiseClone();
+        }
     }
 
     /// <summary>
-    /// The cells of a sheet. With AutoCalculation off, setting a formula only stores it;
-    /// RecalculateAll evaluates every formula and keeps the plain values of the other cells.
+    /// What one cell holds.
+    /// </summary>
+    [Serializable]
+    internal class CellData
+    {
+        public object Value;
+
+        public string Formula;
+
+        public object Tag;
+
+        public CellStyle Style;
+
+        /// <summary>
+        /// A cell counts as empty when it has no value, formula or tag (a style alone does not count).
+        /// </summary>
+        public bool IsEmpty
+        {
+            get { return Value == null && string.IsNullOrEmpty(Formula) && Tag == null; }
+        }
+
+        public CellData Copy()
+        {
+            return new CellData { Value = Value, Formula = Formula, Tag = Tag, Style = Style == null ? null : Style.Copy() };
+        }
+    }
+
+    /// <summary>
+    /// The cells of a sheet. With AutoCalculation off, setting a formula only stores it; with it on,
+    /// setting a formula or a value recalculates the sheet. RecalculateAll evaluates every formula
+    /// (a formula reading another formula cell sees that cell's new value) and keeps the plain
+    /// values of the other cells. The custom functions added to it are not serialised.
     /// </summary>
     [Serializable]
     public class DefaultSheetDataModel
     {
+        private Dictionary<long, CellData> _cells = new Dictionary<long, CellData>();
+        private Dictionary<int, float> _columnWidths = new Dictionary<int, float>();
+        private Dictionary<int, float> _rowHeights = new Dictionary<int, float>();
+        private int _rowCount;
+        private int _columnCount;
+
+        [NonSerialized]
+        private Dictionary<string, FunctionInfo> _customFunctions;
+
+        // While RecalculateAll runs: the functions and the formula cells not yet calculated.
+        [NonSerialized]
+        private FunctionsProvider _calcFunctions;
+        [NonSerialized]
+        private HashSet<long> _pending;
+
+        // The non-empty extent, known until the cells change.
+        [NonSerialized]
+        private bool _extentKnown;
+        [NonSerialized]
+        private int _nonEmptyRowCount;
+        [NonSerialized]
+        private int _nonEmptyColumnCount;
+
         public DefaultSheetDataModel()
+            : this(0, 0)
         {
-            throw new NotImplementedException();
         }
 
         public DefaultSheetDataModel(int rowCount, int columnCount)
         {
-            throw new NotImplementedException();
+            _rowCount = rowCount;
+            _columnCount = columnCount;
         }
+
+        public const float DefaultColumnWidth = 60f;
+
+        public const float DefaultRowHeight = 20f;
 
         public bool AutoCalculation { get; set; }
 
-        public int RowCount { get { throw new NotImplementedException(); } }
+        /// <summary>
+        /// The rows of the sheet; it grows to take in every cell that is set.
+        /// </summary>
+        public int RowCount { get { return _rowCount; } }
 
-        public int ColumnCount { get { throw new NotImplementedException(); } }
+        public int ColumnCount { get { return _columnCount; } }
 
-        public int NonEmptyRowCount { get { throw new NotImplementedException(); } }
+        /// <summary>
+        /// The index of the last row with a value, formula or tag, plus one.
+        /// </summary>
+        public int NonEmptyRowCount
+        {
+            get
+            {
+                FindExtent();
+                return _nonEmptyRowCount;
+            }
+        }
 
-        public int NonEmptyColumnCount { get { throw new NotImplementedException(); } }
+        public int NonEmptyColumnCount
+        {
+            get
+            {
+                FindExtent();
+                return _nonEmptyColumnCount;
+            }
+        }
+
+        internal IEnumerable<KeyValuePair<int, float>> ColumnWidths { get { return _columnWidths; } }
+
+        internal IEnumerable<KeyValuePair<int, float>> RowHeights { get { return _rowHeights; } }
+
+        private Dictionary<string, FunctionInfo> CustomFunctions
+        {
+            get { return _customFunctions ?? (_customFunctions = new Dictionary<string, FunctionInfo>(StringComparer.OrdinalIgnoreCase)); }
+        }
+
+        private static long Key(int row, int column)
+        {
+            if (row < 0 || column < 0)
+            {
+                throw new ArgumentOutOfRangeException(row < 0 ? "row" : "column");
+            }
+            return ((long)row << 32) | (uint)column;
+        }
+
+        private static int RowOf(long key)
+        {
+            return (int)(key >> 32);
+        }
+
+        private static int ColumnOf(long key)
+        {
+            return (int)(key & 0xFFFFFFFF);
+        }
+
+        private CellData Find(int row, int column)
+        {
+            CellData cell;
+            return _cells.TryGetValue(Key(row, column), out cell) ? cell : null;
+        }
+
+        private CellData FindOrAdd(int row, int column)
+        {
+            long key = Key(row, column);
+            CellData cell;
+            if (!_cells.TryGetValue(key, out cell))
+            {
+                cell = new CellData();
+                _cells.Add(key, cell);
+                _rowCount = Math.Max(_rowCount, row + 1);
+                _columnCount = Math.Max(_columnCount, column + 1);
+            }
+            _extentKnown = false;
+            return cell;
+        }
+
+        private void FindExtent()
+        {
+            if (_extentKnown)
+            {
+                return;
+            }
+            int rows = 0, columns = 0;
+            foreach (KeyValuePair<long, CellData> cell in _cells)
+            {
+                if (!cell.Value.IsEmpty)
+                {
+                    rows = Math.Max(rows, RowOf(cell.Key) + 1);
+                    columns = Math.Max(columns, ColumnOf(cell.Key) + 1);
+                }
+            }
+            _nonEmptyRowCount = rows;
+            _nonEmptyColumnCount = columns;
+            _extentKnown = true;
+        }
+
+        /// <summary>
+        /// The cells that hold something, as row, column and content.
+        /// </summary>
+        internal List<Tuple<int, int, CellData>> CellList()
+        {
+            return _cells.OrderBy(p => p.Key).Select(p => Tuple.Create(RowOf(p.Key), ColumnOf(p.Key), p.Value)).ToList();
+        }
+
+        /// <summary>
+        /// Whether the cell has no value, formula or tag.
+        /// </summary>
+        internal bool IsEmptyCell(int row, int column)
+        {
+            CellData cell = Find(row, column);
+            return cell == null || cell.IsEmpty;
+        }
+
+        /// <summary>
+        /// A copy of the cells, sizes and styles, without the custom functions.
+        /// </summary>
+        internal DefaultSheetDataModel Copy()
+        {
+            DefaultSheetDataModel copy = new DefaultSheetDataModel(_rowCount, _columnCount) { AutoCalculation = AutoCalculation };
+            foreach (KeyValuePair<long, CellData> cell in _cells)
+            {
+                copy._cells.Add(cell.Key, cell.Value.Copy());
+            }
+            copy._columnWidths = new Dictionary<int, float>(_columnWidths);
+            copy._rowHeights = new Dictionary<int, float>(_rowHeights);
+            return copy;
+        }
 
         public object GetValue(int row, int column)
         {
-            throw new NotImplementedException();
+            CellData cell = Find(row, column);
+            return cell == null ? null : cell.Value;
         }
 
         public void SetValue(int row, int column, object value)
         {
-            throw new NotImplementedException();
+            FindOrAdd(row, column).Value = value;
+            if (AutoCalculation)
+            {
+                RecalculateAll();
+            }
         }
 
         public string GetFormula(int row, int column)
         {
-            throw new NotImplementedException();
+            CellData cell = Find(row, column);
+            return cell == null || cell.Formula == null ? string.Empty : cell.Formula;
         }
 
+        /// <summary>
+        /// Stores the formula; an empty one clears the cell's formula and keeps its value.
+        /// </summary>
         public void SetFormula(int row, int column, string formula)
         {
-            throw new NotImplementedException();
+            if (string.IsNullOrWhiteSpace(formula))
+            {
+                CellData cell = Find(row, column);
+                if (cell != null)
+                {
+                    cell.Formula = null;
+                    _extentKnown = false;
+                }
+                return;
+            }
+            FindOrAdd(row, column).Formula = formula;
+            if (AutoCalculation)
+            {
+                RecalculateAll();
+            }
         }
 
         public object GetTag(int row, int column)
         {
-            throw new NotImplementedException();
+            CellData cell = Find(row, column);
+            return cell == null ? null : cell.Tag;
         }
 
         public void SetTag(int row, int column, object tag)
         {
-            throw new NotImplementedException();
+            FindOrAdd(row, column).Tag = tag;
         }
 
+        /// <summary>
+        /// The style of the cell, which its setters change in place.
+        /// </summary>
         public CellStyle GetStyle(int row, int column)
         {
-            throw new NotImplementedException();
+            CellData cell = FindOrAdd(row, column);
+            return cell.Style ?? (cell.Style = new CellStyle());
         }
 
         public float GetColumnWidth(int column)
         {
-            throw new NotImplementedException();
+            float width;
+            return _columnWidths.TryGetValue(column, out width) ? width : DefaultColumnWidth;
         }
 
         public void SetColumnWidth(int column, float width)
         {
-            throw new NotImplementedException();
+            _columnWidths[column] = width;
+            _columnCount = Math.Max(_columnCount, column + 1);
         }
 
         public float GetRowHeight(int row)
         {
-            throw new NotImplementedException();
+            float height;
+            return _rowHeights.TryGetValue(row, out height) ? height : DefaultRowHeight;
         }
 
         public void SetRowHeight(int row, float height)
         {
-            throw new NotImplementedException();
+            _rowHeights[row] = height;
+            _rowCount = Math.Max(_rowCount, row + 1);
         }
 
+        /// <summary>
+        /// Inserts an empty row at the index: the rows from there on move down one. AddRow(RowCount)
+        /// appends a row.
+        /// </summary>
         public void AddRow(int row)
         {
-            throw new NotImplementedException();
+            lock (this)
+            {
+                _cells = _cells.ToDictionary(p => RowOf(p.Key) >= row ? Key(RowOf(p.Key) + 1, ColumnOf(p.Key)) : p.Key, p => p.Value);
+                _rowHeights = _rowHeights.ToDictionary(p => p.Key >= row ? p.Key + 1 : p.Key, p => p.Value);
+                _rowCount = Math.Max(_rowCount, row) + 1;
+                _extentKnown = false;
+            }
         }
 
-        public void AddCustomFunction(FarPoint.CalcEngine.FunctionInfo function)
+        /// <summary>
+        /// Clears the formulas of a block of cells and keeps the values they gave.
+        /// </summary>
+        internal void ResetFormulas(int row, int column, int row2, int column2)
         {
-            throw new NotImplementedException();
+            foreach (KeyValuePair<long, CellData> cell in _cells)
+            {
+                int r = RowOf(cell.Key), c = ColumnOf(cell.Key);
+                if (r >= row && r <= row2 && c >= column && c <= column2)
+                {
+                    cell.Value.Formula = null;
+                }
+            }
+            _extentKnown = false;
         }
 
+        /// <summary>
+        /// Makes a function callable from the formulas of this sheet; a null one is ignored.
+        /// </summary>
+        public void AddCustomFunction(FunctionInfo function)
+        {
+            if (function != null)
+            {
+                CustomFunctions[function.Name] = function;
+            }
+        }
+
+        /// <summary>
+        /// Evaluates every formula cell and stores its result as the cell's value. A formula that
+        /// fails gives an error text starting with "#" in its cell; the other cells go on.
+        /// </summary>
         public void RecalculateAll()
         {
-            throw new NotImplementedException();
+            lock (this)
+            {
+                _calcFunctions = SheetCalculation.CreateFunctions(CustomFunctions.Values);
+                _pending = new HashSet<long>(_cells.Where(p => !string.IsNullOrEmpty(p.Value.Formula)).Select(p => p.Key));
+                try
+                {
+                    foreach (long key in _pending.ToList())
+                    {
+                        Calculate(key);
+                    }
+                }
+                finally
+                {
+                    _pending = null;
+                    _calcFunctions = null;
+                }
+            }
         }
 
+        private void Calculate(long key)
+        {
+            if (_pending.Remove(key))
+            {
+                CellData cell = _cells[key];
+                cell.Value = SheetCalculation.Evaluate(this, cell.Formula, _calcFunctions);
+            }
+        }
+
+        /// <summary>
+        /// The value a formula reads from a cell; during RecalculateAll a formula cell not yet
+        /// calculated is calculated first (a cell that is being calculated gives its old value).
+        /// </summary>
+        internal object ReadValue(int row, int column)
+        {
+            long key = Key(row, column);
+            if (_pending != null && _pending.Contains(key))
+            {
+                Calculate(key);
+            }
+            return GetValue(row, column);
+        }
+
+        /// <summary>
+        /// Parses a formula to evaluate later in this sheet; bad syntax throws.
+        /// </summary>
         public FarPoint.CalcEngine.Expression ParseFormula(int row, int column, string formula)
         {
-            throw new NotImplementedException();
+            return new FarPoint.CalcEngine.Expression(formula);
         }
 
+        /// <summary>
+        /// Evaluates a parsed formula as if it were in the cell, against this sheet's cells and
+        /// functions; the cell itself is not changed.
+        /// </summary>
         public object EvaluateExpression(int row, int column, FarPoint.CalcEngine.Expression expression)
         {
-            throw new NotImplementedException();
+            lock (this)
+            {
+                return SheetCalculation.Evaluate(this, expression.Parsed, _calcFunctions ?? SheetCalculation.CreateFunctions(CustomFunctions.Values));
+            }
         }
     }
 }

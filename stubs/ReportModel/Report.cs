@@ -2,6 +2,8 @@
 // sheets and their properties as plain objects that the caller fills with sheets and cells.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
 using FarPoint.Win.Spread;
 using FarPoint.Win.Spread.Model;
 using Kingdee.BOS.KDSReportCommon.Enums;
@@ -71,9 +73,19 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
         public byte[] Blob { get; set; }
 
         /// <summary>
-        /// The order in which sheets are recalculated, by position; null when there is none.
+        /// The position in Sheets of the sheet the user has open.
         /// </summary>
-        public Dictionary<int, string> RecalSheetOrder { get; set; }
+        public int FActiveSheetIndex { get; set; }
+
+        /// <summary>
+        /// The names of the sheets in the order they are recalculated (key: place in the order);
+        /// null when there is none. It is kept in the formula defaults (their RecalSheetOrder).
+        /// </summary>
+        public Dictionary<int, string> RecalSheetOrder
+        {
+            get { return _formulaDefaultParams.RecalSheetOrder; }
+            set { _formulaDefaultParams.RecalSheetOrder = value; }
+        }
 
         public Dictionary<int, string> GetRecalSheetOrder()
         {
@@ -90,25 +102,83 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
             _formulaDefaultParams = formulaDefaultParams ?? new FormulaDefaultParams();
         }
 
+        /// <summary>
+        /// The report's properties as the formulas read them; AcctParameter is the report's own
+        /// formula defaults object.
+        /// </summary>
         public ReportProperty GetReportProperty()
         {
-            throw new NotImplementedException();
+            EKDSheet activeSheet = FActiveSheetIndex >= 0 && FActiveSheetIndex < Sheets.Count ? Sheets[FActiveSheetIndex] : null;
+            ReportProperty property = new ReportProperty
+            {
+                Id = FRptID,
+                Name = FName,
+                IsSample = FIsSample,
+                ReportType = (int)FRptType,
+                Cycle = (int)FCycleID,
+                Year = FYear,
+                Period = FPeriod,
+                ReportDate = FDay,
+                ActiveSheetId = activeSheet == null ? string.Empty : activeSheet.FSheetID.ToString(),
+                AcctSystemId = FAcctSystemId,
+                AcctPolicyId = FAcctPolicyId,
+                OrgId = FOrgId,
+                CurrencyId = FCurrencyID,
+                CurrencyUnitId = FCurrUnitID,
+                ProfitCenterId = FProfitCenterId,
+                AcctParameter = _formulaDefaultParams,
+                SheetPropertyList = Sheets.Select(s => new SheetProperty { SheetIndex = s.FIndex, SheetName = s.FName }).ToList()
+            };
+            CREKDReport crReport = this as CREKDReport;
+            if (crReport != null)
+            {
+                property.CRScopeId = crReport.FScopeId;
+                property.CRSocpeTypeId = crReport.FScopeTypeId;
+            }
+            return property;
         }
 
         /// <summary>
-        /// Whether any cell formula of the report calls REF.
+        /// Whether a cell formula of the report (or of its active sheet only) calls REF.
         /// </summary>
         public bool IsExistsREF(bool onlyActiveSheet)
         {
-            throw new NotImplementedException();
+            Regex refCall = new Regex(@"(?<![A-Za-z0-9_.])REF\s*\(", RegexOptions.IgnoreCase);
+            IEnumerable<EKDSheet> sheets = onlyActiveSheet ? Sheets.Skip(FActiveSheetIndex).Take(1) : Sheets;
+            foreach (EKDSheet sheet in sheets)
+            {
+                DefaultSheetDataModel model = sheet.GetDefaultDataModel().DataModel;
+                for (int row = 0; row < model.NonEmptyRowCount; row++)
+                {
+                    for (int column = 0; column < model.NonEmptyColumnCount; column++)
+                    {
+                        if (refCall.IsMatch(model.GetFormula(row, column)))
+                        {
+                            return true;
+                        }
+                    }
+                }
+            }
+            return false;
         }
 
         /// <summary>
-        /// A spread whose sheets hold copies of the report's cells, in sheet order.
+        /// A new spread whose sheets hold copies of the report's cells (values, formulas, tags,
+        /// styles), in sheet order, named after the sheets and with their frozen counts.
         /// </summary>
         public FpSpread TurnToSpread()
         {
-            throw new NotImplementedException();
+            FpSpread spread = new FpSpread();
+            foreach (EKDSheet sheet in Sheets)
+            {
+                spread.Sheets.Add(new SheetView(sheet.GetDefaultDataModel().DataModel.Copy())
+                {
+                    SheetName = sheet.FName,
+                    FrozenRowCount = sheet.FrozenRowCount,
+                    FrozenColumnCount = sheet.FrozenColumnCount
+                });
+            }
+            return spread;
         }
     }
 
@@ -256,22 +326,59 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
 
         public DefaultSheetDataModel DataModel { get { return _sheet.GetDefaultDataModel().DataModel; } }
 
+        /// <summary>
+        /// The index of the last row with a value, formula or tag; -1 for an empty sheet.
+        /// </summary>
         public int GetMaxRowIndex()
         {
-            throw new NotImplementedException();
+            return DataModel.NonEmptyRowCount - 1;
         }
 
         public int GetMaxColIndex()
         {
-            throw new NotImplementedException();
+            return DataModel.NonEmptyColumnCount - 1;
         }
 
         /// <summary>
-        /// The non-empty cells of a block, row by row.
+        /// The cells of a block (the non-empty ones, or all with includeEmpty), row by row or
+        /// column by column; each is a KDCell whose Var is the cell's value.
         /// </summary>
         public ICellsIterator GetCellsIterator(CellBlock block, bool byColumn, bool includeEmpty)
         {
-            throw new NotImplementedException();
+            DefaultSheetDataModel model = DataModel;
+            List<KDCell> cells = new List<KDCell>();
+            int outerEnd = byColumn ? block.Col2 : block.Row2, innerEnd = byColumn ? block.Row2 : block.Col2;
+            for (int outer = byColumn ? block.Col : block.Row; outer <= outerEnd; outer++)
+            {
+                for (int inner = byColumn ? block.Row : block.Col; inner <= innerEnd; inner++)
+                {
+                    int row = byColumn ? inner : outer, column = byColumn ? outer : inner;
+                    if (includeEmpty || !model.IsEmptyCell(row, column))
+                    {
+                        cells.Add(new KDCell { Row = row, Col = column, Var = model.GetValue(row, column) });
+                    }
+                }
+            }
+            return new CellsIterator(cells);
+        }
+    }
+
+    internal class CellsIterator : ICellsIterator
+    {
+        private readonly List<KDCell> _cells;
+        private int _index = -1;
+
+        public CellsIterator(List<KDCell> cells)
+        {
+            _cells = cells;
+        }
+
+        public object Current { get { return _index >= 0 && _index < _cells.Count ? _cells[_index] : null; } }
+
+        public bool MoveNext()
+        {
+            _index++;
+            return _index < _cells.Count;
         }
     }
 
