@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Runtime.ExceptionServices;
+using System.Threading;
 using Kingdee.BOS.App.Data;
 using Mono.Data.Sqlite;
 
@@ -17,6 +19,35 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             DatabaseSettings.CreateDatabase(dbId, FilePath, Schema);
             Context = new Context { DBId = dbId, UserId = 100001 };
             Context.CurrentOrganizationInfo.ID = 1;
+        }
+
+        /// <summary>
+        /// Runs a test body on a new database, on a thread of its own: the library keeps values in
+        /// the thread's call context and named slots, which must not leak from one test to another.
+        /// </summary>
+        public static void Run(Action<TestDatabase> body)
+        {
+            Exception error = null;
+            Thread thread = new Thread(() =>
+            {
+                try
+                {
+                    using (TestDatabase db = new TestDatabase())
+                    {
+                        body(db);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+            });
+            thread.Start();
+            thread.Join();
+            if (error != null)
+            {
+                ExceptionDispatchInfo.Capture(error).Throw();
+            }
         }
 
         public static string Schema
