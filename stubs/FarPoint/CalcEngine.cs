@@ -4,11 +4,9 @@
 // with the spreadsheet's built-in functions (Sum, Min, Max, Average, Count, Date, Now), the custom
 // functions of the sheet and the sheet's cells as references.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using FarPoint.Win.Spread;
 using FarPoint.Win.Spread.Model;
 using Kingdee.BOS.KDSReportEntity.Expressions;
 using PlatformExpression = Kingdee.BOS.KDSReportEntity.Expressions.Expression;
@@ -124,32 +122,24 @@ namespace FarPoint.CalcEngine
         }
 
         /// <summary>
-        /// The numbers among the arguments, ranges flattened; text that is not a number, empty
-        /// cells and other values are left out.
+        /// The numbers among the arguments, ranges flattened; empty cells, blank or other text,
+        /// flags and other values are left out.
         /// </summary>
         private static IEnumerable<decimal> Numbers(object[] args)
         {
             foreach (object arg in args)
             {
+                decimal number;
                 if (arg is object[])
                 {
-                    foreach (decimal number in Numbers((object[])arg))
+                    foreach (decimal inner in Numbers((object[])arg))
                     {
-                        yield return number;
-                    }
-                    continue;
-                }
-                decimal value;
-                if (arg is string)
-                {
-                    if (decimal.TryParse((string)arg, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
-                    {
-                        yield return value;
+                        yield return inner;
                     }
                 }
-                else if (arg is decimal || arg is int || arg is long || arg is double || arg is float || arg is short)
+                else if (arg != null && !(arg is bool) && !string.IsNullOrWhiteSpace(arg as string ?? "0") && ExpressionEvaluator.TryGetNumber(arg, out number))
                 {
-                    yield return Convert.ToDecimal(arg, CultureInfo.InvariantCulture);
+                    yield return number;
                 }
             }
         }
@@ -175,7 +165,7 @@ namespace FarPoint.CalcEngine
         public override object GetValue(string reference)
         {
             int row, column;
-            if (!CellName.TryParse(reference, out row, out column))
+            if (!CellReference.TryParse(reference, out row, out column))
             {
                 throw new ArgumentException("Not a cell reference: " + reference);
             }
@@ -185,7 +175,7 @@ namespace FarPoint.CalcEngine
         public override object[] GetRangeValues(string range)
         {
             int row, column, row2, column2;
-            if (!CellName.TryParseRange(range, out row, out column, out row2, out column2))
+            if (!CellReference.TryParseRange(range, out row, out column, out row2, out column2))
             {
                 throw new ArgumentException("Not a cell range: " + range);
             }
@@ -233,7 +223,13 @@ namespace FarPoint.CalcEngine
             {
                 return "#VALUE!";
             }
-            return _body(args);
+            object error = Flatten(args).FirstOrDefault(ExpressionEvaluator.IsError);
+            return error ?? _body(args);
+        }
+
+        private static IEnumerable<object> Flatten(object[] args)
+        {
+            return args.SelectMany(arg => arg is object[] ? Flatten((object[])arg) : new[] { arg });
         }
 
         public Dictionary<FunctionExpression, object> BatchEvaluate(List<FunctionExpression> listFunctions, ExpressionVisitor expressionVisitor)

@@ -9,7 +9,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using FarPoint.CalcEngine;
@@ -218,7 +217,7 @@ namespace FarPoint.Win.Spread
             get
             {
                 int row, column;
-                return CellName.TryParse(name, out row, out column) ? new Cell(_sheet, row, column, row, column) : null;
+                return CellReference.TryParse(name, out row, out column) ? new Cell(_sheet, row, column, row, column) : null;
             }
         }
     }
@@ -454,46 +453,6 @@ namespace FarPoint.Win.Spread
                 return DateTime.Parse(element.Value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
             }
             return type.IsEnum ? Enum.Parse(type, element.Value) : Convert.ChangeType(element.Value, type, CultureInfo.InvariantCulture);
-        }
-    }
-
-    /// <summary>
-    /// Cell names in A1 form ("B3", "$B$3") and ranges of them ("A1:B3").
-    /// </summary>
-    internal static class CellName
-    {
-        private static readonly Regex NamePattern = new Regex(@"^\$?([A-Za-z]{1,3})\$?([0-9]{1,7})$");
-
-        public static bool TryParse(string name, out int row, out int column)
-        {
-            row = column = -1;
-            Match match = NamePattern.Match((name ?? string.Empty).Trim());
-            if (!match.Success || int.Parse(match.Groups[2].Value) < 1)
-            {
-                return false;
-            }
-            column = match.Groups[1].Value.ToUpperInvariant().Aggregate(0, (sum, letter) => sum * 26 + letter - 'A' + 1) - 1;
-            row = int.Parse(match.Groups[2].Value) - 1;
-            return true;
-        }
-
-        /// <summary>
-        /// The corners of a range, first row and column before last.
-        /// </summary>
-        public static bool TryParseRange(string range, out int row, out int column, out int row2, out int column2)
-        {
-            row = column = row2 = column2 = -1;
-            string[] parts = (range ?? string.Empty).Split(':');
-            if (parts.Length != 2 || !TryParse(parts[0], out row, out column) || !TryParse(parts[1], out row2, out column2))
-            {
-                return false;
-            }
-            int top = Math.Min(row, row2), left = Math.Min(column, column2);
-            row2 = Math.Max(row, row2);
-            column2 = Math.Max(column, column2);
-            row = top;
-            column = left;
-            return true;
         }
     }
 }
