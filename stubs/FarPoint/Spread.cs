@@ -630,8 +630,23 @@ namespace FarPoint.Win.Spread.Model
                 _rowCount = Math.Max(_rowCount, row + 1);
                 _columnCount = Math.Max(_columnCount, column + 1);
             }
-            _extentKnown = false;
             return cell;
+        }
+
+        /// <summary>
+        /// Keeps the non-empty extent up to date after a cell changed.
+        /// </summary>
+        private void Changed(int row, int column, CellData cell)
+        {
+            if (cell.IsEmpty)
+            {
+                _extentKnown = false;
+            }
+            else if (_extentKnown)
+            {
+                _nonEmptyRowCount = Math.Max(_nonEmptyRowCount, row + 1);
+                _nonEmptyColumnCount = Math.Max(_nonEmptyColumnCount, column + 1);
+            }
         }
 
         private void FindExtent()
@@ -694,7 +709,9 @@ namespace FarPoint.Win.Spread.Model
 
         public void SetValue(int row, int column, object value)
         {
-            FindOrAdd(row, column).Value = value;
+            CellData cell = FindOrAdd(row, column);
+            cell.Value = value;
+            Changed(row, column, cell);
             if (AutoCalculation)
             {
                 RecalculateAll();
@@ -712,18 +729,15 @@ namespace FarPoint.Win.Spread.Model
         /// </summary>
         public void SetFormula(int row, int column, string formula)
         {
-            if (string.IsNullOrWhiteSpace(formula))
+            bool clear = string.IsNullOrWhiteSpace(formula);
+            CellData cell = clear ? Find(row, column) : FindOrAdd(row, column);
+            if (cell == null)
             {
-                CellData cell = Find(row, column);
-                if (cell != null)
-                {
-                    cell.Formula = null;
-                    _extentKnown = false;
-                }
                 return;
             }
-            FindOrAdd(row, column).Formula = formula;
-            if (AutoCalculation)
+            cell.Formula = clear ? null : formula;
+            Changed(row, column, cell);
+            if (AutoCalculation && !clear)
             {
                 RecalculateAll();
             }
@@ -737,7 +751,9 @@ namespace FarPoint.Win.Spread.Model
 
         public void SetTag(int row, int column, object tag)
         {
-            FindOrAdd(row, column).Tag = tag;
+            CellData cell = FindOrAdd(row, column);
+            cell.Tag = tag;
+            Changed(row, column, cell);
         }
 
         /// <summary>

@@ -607,23 +607,6 @@ namespace Kingdee.BOS.KDSReportEntity
     public static class GlobalData
     {
     }
-
-    /// <summary>
-    /// One sheet of a report to calculate in a background task.
-    /// </summary>
-    [Serializable]
-    public class CalcReportTask
-    {
-        public string TaskID { get; set; }
-
-        public Context Ctx { get; set; }
-
-        public KDSContext KDSCtx { get; set; }
-
-        public Kingdee.BOS.KDSReportEntity.Entity.EKDReport Report { get; set; }
-
-        public int SheetIndex { get; set; }
-    }
 }
 
 namespace Kingdee.BOS.KDSReportCommon.Enums
