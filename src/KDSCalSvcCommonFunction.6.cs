@@ -353,7 +353,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             string sqlWhere = string.Format("FBOOKID={0}", acctBookId);
             if (rule != null && rule.DataRule != null)
             {
-                sqlWhere = string.Format("{0} AND {1}", sqlWhere, rule.DataRule.FilterString);
+                sqlWhere = string.Format("{0} AND ({1})", sqlWhere, rule.DataRule.FilterString);
             }
             DataTable dtAcctBook = GetInfoWithQueryService(ctx, "BD_AccountBook", "FBOOKID", sqlWhere, "");
             if (dtAcctBook != null && dtAcctBook.Rows.Count > 0)

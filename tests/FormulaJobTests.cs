@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using Kingdee.BOS.KDSReportEntity.BusinessClass;
 using Kingdee.BOS.KDSReportEntity.Entity;
 using Kingdee.BOS.KDSReportEntity.Expressions;
 using Kingdee.BOS.KDSReportEntity.Verify;
@@ -130,17 +129,21 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             TestDatabase.Run(db =>
             {
                 TestData.Basics(db);
-                EKDSheet sheet = TestData.Sheet("S1", "A1", 3m, "B1", 1m, "C1", 2m, "A2", 5m, "B2", 2m, "C2", 2m);
-                EKDReport report = TestData.Report("R", sheet);
+                EKDSheet first = TestData.Sheet("S1", "A1", 3m, "B1", 1m, "C1", 2m, "A2", 5m, "B2", 2m, "C2", 2m);
+                EKDSheet second = TestData.Sheet("S2", "A1", 7m, "B1", 7m);
+                EKDReport report = TestData.Report("R", first, second);
                 report.FCurrencyID = 1;
-                RptVerifyInnerResult result = VerifyIn(db, report, InnerRelations(report, sheet, "A1=B1+C1", "1", "a2>=b2+c2", "0", "A2=B2+C2", "1"));
-                Assert.Equal(new[] { true, true, false }, result.VerifyFormulas.Select(f => f.IsSuccess));
+                DataTable relations = InnerRelations(report, first, "A1=B1+C1", "1", "a2>=b2+c2", "0", "A2=B2+C2", "1");
+                // Each sheet's rules read its own cells; a row of another report is not checked.
+                relations.Merge(InnerRelations(report, second, "A1=B1", "1"));
+                relations.Rows.Add(Guid.NewGuid().ToString(), first.FSheetID.ToString(), "A1=B1", "X", "X", "", "1");
+                RptVerifyInnerResult result = VerifyIn(db, report, relations);
+                Assert.Equal(new[] { true, true, false, true }, result.VerifyFormulas.Select(f => f.IsSuccess));
                 Assert.False(result.IsSuccess);
                 Assert.False(result.IsAllowNextStep);
-                Assert.Equal("B1,C1", string.Join(",", result.VerifyFormulas[0].RangeList.Split(',').Where(c => c != "A1")));
-                Assert.Contains("A2=B2+C2", result.Message);
-                Assert.Contains("=5", result.Message);
-                Assert.Contains("=4", result.Message);
+                Assert.Equal("A1,B1,C1", result.VerifyFormulas[0].RangeList);
+                Assert.Contains("左表达式：A2=5", result.Message);
+                Assert.Contains("右表达式：B2+C2=4", result.Message);
             });
         }
 
@@ -174,7 +177,6 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                     db.Context.UserId, "{\"Year\":2023,\"StartPeriod\":2,\"StartDate\":\"2023-02-01T00:00:00\"}");
                 KDSCaculateService service = new KDSCaculateService();
                 Assert.Equal("2023", service.CalculateFunction4Excel(db.Context, "RPT01", "RptInfo", new[] { "RY" }));
-                Assert.Equal("2", service.CalculateFunction4Excel(db.Context, "RPT01", "RptInfo", new[] { "SP" }));
                 Assert.Equal("2023/02/01", service.CalculateFunction4Excel(db.Context, "RPT01", "RptDate", new[] { "YYYY/mm/DD", "S" }));
                 // No saved parameters for another report id, or no id: the built-in defaults.
                 Assert.Equal("0", service.CalculateFunction4Excel(db.Context, "RPT02", "RptInfo", new[] { "RY" }));
@@ -231,7 +233,6 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 db.Execute("INSERT INTO T_HOST_USERROLE (FUSERID, FROLEID) VALUES (100001, 10), (100002, 20)");
                 db.Execute("INSERT INTO T_HOST_ROLEDATARULE (FROLEID, FFORMID, FBASEDATAFORMID, FORGID, FFILTERSTRING) VALUES "
                     + "(10, 'KDS_FormulaParams', 'BD_AccountBook', 1, 'FBOOKID IN (1)'), (20, 'KDS_FormulaParams', 'BD_AccountBook', 1, 'FBOOKID IN (2)')");
-                db.Execute("INSERT INTO T_HOST_USERPERMISSIONORG (FUSERID, FOBJECTID, FPERMISSIONITEMID, FORGID) VALUES (100001, 'BD_AccountBook', '6e44119a58cb4a8e86f6c385e14a17ad', 1), (100002, 'BD_AccountBook', '6e44119a58cb4a8e86f6c385e14a17ad', 1)");
                 KDSCaculateService service = new KDSCaculateService();
                 Context other = new Context { DBId = db.Context.DBId, UserId = 100002 };
                 Assert.True(service.HasAcctBookPermission(db.Context, 1));

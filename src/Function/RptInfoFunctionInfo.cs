@@ -124,9 +124,9 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
                     }
                     else
                     {
-                        // A negative offset is joined as text in front of the report period rather
-                        // than added to it; for example -1 with period 5 gives "-15".
-                        value = num + ekdReport.FPeriod.ToString();
+                        // A negative value is an offset from the report period: -1 with period 5
+                        // gives "4".
+                        value = (num + ekdReport.FPeriod).ToString();
                     }
                 }
                 else if (type == ResManager.LoadKDString("结束期间", "002415030039493", SubSystemType.BOS) || type.Equals("EP", StringComparison.OrdinalIgnoreCase))
@@ -142,7 +142,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
                     }
                     else
                     {
-                        value = num2 + ekdReport.FPeriod.ToString();
+                        value = (num2 + ekdReport.FPeriod).ToString();
                     }
                 }
                 else if (type == ResManager.LoadKDString("核算组织", "002407030020655", SubSystemType.BOS) || type.Equals("O", StringComparison.OrdinalIgnoreCase))

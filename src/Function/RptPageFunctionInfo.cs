@@ -57,10 +57,9 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
                 int pageIndex;
                 // A value that cannot be parsed becomes 0, and so resolves to the active sheet.
                 int.TryParse(args[0].ToString(), out pageIndex);
-                // Index n is 1-based and maps to Sheets[n-1], but the upper bound is Count-1, so
-                // the last sheet can never be reached. With 3 sheets, 1 and 2 work and 3 gives an
-                // empty string. Negative values also give an empty string.
-                if (pageIndex > 0 & pageIndex <= report.Sheets.Count - 1)
+                // Index n is 1-based and maps to Sheets[n-1]. Values past the last sheet and
+                // negative values give an empty string.
+                if (pageIndex > 0 & pageIndex <= report.Sheets.Count)
                 {
                     sheetName = report.Sheets[pageIndex - 1].FName;
                 }

@@ -466,7 +466,6 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
                                 found = true;
                                 break;
                             }
-                            refCells.Add(rangeRefs[forCount]);
                             // The range text is replaced by its position and length from the parse
                             // tree. If the formula was upper-cased before parsing, the offsets
                             // match baseExpr.ExpressionText only when that text is the parsed
@@ -477,6 +476,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
                         if (!found)
                         {
                             cellCalTexts.Add(cellCalText);
+                            refCells.AddRange(spliteRanges.Select(p => p.Item3[forCount]));
                         }
                     }
 
@@ -488,6 +488,8 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
                 {
                     resultExprs.Add(new Expression(text));
                 }
+                // Single cells outside the ranges are compared in every piece.
+                refCells.AddRange(baseExpr.References.Except(rangeMaps.SelectMany(p => p.Item3)));
             }
 
             return resultExprs;

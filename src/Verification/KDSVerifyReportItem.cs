@@ -218,6 +218,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
             }
             // Evaluate may report false only because of tiny differences, so the two sides are
             // compared again with rounding and the tolerance before the rule is judged failed.
+            // Sides found equal pass only a comparison that admits equality (=, >=, <=).
             if (fexEception != null || !result)    //不通过
             {
                 if (fexEception == null)
@@ -236,11 +237,12 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
                         rightValue = MathUtil.Round(rightValue, DecimalPlaces, RoundMode.MidpointRounding);
                     }
                     var re = Math.Abs(leftValue - rightValue);
-                    if (re == 0)
+                    var admitsEqual = fexpress.ParsedTree.Type == ExpressionTreeNodeType.Equal || fexpress.ParsedTree.Type == ExpressionTreeNodeType.GreaterOrEqual || fexpress.ParsedTree.Type == ExpressionTreeNodeType.LesserOrEqual;
+                    if (re == 0 && admitsEqual)
                     {
                         result = true;
                     }
-                    else if (errorRange > 0 && re <= errorRange)
+                    else if (re != 0 && errorRange > 0 && re <= errorRange)
                     {
                         result = true;
                     }
