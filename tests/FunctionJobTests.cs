@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Kingdee.BOS.App.KDSCaculateService.Recalculate;
+using Kingdee.BOS.Contracts;
+using Kingdee.BOS.Contracts.Report;
+using Kingdee.BOS.KDSReportCommon.Enums;
+using Kingdee.BOS.KDSReportEntity.BusinessClass;
+using Kingdee.BOS.KDSReportEntity.Entity;
+using Kingdee.BOS.Orm.DataEntity;
+using Xunit;
+
+namespace Kingdee.BOS.App.KDSCaculateService.Tests
+{
+    /// <summary>
+    /// Jobs 13-20 and 27-30: the function calculation service, the budget recalculation, the
+    /// function cache, the queue, the GL period, custom SQL functions, data-service plug-ins,
+    /// ReAcct expansion and the function data services.
+    /// </summary>
+    public class FunctionJobTests
+    {
+        /// <summary>
+        /// Sales rows (number, amount): A 10 and 5, B 7, C 2.5; and SALESUM summing them by number.
+        /// </summary>
+        private static void Sales(TestDatabase db)
+        {
+            db.Execute("CREATE TABLE T_TEST_SALES (FNUMBER TEXT, FAMOUNT REAL, FORGID INTEGER)");
+            db.Execute("INSERT INTO T_TEST_SALES VALUES ('A', 10, 1), ('A', 5, 2), ('B', 7, 1), ('C', 2.5, 1)");
+            TestData.SqlFunction(db, 100, "SALESUM", "T_TEST_SALES t1", 1, "=");
+        }
+
+        private static ReportProperty Property()
+        {
+            return new ReportProperty { Name = "R", Year = 2024, Period = 3, ReportDate = new DateTime(2024, 3, 31), OrgId = 1, AcctSystemId = 1, AcctParameter = new FormulaDefaultParams() };
+        }
+
+        [Fact]
+        public void CalculateFunctionExpression()
+        {
+            TestDatabase.Run(db =>
+            {
+                Sales(db);
+                var service = new KDSFunctionCalculateService();
+                Assert.Equal(29m, Convert.ToDecimal(service.CalculateFunctionExpression(db.Context, "=SALESUM(\"A\")+SALESUM(\"B\")*2")));
+                var batch = service.BatchCalculateFunctionExpression(db.Context, new List<string> { "SALESUM(\"C\")", "=SALESUM(\"A\")-SALESUM(\"B\")" });
+                Assert.Equal(2.5m, Convert.ToDecimal(batch["SALESUM(\"C\")"]));
+                Assert.Equal(8m, Convert.ToDecimal(batch["=SALESUM(\"A\")-SALESUM(\"B\")"]));
+                // A value handed in for the call is taken instead of a query.
+                var cache = new Dictionary<string, object> { { "salesum", new Dictionary<string, object> { { "A__", 100m } } } };
+                Assert.Equal(107m, Convert.ToDecimal(service.CalculateEachFuncExpression(db.Context, "SALESUM(\"A\")+SALESUM(\"B\")", cache)));
+            });
+        }
+
+        [Fact]
+        public void BatchCalculateFunctionExpression()
+        {
+            TestDatabase.Run(db =>
+            {
+                Sales(db);
+                var cells = new Dictionary<string, KDSFuncInfo>
+                {
+                    { "A1", new KDSFuncInfo { FuncStr = "=SALESUM(\"A\")*2" } },
+                    { "A2", new KDSFuncInfo { FuncStr = "=SALESUM(\"B\")+SALESUM(\"C\")" } },
+                    { "A3", new KDSFuncInfo { FuncStr = "=NOSUCHFUNC(\"A\")" } },
+                };
+                var result = new KDSFunctionCalculateService().BatchCalculateFunctionExpression(db.Context, cells, false);
+                Assert.Equal(30m, result["A1"].FuncValue);
+                Assert.Equal("", result["A1"].Tag);
+                Assert.Equal(9.5m, result["A2"].FuncValue);
+                Assert.Equal(0m, result["A3"].FuncValue);
+                Assert.StartsWith("#", result["A3"].Tag);
+                Assert.Equal(0m, cells["A1"].FuncValue);
+            });
+        }
+
+        [Fact]
+        public void GetBuilderFilter()
+        {
+            TestDatabase.Run(db =>
+            {
+                TestData.Basics(db);
+                Sales(db);
+                // The parameter names an organisation by number, defaulting to the report's.
+                db.Execute("UPDATE T_CR_FUNCTIONPARAMETER SET FOBJECTKEY='ORG_Organizations', FPKFIELDNAME='FOrgID', FNUMBERFIELDNAME='FNumber' WHERE FID=1001");
+                db.Execute("UPDATE T_CR_CUSTOMFUNCTIONPARAM SET FPARAMFIELDKEY='FOrgId', FPARAMFIELDNAME='t1.FORGID', FDEFVALUERULE='{\"ValueType\":1,\"Value\":1}' WHERE FENTRYID=1001");
+                db.Execute("UPDATE T_CR_CUSTOMFUNCTION SET FDATASOURCE='TEST_Sales' WHERE FID=100");
+                string formId;
+                var service = new KDSFunctionCalculateService();
+                string filter = service.GetBuilderFilter(db.Context, new StringBuilder("FAMOUNT > 0"), "{\"OrgId\":1,\"AcctSystemId\":1}", new[] { "" }, "SALESUM", out formId);
+                Assert.Equal("FAMOUNT > 0 AND (FOrgId = '1')", filter);
+                Assert.Equal("TEST_Sales", formId);
+            });
+        }
+
+        [Fact]
+        public void GenReportProperty()
+        {
+            TestDatabase.Run(db =>
+            {
+                TestData.Basics(db);
+                db.Execute("INSERT INTO T_BD_ACCOUNTBOOK (FBOOKID, FNUMBER, FNAME, FBOOKTYPE, FACCTSYSTEMID, FACCOUNTORGID, FDOCUMENTSTATUS, FFORBIDSTATUS) VALUES (1, 'B01', 'Book', '1', 1, 1, 'C', 'A')");
+                db.Execute("INSERT INTO T_BD_PROFITCENTER (FPROFITCENTERID, FNUMBER, FNAME, FORGID, FFORBIDSTATUS) VALUES (5, 'PC05', 'Centre', 1, 'A')");
+                db.Execute("INSERT INTO T_FA_ACCTPOLICY (FACCTPOLICYID, FNUMBER, FNAME) VALUES (3, 'POL3', 'Policy')");
+                var property = new ReportProperty { AcctSystemId = 1, OrgId = 1, CurrencyId = 1, ProfitCenterId = 5, AcctPolicyId = 3 };
+                var result = new KDSFunctionCalculateService().GenReportProperty(db.Context, property);
+                Assert.Equal(new[] { "AS01", "ORG01", "CNY", "PC05", "POL3", "B01" },
+                    new[] { result.AcctSystemNumber, result.OrgNumber, result.CurrencyNumber, result.ProfitCenterNumber, result.AcctPolicyNumber, result.DefaultAcctBookNumber });
+            });
+        }
+
+        [Fact]
+        public void RecalculateFormula()
+        {
+            TestDatabase.Run(db =>
+            {
+                Sales(db);
+                var service = new RecalBudgetFormulaService();
+                Assert.Equal("2024-03", service.RecalculateFormula(db.Context, Property(), "RptDate(\"yyyy-MM\")"));
+                var cache = service.RecalculateSheetFormula(db.Context, Property(), new Dictionary<string, string> { { "A1", "SALESUM(\"A\")+1" }, { "B1", "SALESUM(\"B\")*SALESUM(\"A\")" } });
+                var values = (Dictionary<string, object>)cache["SALESUM"];
+                Assert.Equal(15m, Convert.ToDecimal(values["A__"]));
+                Assert.Equal(7m, Convert.ToDecimal(values["B__"]));
+            });
+        }
+
+        [Fact]
+        public void RefreshFunctionObjectCache()
+        {
+            TestDatabase.Run(db =>
+            {
+                Sales(db);
+                var service = new KDSFunctionCalculateService();
+                Assert.Equal(15m, Convert.ToDecimal(service.CalculateFunctionExpression(db.Context, "SALESUM(\"A\")")));
+                // A function added after the first load is found after a refresh.
+                TestData.SqlFunction(db, 101, "SALECOUNT", "T_TEST_SALES t1", 2, "=");
+                Assert.Null(FunctionObjectCache.Instance.GetFunctionObject(db.Context, "SALECOUNT"));
+                CommonHelper.RefreshFunctionObjectCache(db.Context);
+                Assert.Equal(2m, Convert.ToDecimal(service.CalculateFunctionExpression(db.Context, "SALECOUNT(\"A\")")));
+                // An updated definition is used at once.
+                DynamicObject row = ServiceFactory.GetViewService(db.Context).Load(db.Context, "CR_CustomFunction", null, Kingdee.BOS.Core.Metadata.OQLFilter.CreateHeadEntityFilter("FID=100"))[0];
+                row["SQLWhere"] = "t1.FAMOUNT > 6";
+                CommonHelper.UpdateFunctionObject(db.Context, row);
+                Assert.Equal(10m, Convert.ToDecimal(service.CalculateFunctionExpression(db.Context, "SALESUM(\"A\")")));
+                // A deleted one is gone.
+                CommonHelper.DeleteFunctionObject(db.Context, "SALECOUNT");
+                Assert.Null(FunctionObjectCache.Instance.GetFunctionObject(db.Context, "SALECOUNT"));
+                Assert.Null(KDSFunctionFactory.Instance(db.Context).GetFunction("SALECOUNT"));
+                Assert.NotNull(KDSFunctionFactory.Instance(db.Context).GetFunction("SALESUM"));
+            });
+        }
+
+        [Fact]
+        public void AddKDSTaskQueue()
+        {
+            var queue = new KDSQueueService();
+            var tasks = (List<CalcReportTask>)typeof(KDSQueueService).GetField("_cacQueue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(queue);
+            CalcReportTask first = new CalcReportTask { SheetIndex = 0 }, second = new CalcReportTask { SheetIndex = 1 };
+            Assert.Equal("", queue.AddKDSTaskQueue(first));
+            queue.AddKDSTaskQueue(second);
+            queue.RemoveKDSTaskQueue(first);
+            Assert.Equal(new[] { second }, tasks);
+            queue.Clear();
+            Assert.Empty(tasks);
+        }
+
+        [Fact]
+        public void ReportGLPeriod()
+        {
+            TestDatabase.Run(db =>
+            {
+                EKDReport quarterly = TestData.Report("Q");
+                quarterly.FCycleID = KDSEnums.enuCycle.QUARTER;
+                quarterly.FPeriod = 2;
+                Assert.Equal(Tuple.Create(4, 6), new KDSReportGLPeriodService(db.Context, quarterly).ReportGLPeriod);
+                // An accounting-period report takes the period of its policy's calendar holding its date.
+                db.Execute("INSERT INTO T_FA_ACCTPOLICY (FACCTPOLICYID, FNUMBER, FACCTCALENDARID) VALUES (3, 'P3', 7)");
+                db.Execute("INSERT INTO T_BD_ACCOUNTCALENDAR (FID, FPERIODCOUNT) VALUES (7, 13)");
+                db.Execute("INSERT INTO T_BD_ACCOUNTPERIOD (FID, FYEAR, FPERIOD, FPERIODSTARTDATE, FPERIODENDDATE) VALUES (7, 2024, 4, '2024-03-04 00:00:00', '2024-03-31 00:00:00'), (7, 2024, 5, '2024-04-01 00:00:00', '2024-04-28 00:00:00')");
+                EKDReport glPeriod = TestData.Report("G");
+                glPeriod.FCycleID = KDSEnums.enuCycle.GLPERIOD;
+                glPeriod.FAcctPolicyId = 3;
+                glPeriod.FDay = new DateTime(2024, 4, 10);
+                Assert.Equal(Tuple.Create(5, 5), new KDSReportGLPeriodService(db.Context, glPeriod).ReportGLPeriod);
+            });
+        }
+    }
+}
