@@ -31,6 +31,48 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             TestData.SqlFunction(db, 100, "SALESUM", "T_TEST_SALES t1", 1, "=");
         }
 
+        /// <summary>
+        /// A custom SQL function over sqlFrom fetching column by fetchType, with one parameter per
+        /// (number, type, compare operator, column) and the @ReturnValPos parameter last.
+        /// </summary>
+        private static void Define(TestDatabase db, long id, string name, string sqlFrom, string dataSource, int fetchType, string column, params Tuple<string, int, string, string>[] parameters)
+        {
+            db.Execute("INSERT INTO T_CR_CUSTOMFUNCTION (FID, FNUMBER, FUSETYPE, FISSYSPRESET, FGROUPID, FSOURCETYPE, FDATASOURCE, FSQLFROM, FFORBIDSTATUS) VALUES (@p0, @p1, 0, 0, 1, 3, @p2, @p3, 'A')", id, name, dataSource, sqlFrom);
+            db.Execute("INSERT INTO T_CR_CUSTOMFUNCTIONSETTING (FENTRYID, FID, FFETCHTYPE, FSETTINGFIELDKEY, FSETTINGFIELDNAME) VALUES (@p0, @p0, @p1, @p2, @p3)", id, fetchType, column.Replace(".", "_"), column);
+            var all = parameters.Concat(new[] { Tuple.Create("@ReturnValPos", 11, "", "") }).ToArray();
+            for (int i = 0; i < all.Length; i++)
+            {
+                long entry = id * 10 + i;
+                db.Execute("INSERT INTO T_CR_FUNCTIONPARAMETER (FID, FNUMBER, FNAME, FPARAMETERTYPE, FOBJECTKEY) VALUES (@p0, @p1, @p1, @p2, '')", entry, all[i].Item1, all[i].Item2);
+                db.Execute("INSERT INTO T_CR_CUSTOMFUNCTIONPARAM (FENTRYID, FID, FSEQ, FPARAMKEY, FPARAMETERID, FCOMPAREOPERATOR, FPARAMFIELDNAME, FDEFVALUE, FISPARAMMUST) VALUES (@p0, @p1, @p2, @p3, @p0, @p4, @p5, @p6, 0)",
+                    entry, id, i + 1, all[i].Item1, all[i].Item3, all[i].Item4, all[i].Item2 == 11 ? "0" : null);
+            }
+        }
+
+        private static Tuple<string, int, string, string> P(string number, int type, string op, string column)
+        {
+            return Tuple.Create(number, type, op, column);
+        }
+
+        private static void UseMemoryDB(TestDatabase db)
+        {
+            db.Execute("INSERT INTO T_CR_SYSPARAMETER (FSUBSYSTEMID, FKEY, FVALUE) VALUES ('CR', 'FIsUseMemoryDB', '1')");
+        }
+
+        /// <summary>
+        /// The values the batch fetch caches for each function: name -> argument key -> value.
+        /// </summary>
+        private static Dictionary<string, object> Batch(TestDatabase db, params string[] formulas)
+        {
+            var cells = formulas.Select((f, i) => new { Key = "A" + (i + 1), f }).ToDictionary(c => c.Key, c => c.f);
+            return new RecalBudgetFormulaService().RecalculateSheetFormula(db.Context, Property(), cells);
+        }
+
+        private static decimal Cached(Dictionary<string, object> cache, string function, string key)
+        {
+            return Convert.ToDecimal(((Dictionary<string, object>)cache[function])[key]);
+        }
+
         private static ReportProperty Property()
         {
             return new ReportProperty { Name = "R", Year = 2024, Period = 3, ReportDate = new DateTime(2024, 3, 31), OrgId = 1, AcctSystemId = 1, AcctParameter = new FormulaDefaultParams() };
@@ -183,6 +225,87 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 glPeriod.FAcctPolicyId = 3;
                 glPeriod.FDay = new DateTime(2024, 4, 10);
                 Assert.Equal(Tuple.Create(5, 5), new KDSReportGLPeriodService(db.Context, glPeriod).ReportGLPeriod);
+            });
+        }
+        [Fact]
+        public void BatchEvaluate()
+        {
+            TestDatabase.Run(db =>
+            {
+                Sales(db);
+                string[] names = { "", "S_SUM", "S_COUNT", "S_MAX", "S_MIN", "S_FIRST" };
+                for (int fetch = 1; fetch <= 5; fetch++)
+                {
+                    Define(db, 110 + fetch, names[fetch], "T_TEST_SALES t1", "", fetch, "t1.FAMOUNT", P("Number", 1, "=", "t1.FNUMBER"));
+                }
+                string[] formulas = { "S_SUM(\"A\")+S_SUM(\"B\")", "S_COUNT(\"A\")", "S_MAX(\"A\")", "S_MIN(\"A\")", "S_FIRST(\"A\")", "S_SUM(\"X\")" };
+                // The plain path filters the fetched rows itself, the memory-table path through SQL.
+                foreach (bool memory in new[] { false, true })
+                {
+                    if (memory)
+                    {
+                        UseMemoryDB(db);
+                    }
+                    var cache = Batch(db, formulas);
+                    Assert.Equal(new[] { 15m, 7m, 2m, 10m, 5m, 10m, 0m },
+                        new[] { Cached(cache, "S_SUM", "A__"), Cached(cache, "S_SUM", "B__"), Cached(cache, "S_COUNT", "A__"), Cached(cache, "S_MAX", "A__"), Cached(cache, "S_MIN", "A__"), Cached(cache, "S_FIRST", "A__"), Cached(cache, "S_SUM", "X__") });
+                }
+            });
+        }
+
+        [Fact]
+        public void CustomFunctionCompareOperators()
+        {
+            TestDatabase.Run(db =>
+            {
+                db.Execute("CREATE TABLE T_TEST_OPS (FNUMBER TEXT, FAMOUNT REAL)");
+                db.Execute("INSERT INTO T_TEST_OPS VALUES ('X-01', 1), ('X-02', 2), ('Y-01', 4), ('Z-03', 8)");
+                string[] ops = { "BETWEEN", "IN", "CONTAIN", "NOTCONTAIN" };
+                for (int i = 0; i < ops.Length; i++)
+                {
+                    Define(db, 120 + i, "OP_" + ops[i], "T_TEST_OPS t1", "", 1, "t1.FAMOUNT", P("Number", 1, ops[i], "t1.FNUMBER"));
+                }
+                string[] formulas = { "OP_BETWEEN(\"X-02:Y-01\")", "OP_IN(\"X-01,Z-03\")", "OP_CONTAIN(\"01\")", "OP_NOTCONTAIN(\"X\")" };
+                decimal[] expected = { 6m, 9m, 5m, 12m };
+                var cache = Batch(db, formulas);
+                var service = new KDSFunctionCalculateService();
+                for (int i = 0; i < ops.Length; i++)
+                {
+                    string argument = formulas[i].Split('"')[1];
+                    Assert.Equal(expected[i], Cached(cache, "OP_" + ops[i], argument + "__"));
+                    Assert.Equal(expected[i], Convert.ToDecimal(service.CalculateFunctionExpression(db.Context, formulas[i])));
+                }
+            });
+        }
+
+        [Fact]
+        public void CustomFunctionNullAmounts()
+        {
+            TestDatabase.Run(db =>
+            {
+                Sales(db);
+                db.Execute("INSERT INTO T_TEST_SALES VALUES ('A', NULL, 1)");
+                // A row without an amount adds nothing, on the single path and on both batch paths.
+                Assert.Equal(15m, Convert.ToDecimal(new KDSFunctionCalculateService().CalculateFunctionExpression(db.Context, "SALESUM(\"A\")")));
+                Assert.Equal(15m, Cached(Batch(db, "SALESUM(\"A\")"), "SALESUM", "A__"));
+                UseMemoryDB(db);
+                Assert.Equal(15m, Cached(Batch(db, "SALESUM(\"A\")"), "SALESUM", "A__"));
+            });
+        }
+
+        [Fact]
+        public void CustomFunctionPriceTable()
+        {
+            TestDatabase.Run(db =>
+            {
+                db.Execute("CREATE TABLE T_TEST_PRICE (FNUMBER TEXT, FPRICE REAL, FEFFECTIVEDATE TEXT, FEXPIRYDATE TEXT)");
+                db.Execute("INSERT INTO T_TEST_PRICE VALUES ('M1', 10, '2024-01-01 00:00:00', '2024-12-31 00:00:00'), ('M1', 12, '2024-03-01 00:00:00', '2024-12-31 00:00:00'), ('M1', 15, '2024-06-01 00:00:00', '2024-12-31 00:00:00')");
+                Define(db, 130, "PRICE", "T_TEST_PRICE t1", "BD_ProfitCenterPrice", 5, "t1.FPRICE", P("Material", 1, "=", "t1.FNUMBER"), P("SYS_JSRQ", 4, "=", "t1.FEXPIRYDATE"));
+                // The price in force on the date is the newest one that has taken effect.
+                Assert.Equal(12m, Convert.ToDecimal(new KDSFunctionCalculateService().CalculateFunctionExpression(db.Context, "PRICE(\"M1\",\"2024-04-01\")")));
+                Assert.Equal(12m, Cached(Batch(db, "PRICE(\"M1\",\"2024-04-01\")"), "PRICE", "M1__2024-04-01__"));
+                UseMemoryDB(db);
+                Assert.Equal(12m, Cached(Batch(db, "PRICE(\"M1\",\"2024-04-01\")"), "PRICE", "M1__2024-04-01__"));
             });
         }
     }

@@ -544,12 +544,11 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
                                     object retObj = 0;
                                     if (KDSReportEntity.OuterFunc.CustomFunc.PriceTable.Contains(executeSvc.FunctionElement.DataSourceFormId))
                                     {
-                                        var selectRows = dtFuncData.Select(where);
+                                        var selectRows = dtFuncData.Select(where, "t1_FEFFECTIVEDATE DESC");
                                         if (selectRows.Count() > 0)
                                         {
-                                            // Price tables and FetchType 5 take the first matching
-                                            // row, so the row order of the fetched table decides
-                                            // the value.
+                                            // Price tables take the matching row with the newest
+                                            // effective date.
                                             retObj = selectRows[0][selectDef.SelectKey];
                                         }
                                     }
@@ -558,10 +557,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
                                         switch (selectDef.FetchType)
                                         {
                                             case 1:
-                                                // Convert.ToDecimal turns DBNull into an exception,
-                                                // so null amounts in matched rows make the sum
-                                                // throw.
-                                                retObj = dtFuncData.Select(where).Sum(p => Convert.ToDecimal(p[selectDef.SelectKey]));
+                                                retObj = dtFuncData.Select(where).Sum(p => p.IsNull(selectDef.SelectKey) ? 0 : Convert.ToDecimal(p[selectDef.SelectKey]));
                                                 break;
                                             case 2:
                                                 retObj = dtFuncData.Select(where).Count();
@@ -580,7 +576,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
                                                 }
                                                 break;
                                             default:
-                                                retObj = dtFuncData.Select(where).Sum(p => Convert.ToDecimal(p[selectDef.SelectKey]));
+                                                retObj = dtFuncData.Select(where).Sum(p => p.IsNull(selectDef.SelectKey) ? 0 : Convert.ToDecimal(p[selectDef.SelectKey]));
                                                 break;
                                         }
                                     }
