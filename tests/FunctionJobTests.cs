@@ -6,6 +6,7 @@ using System.Text;
 using Kingdee.BOS.App.KDSCaculateService.Recalculate;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Contracts.Report;
+using Kingdee.BOS.KDSReportCommon;
 using Kingdee.BOS.KDSReportCommon.Enums;
 using Kingdee.BOS.KDSReportEntity.BusinessClass;
 using Kingdee.BOS.KDSReportEntity.Entity;
@@ -307,6 +308,112 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 UseMemoryDB(db);
                 Assert.Equal(12m, Cached(Batch(db, "PRICE(\"M1\",\"2024-04-01\")"), "PRICE", "M1__2024-04-01__"));
             });
+        }
+        [Fact]
+        public void CustomFunctionReturnValuePosition()
+        {
+            TestDatabase.Run(db =>
+            {
+                Sales(db);
+                // A second fetched value, the largest amount: @ReturnValPos picks the column.
+                db.Execute("INSERT INTO T_CR_CUSTOMFUNCTIONSETTING (FENTRYID, FID, FFETCHTYPE, FSETTINGFIELDKEY, FSETTINGFIELDNAME) VALUES (1002, 100, 3, 't1_FAMOUNT', 't1.FAMOUNT')");
+                var service = new KDSFunctionCalculateService();
+                Assert.Equal(15m, Convert.ToDecimal(service.CalculateFunctionExpression(db.Context, "SALESUM(\"A\")")));
+                Assert.Equal(10m, Convert.ToDecimal(service.CalculateFunctionExpression(db.Context, "SALESUM(\"A\",1)")));
+                Assert.StartsWith("# ", service.CalculateFunctionExpression(db.Context, "SALESUM(\"A\",2)").ToString());
+                Assert.StartsWith("# ", service.CalculateFunctionExpression(db.Context, "SALESUM(\"A\",-1)").ToString());
+                var cache = Batch(db, "SALESUM(\"A\")", "SALESUM(\"A\",1)");
+                Assert.Equal(15m, Cached(cache, "SALESUM", "A__"));
+                Assert.Equal(10m, Cached(cache, "SALESUM", "A__1__"));
+            });
+        }
+
+        [Fact]
+        public void AbstractCustomServicePlugIn()
+        {
+            TestDatabase.Run(db =>
+            {
+                Sales(db);
+                db.Execute("INSERT INTO T_CR_CUSTOMFUNCTION (FID, FNUMBER, FDATASERVICECLASS, FUSETYPE, FISSYSPRESET, FGROUPID, FSOURCETYPE, FDATASOURCE, FFORBIDSTATUS) VALUES (140, 'PLUG', @p0, 0, 0, 1, 1, '', 'A')",
+                    typeof(SalesPlugIn).FullName + "," + typeof(SalesPlugIn).Assembly.GetName().Name);
+                var service = new KDSCaculateService();
+                // The plug-in's default factor is 2, a given one is used as it is.
+                Assert.Equal("30", service.CalculateFunction4Excel(db.Context, "", "PLUG", new[] { "A", "" }));
+                Assert.Equal("21", service.CalculateFunction4Excel(db.Context, "", "PLUG", new[] { "B", "3" }));
+                // Its own check and its argument counts give their messages.
+                Assert.Equal("#number", Assert.Throws<KDException>(() => service.CalculateFunction4Excel(db.Context, "", "PLUG", new[] { "" })).Message);
+                Assert.Contains("PLUG", Assert.Throws<KDException>(() => service.CalculateFunction4Excel(db.Context, "", "PLUG", new[] { "A", "1", "2" })).Message);
+            });
+        }
+
+        [Fact]
+        public void GetFunctionService()
+        {
+            TestDatabase.Run(db =>
+            {
+                var factory = new KDSFunctionServiceFactory();
+                ReportProperty property = Property();
+                property.AcctParameter.Year = 2023;
+                property.AcctParameter.StartDate = new DateTime(2023, 7, 1);
+                property.SheetPropertyList = null;
+                var kds = new KDSContext();
+                var date = factory.GetFunctionService(db.Context, "RptDate", null);
+                date.ReportProperty = property;
+                Assert.Equal("2024/03/31", date.GetFunctionValue(db.Context, kds, new[] { "YYYY/mm/DD" }));
+                Assert.Equal("2023-07", date.GetFunctionValue(db.Context, kds, new[] { "yyyy-mm", "S" }));
+                Assert.Equal("#VALUE!", date.GetFunctionValue(db.Context, kds, new[] { "%", "D" }));
+                var info = factory.GetFunctionService(db.Context, "RptInfo", null);
+                info.ReportProperty = property;
+                Assert.Equal(new object[] { "R", "2023", "3", "2023-07-01" }, new[] { "RN", "RY", "RP", "SD" }.Select(t => info.GetFunctionValue(db.Context, kds, new[] { t })).ToArray());
+                var page = factory.GetFunctionService(db.Context, "RptPage", null);
+                property.SheetPropertyList = new List<SheetProperty> { new SheetProperty { SheetIndex = 0, SheetName = "S1" }, new SheetProperty { SheetIndex = 1, SheetName = "S2" } };
+                page.ReportProperty = property;
+                KdsCalcCacheMananger.SetNamedSlotData("KDSCalContext", new KDSCalContext { ActivieSheetIndex = 1 });
+                Assert.Equal("S2", page.GetFunctionValue(db.Context, kds, new[] { "0" }));
+                // REF reads the report the caller puts into the run-time context.
+                EKDReport report = TestData.Report("R", TestData.Sheet("S1", "A1", 2m, "B1", 3m), TestData.Sheet("S2", "A1", 5m));
+                kds.CustomParams["EKDReport"] = report;
+                var reference = factory.GetFunctionService(db.Context, "REF", null);
+                Assert.Equal(10m, reference.GetFunctionValue(db.Context, kds, new[] { "S2", "A1*2" }));
+                Assert.Equal(7m, reference.GetFunctionValue(db.Context, kds, new[] { "S1:S2", "A1" }));
+                // RptDate through the function calculation service reads the report property of the thread.
+                KdsCalcCacheMananger.SetNamedSlotData("ReportProperty", property);
+                Assert.Equal("2023/07", new KDSFunctionCalculateService().CalculateFunctionExpression(db.Context, "RptDate(\"yyyy/mm\",\"S\")"));
+            });
+        }
+    }
+
+    /// <summary>
+    /// A data-service plug-in: the sales of a number (FAMOUNT of T_TEST_SALES) times a factor, 2
+    /// when none is given.
+    /// </summary>
+    public class SalesPlugIn : Function.AbstractCustomServicePlugIn
+    {
+        public override int MinArgs { get { return 1; } }
+
+        public override int MaxArgs { get { return 2; } }
+
+        public override void SetDefaultValue(string[] args)
+        {
+            if (args.Length > 1 && string.IsNullOrWhiteSpace(args[1]))
+            {
+                args[1] = "2";
+            }
+        }
+
+        public override void Validate(string[] args)
+        {
+            if (string.IsNullOrWhiteSpace(args[0]))
+            {
+                throw new KDException("", "#number");
+            }
+        }
+
+        public override object GetFunctionValue(Context ctx, KDSContext kdsContext, params string[] args)
+        {
+            decimal sales = Kingdee.BOS.App.Data.DBUtils.ExecuteScalar<decimal>(Context, "SELECT SUM(FAMOUNT) FROM T_TEST_SALES WHERE FNUMBER = @p", 0m,
+                new SqlParam("@p", KDDbType.String, args[0]));
+            return sales * (args.Length > 1 ? decimal.Parse(args[1]) : 1m) + (FunctionElement.Name == "PLUG" ? 0 : 1000);
         }
     }
 }

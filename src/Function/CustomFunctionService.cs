@@ -106,7 +106,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
                 // context is assigned to it.
                 if (args.Count() < plugRun.MinArgs || args.Count() > plugRun.MaxArgs)
                 {
-                    throw new KDException("", string.Format(ResManager.LoadKDString("函数{0}设置的参数个数与取数接口定义的参数个数不一致。", "002407000003829", SubSystemType.BOS), plugRun.FunctionElement.Name));
+                    throw new KDException("", string.Format(ResManager.LoadKDString("函数{0}设置的参数个数与取数接口定义的参数个数不一致。", "002407000003829", SubSystemType.BOS), FunctionElement.Name));
                 }
 
                 plugRun.Context = ctx;
