@@ -265,6 +265,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                                     StringBuilder controlDimeBuilder = new StringBuilder();
                                     foreach (var keyInfo in lstCartesian)
                                     {
+                                        shouldRewrite = false;
                                         if (controlDimeBuilder.Length > 0)
                                         {
                                             controlDimeBuilder.Append("|");
@@ -282,9 +283,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                                             }
                                         }
 
-                                        // Once any mapping has matched, the flag stays set, so
-                                        // later raw values in this combination are no longer
-                                        // appended.
+                                        // A value no mapping matched is kept as it is.
                                         if (!shouldRewrite)
                                         {
                                             controlDimeBuilder.Append(keyInfo);
@@ -296,7 +295,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                                     string controlDimeString = controlDimeBuilder.ToString();
                                     foreach (var value in controlDimeString.Split(new char[] { '|' }))
                                     {
-                                        if (string.IsNullOrWhiteSpace(value))
+                                        if (!string.IsNullOrWhiteSpace(value))
                                         {
                                             if (strTempExceptDimeInfo.Contains(value.Split(new string[] { "~+~" }, StringSplitOptions.RemoveEmptyEntries)[0]) == false)
                                             {
@@ -374,12 +373,8 @@ namespace Kingdee.BOS.App.KDSCaculateService
                                             {
                                                 strRewritedFormula = string.Format("Acct(\"\",\"{0}\",\"{1}\",\"\",0,0,0)", strAcctNumberToRewriteFormula, strReAcctFetchType);
                                             }
+                                            forCacuRealValueInfo.Add(strRewritedFormula);
                                         }
-
-                                        // Const(0) is added here too when the dimension check
-                                        // fails, so the returned list can contain constant
-                                        // entries.
-                                        forCacuRealValueInfo.Add(strRewritedFormula);
                                     }
                                 }
                                 strAcctNumber = strAcctNumber.Replace(item, strRewritedFormula);

@@ -381,6 +381,71 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 Assert.Equal("2023/07", new KDSFunctionCalculateService().CalculateFunctionExpression(db.Context, "RptDate(\"yyyy/mm\",\"S\")"));
             });
         }
+        /// <summary>
+        /// Two dimensions of base data: CUST (customers C001-C003) and DEPT (departments D01, D02).
+        /// </summary>
+        private static void FlexItems(TestDatabase db)
+        {
+            db.Execute("CREATE TABLE T_TEST_CUST (FCUSTID INTEGER, FNUMBER TEXT, FNAME TEXT)");
+            db.Execute("INSERT INTO T_TEST_CUST VALUES (1, 'C001', 'One'), (2, 'C002', 'Two'), (3, 'C003', 'Three')");
+            db.Execute("CREATE TABLE T_TEST_DEPT (FDEPTID INTEGER, FNUMBER TEXT, FNAME TEXT)");
+            db.Execute("INSERT INTO T_TEST_DEPT VALUES (1, 'D01', 'Sales'), (2, 'D02', 'Stores')");
+            db.Execute("INSERT INTO T_META_LOOKUPCLASS VALUES ('BD_Customer', 'T_TEST_CUST', 'FCUSTID', 0, 'FNUMBER', 'FNAME', 0, ''), ('BD_Department', 'T_TEST_DEPT', 'FDEPTID', 0, 'FNUMBER', 'FNAME', 0, '')");
+            db.Execute("INSERT INTO t_bd_flexitemproperty VALUES (1, 'CUST', 'FFLEX4', '0', 'BD_Customer', 'C', 'A'), (2, 'DEPT', 'FFLEX5', '0', 'BD_Department', 'C', 'A')");
+            db.Execute("INSERT INTO t_bd_flexitemproperty_L VALUES (1, 2052, 'Customer'), (2, 2052, 'Department')");
+        }
+
+        [Fact]
+        public void AnalyseReAcctFormula()
+        {
+            TestDatabase.Run(db =>
+            {
+                FlexItems(db);
+                // Receivables less advances, per customer C001-C002 and department, positive part.
+                string dims = "[CUST~+~ ~+~C001:C002]|[DEPT~+~ ~+~ALL]";
+                var reAcct = new Kingdee.BOS.KDSReportEntity.Expressions.Expression("ReAcct(\"[1122]|" + dims + "-[2203]|" + dims + "\",\"\",\"Y\",0)").ListFunctions[0];
+                var result = KDSCalSvcCommonFunction.AnalyseReAcctFormula(db.Context, reAcct);
+                var combinations = from c in new[] { "C001", "C002", "FlexNumber_IsWLR" } from d in new[] { "D01", "D02", "FlexNumber_IsWLR" } select "|[CUST~+~ ~+~" + c + "]|[DEPT~+~ ~+~" + d + "]";
+                Func<string, string, string> acct = (a, c) => "Acct(\"\",\"" + a + c + "\",\"Y\",\"\",0,0,0)";
+                Assert.Equal(combinations.SelectMany(c => new[] { acct("1122", c), acct("2203", c) }).OrderBy(f => f), result.Item2.OrderBy(f => f));
+                Assert.Equal(new[] { string.Join("+", combinations.Select(c => "Max(" + acct("1122", c) + "-" + acct("2203", c) + ",0)")) }, result.Item1);
+                // The recalculation files the expanded calls under Acct, next to the Acct calls it had.
+                var other = new Kingdee.BOS.KDSReportEntity.Expressions.Expression("Acct(\"\",\"1001\",\"Y\",\"\",0,0,0)").ListFunctions[0];
+                var categories = new Dictionary<string, List<Kingdee.BOS.KDSReportEntity.Expressions.FunctionExpression>>(StringComparer.OrdinalIgnoreCase)
+                {
+                    { "ReAcct", new List<Kingdee.BOS.KDSReportEntity.Expressions.FunctionExpression> { reAcct } },
+                    { "Acct", new List<Kingdee.BOS.KDSReportEntity.Expressions.FunctionExpression> { other } },
+                };
+                BaseRecalFormulaService.ConvertReAcctToAcct(db.Context, categories, Property());
+                Assert.Equal(new[] { "Acct" }, categories.Keys);
+                Assert.Equal(new[] { "1001" }.Concat(result.Item2.Select(f => f.Split('"')[3])), categories["Acct"].Select(f => f.ParamerValue[1].Trim('"')));
+            });
+        }
+        [Fact]
+        public void AnalyseReAcctFormulaWithControlDimension()
+        {
+            TestDatabase.Run(db =>
+            {
+                TestData.Basics(db);
+                FlexItems(db);
+                // Organisations ORG01, ORG02 and profit centres PC05 (of ORG01) and PC06 (of none),
+                // dimensions ORG and PC; the control maps each profit centre to its organisation.
+                db.Execute("INSERT INTO T_ORG_ORGANIZATIONS (FORGID, FNUMBER, FNAME) VALUES (2, 'ORG02', 'Branch')");
+                db.Execute("INSERT INTO T_BD_PROFITCENTER (FPROFITCENTERID, FNUMBER, FNAME, FORGID, FFORBIDSTATUS) VALUES (5, 'PC05', 'Five', 1, 'A'), (6, 'PC06', 'Six', 0, 'A')");
+                db.Execute("INSERT INTO T_META_LOOKUPCLASS VALUES ('ORG_Organizations', 'T_ORG_ORGANIZATIONS', 'FORGID', 0, 'FNUMBER', 'FNAME', 0, ''), ('BD_ProfitCenter', 'T_BD_PROFITCENTER', 'FPROFITCENTERID', 0, 'FNUMBER', 'FNAME', 0, '')");
+                db.Execute("INSERT INTO t_bd_flexitemproperty VALUES (3, 'ORG', 'FFLEX6', '0', 'ORG_Organizations', 'C', 'A'), (4, 'PC', 'FFLEX7', '0', 'BD_ProfitCenter', 'C', 'A')");
+                var reAcct = new Kingdee.BOS.KDSReportEntity.Expressions.Expression("ReAcct(\"[1122]|[ORG~+~ ~+~ALL]|[DEPT~+~ ~+~D01:D01]-[2203]|[PC~+~ ~+~ALL]|[DEPT~+~ ~+~D01:D01]+[6001]|[CUST~+~ ~+~C001:C001]\",\"[ORG]:[PC].[FOrgID]\",\"Y\",0)").ListFunctions[0];
+                var result = KDSCalSvcCommonFunction.AnalyseReAcctFormula(db.Context, reAcct);
+                // Each account is expanded over its own dimensions only; an organisation takes its
+                // profit centre's 2203 and keeps the department.
+                const string wlr = "FlexNumber_IsWLR";
+                var depts = new[] { "D01", wlr };
+                var expected = (from o in new[] { "ORG01", "ORG02", wlr } from d in depts select "1122|[ORG~+~ ~+~" + o + "]|[DEPT~+~ ~+~" + d + "]")
+                    .Concat(from p in new[] { "PC05", "PC06", wlr } from d in depts select "2203|[PC~+~ ~+~" + p + "]|[DEPT~+~ ~+~" + d + "]")
+                    .Concat(from c in new[] { "C001", wlr } select "6001|[CUST~+~ ~+~" + c + "]");
+                Assert.Equal(expected.Select(a => "Acct(\"\",\"" + a + "\",\"Y\",\"\",0,0,0)").OrderBy(f => f), result.Item2.OrderBy(f => f));
+            });
+        }
     }
 
     /// <summary>
