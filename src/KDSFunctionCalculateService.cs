@@ -169,9 +169,8 @@ namespace Kingdee.BOS.App.KDSCaculateService
         {
             Expression tempEx = null;
 
-            // Only the first "=" is removed, so a leading "=" in cell text is dropped while any
-            // later "=" stays in the expression.
-            if (strExpression.IndexOf("=") >= 0)
+            // Only a leading "=" is removed; any later "=" stays in the expression.
+            if (strExpression.StartsWith("="))
             {
                 strExpression = StringUtils.ReplaceFirst(strExpression, "=", "");
             }

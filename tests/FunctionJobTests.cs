@@ -97,6 +97,20 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
         }
 
         [Fact]
+        public void CalculateFunctionExpressionComparison()
+        {
+            TestDatabase.Run(db =>
+            {
+                Sales(db);
+                var service = new KDSFunctionCalculateService();
+                // Only a leading "=" marks a formula; any other is a comparison.
+                Assert.Equal(true, service.CalculateFunctionExpression(db.Context, "=SALESUM(\"A\")=SALESUM(\"B\")+8"));
+                Assert.Equal(true, service.CalculateFunctionExpression(db.Context, "SALESUM(\"A\")=SALESUM(\"B\")+8"));
+                Assert.Equal(false, service.CalculateFunctionExpression(db.Context, "SALESUM(\"A\")<>15"));
+            });
+        }
+
+        [Fact]
         public void BatchCalculateFunctionExpression()
         {
             TestDatabase.Run(db =>
