@@ -124,8 +124,8 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 string costCenterType = (obj["FCostCenterType"] as string) ?? "";
                 if (profitCenterids.Contains(Convert.ToInt64(obj["FProfitCenterId"])))
                 {
-                    // An empty cost-center type is treated as a cost center.
-                    if (costCenterType == "CB_COSTCENTER" || costCenterType == "")
+                    // An empty cost-center type is treated as a cost center, when there is one.
+                    if ((costCenterType == "CB_COSTCENTER" || costCenterType == "") && obj["FCostCenterId"] != DBNull.Value)
                     {
                         detailsids.Add(Convert.ToInt64(obj["FCostCenterId"]));
                     }
@@ -148,7 +148,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 string costCenterType = (obj["FCostCenterType"] as string) ?? "";
                 if (profitCenterids.Contains(Convert.ToInt64(obj["FProfitCenterId"])))
                 {
-                    if (costCenterType == "CB_COSTCENTER" || costCenterType == "")
+                    if ((costCenterType == "CB_COSTCENTER" || costCenterType == "") && obj["FCostCenterId"] != DBNull.Value)
                     {
                         long id = Convert.ToInt64(obj["FCostCenterId"]);
                         detailsids.Add(id);

@@ -324,6 +324,28 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             });
         }
         [Fact]
+        public void CustomFunctionProfitCentre()
+        {
+            TestDatabase.Run(db =>
+            {
+                // Profit centres PC01 (department 10), PC02 (no cost centre or department), PC03
+                // (department 12); sales by department, read within the permitted departments.
+                db.Execute("INSERT INTO T_BD_PROFITSYSTEM VALUES (1, 1)");
+                db.Execute("INSERT INTO T_BD_PROFITCENTER (FPROFITCENTERID, FNUMBER, FNAME, FPROFITSYSTEMID, FORGID, FPARENTPROFITCENTERID, FFORBIDSTATUS) VALUES (1, 'PC01', 'One', 1, 1, 0, 'A'), (2, 'PC02', 'Two', 1, 1, 0, 'A'), (3, 'PC03', 'Three', 1, 1, 0, 'A')");
+                db.Execute("INSERT INTO T_BD_PROFITCBCENTER VALUES (1, 1, 10, 'BD_Department'), (2, 1, NULL, NULL), (3, 1, 12, 'BD_Department')");
+                db.Execute("INSERT INTO T_BD_DEPARTMENT VALUES (10, 10), (11, 11), (12, 12)");
+                db.Execute("CREATE TABLE T_TEST_DEPTSALES (FDEPTID INTEGER, FAMOUNT REAL)");
+                db.Execute("INSERT INTO T_TEST_DEPTSALES VALUES (10, 5), (11, 7), (12, 100)");
+                Define(db, 150, "PCSALES", "T_TEST_DEPTSALES t1", "", 1, "t1.FAMOUNT", P("ProfitCenter", 1, "BETWEEN", "t1.FDEPTID"));
+                db.Execute("UPDATE T_CR_FUNCTIONPARAMETER SET FOBJECTKEY='BD_ProfitCenter' WHERE FID=1500");
+                db.Execute("UPDATE T_CR_CUSTOMFUNCTIONPARAM SET FRULE='{\"CheckObjectKey\":\"BD_Department\",\"PKFieldName\":\"FDEPTID\"}' WHERE FENTRYID=1500");
+                db.Execute("UPDATE T_CR_CUSTOMFUNCTION SET FSQLWHERE='t1.FDEPTID IN (SELECT value FROM json_each(@ParamFDeptID))' WHERE FID=150");
+                Assert.Equal("5", new KDSFunctionCalculateService().CalculateFunctionExpression(db.Context, "PCSALES(\"PC01:PC02\")").ToString());
+                Assert.Equal(5m, Cached(Batch(db, "PCSALES(\"PC01:PC02\")"), "PCSALES", "PC01:PC02__"));
+            });
+        }
+
+        [Fact]
         public void CustomFunctionReturnValuePosition()
         {
             TestDatabase.Run(db =>
