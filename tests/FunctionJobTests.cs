@@ -339,9 +339,15 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 Define(db, 150, "PCSALES", "T_TEST_DEPTSALES t1", "", 1, "t1.FAMOUNT", P("ProfitCenter", 1, "BETWEEN", "t1.FDEPTID"));
                 db.Execute("UPDATE T_CR_FUNCTIONPARAMETER SET FOBJECTKEY='BD_ProfitCenter' WHERE FID=1500");
                 db.Execute("UPDATE T_CR_CUSTOMFUNCTIONPARAM SET FRULE='{\"CheckObjectKey\":\"BD_Department\",\"PKFieldName\":\"FDEPTID\"}' WHERE FENTRYID=1500");
-                db.Execute("UPDATE T_CR_CUSTOMFUNCTION SET FSQLWHERE='t1.FDEPTID IN (SELECT value FROM json_each(@ParamFDeptID))' WHERE FID=150");
-                Assert.Equal("5", new KDSFunctionCalculateService().CalculateFunctionExpression(db.Context, "PCSALES(\"PC01:PC02\")").ToString());
-                Assert.Equal(5m, Cached(Batch(db, "PCSALES(\"PC01:PC02\")"), "PCSALES", "PC01:PC02__"));
+                // Without a profit centre the permitted departments stay as they are.
+                Define(db, 151, "DEPTSALES", "T_TEST_DEPTSALES t1", "", 1, "t1.FAMOUNT", P("Dept", 3, "BETWEEN", "t1.FDEPTID"));
+                db.Execute("UPDATE T_CR_CUSTOMFUNCTION SET FSQLWHERE='t1.FDEPTID IN (SELECT value FROM json_each(@ParamFDeptID))' WHERE FID IN (150, 151)");
+                var service = new KDSFunctionCalculateService();
+                Assert.Equal("5", service.CalculateFunctionExpression(db.Context, "PCSALES(\"PC01:PC02\")").ToString());
+                Assert.Equal("12", service.CalculateFunctionExpression(db.Context, "DEPTSALES(\"10:11\")").ToString());
+                var cache = Batch(db, "PCSALES(\"PC01:PC02\")", "DEPTSALES(\"10:11\")");
+                Assert.Equal(5m, Cached(cache, "PCSALES", "PC01:PC02__"));
+                Assert.Equal(12m, Cached(cache, "DEPTSALES", "10:11__"));
             });
         }
 

@@ -189,7 +189,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
             {
                 return 0;
             }
-            if (profitCenterIds.Count() > 0)
+            if (profitCenterIds.Any(p => p > 0))
             {
                 if (sqlParams.Any(p => p.Name == "@ParamFDeptID"))
                 {
@@ -380,7 +380,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
             {
                 return dt;
             }
-            if (profitCenterIds.Count() > 0)
+            if (profitCenterIds.Any(p => p > 0))
             {
                 if (sqlParams.Any(p => p.Name == "@ParamFDeptID"))
                 {
