@@ -300,11 +300,22 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             {
                 Sales(db);
                 db.Execute("INSERT INTO T_TEST_SALES VALUES ('A', NULL, 1)");
-                // A row without an amount adds nothing, on the single path and on both batch paths.
-                Assert.Equal(15m, Convert.ToDecimal(new KDSFunctionCalculateService().CalculateFunctionExpression(db.Context, "SALESUM(\"A\")")));
-                Assert.Equal(15m, Cached(Batch(db, "SALESUM(\"A\")"), "SALESUM", "A__"));
-                UseMemoryDB(db);
-                Assert.Equal(15m, Cached(Batch(db, "SALESUM(\"A\")"), "SALESUM", "A__"));
+                Define(db, 113, "S_MAX", "T_TEST_SALES t1", "", 3, "t1.FAMOUNT", P("Number", 1, "=", "t1.FNUMBER"));
+                Define(db, 114, "S_MIN", "T_TEST_SALES t1", "", 4, "t1.FAMOUNT", P("Number", 1, "=", "t1.FNUMBER"));
+                string[] formulas = { "SALESUM(\"A\")", "S_MAX(\"A\")", "S_MIN(\"A\")" };
+                decimal[] expected = { 15m, 10m, 5m };
+                // A row without an amount counts for nothing, on the single path and on both batch paths.
+                var service = new KDSFunctionCalculateService();
+                Assert.Equal(expected, formulas.Select(f => Convert.ToDecimal(service.CalculateFunctionExpression(db.Context, f))));
+                foreach (bool memory in new[] { false, true })
+                {
+                    if (memory)
+                    {
+                        UseMemoryDB(db);
+                    }
+                    var cache = Batch(db, formulas);
+                    Assert.Equal(expected, new[] { "SALESUM", "S_MAX", "S_MIN" }.Select(f => Cached(cache, f, "A__")));
+                }
             });
         }
 

@@ -563,10 +563,10 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
                                                 retObj = dtFuncData.Select(where).Count();
                                                 break;
                                             case 3:
-                                                retObj = dtFuncData.Select(where).Max(p => p[selectDef.SelectKey]);
+                                                retObj = dtFuncData.Select(where).Where(p => !p.IsNull(selectDef.SelectKey)).Max(p => p[selectDef.SelectKey]);
                                                 break;
                                             case 4:
-                                                retObj = dtFuncData.Select(where).Min(p => p[selectDef.SelectKey]);
+                                                retObj = dtFuncData.Select(where).Where(p => !p.IsNull(selectDef.SelectKey)).Min(p => p[selectDef.SelectKey]);
                                                 break;
                                             case 5:
                                                 var tmpData = dtFuncData.Select(where);
