@@ -10,6 +10,7 @@ using Kingdee.BOS.KDSReportCommon;
 using Kingdee.BOS.KDSReportCommon.Enums;
 using Kingdee.BOS.KDSReportEntity.BusinessClass;
 using Kingdee.BOS.KDSReportEntity.Entity;
+using Kingdee.BOS.KDSReportEntity.Expressions;
 using Kingdee.BOS.Orm.DataEntity;
 using Xunit;
 
@@ -174,7 +175,8 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             {
                 Sales(db);
                 var service = new RecalBudgetFormulaService();
-                Assert.Equal("2024-03", service.RecalculateFormula(db.Context, Property(), "RptDate(\"yyyy-MM\")"));
+                // The functions read the report property given.
+                Assert.Equal("202403", service.RecalculateFormula(db.Context, Property(), "RptInfo(\"RY\")*100+RptInfo(\"RP\")"));
                 var cache = service.RecalculateSheetFormula(db.Context, Property(), new Dictionary<string, string> { { "A1", "SALESUM(\"A\")+1" }, { "B1", "SALESUM(\"B\")*SALESUM(\"A\")" } });
                 var values = (Dictionary<string, object>)cache["SALESUM"];
                 Assert.Equal(15m, Convert.ToDecimal(values["A__"]));
@@ -242,6 +244,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 Assert.Equal(Tuple.Create(5, 5), new KDSReportGLPeriodService(db.Context, glPeriod).ReportGLPeriod);
             });
         }
+
         [Fact]
         public void BatchEvaluate()
         {
@@ -280,15 +283,20 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 {
                     Define(db, 120 + i, "OP_" + ops[i], "T_TEST_OPS t1", "", 1, "t1.FAMOUNT", P("Number", 1, ops[i], "t1.FNUMBER"));
                 }
-                string[] formulas = { "OP_BETWEEN(\"X-02:Y-01\")", "OP_IN(\"X-01,Z-03\")", "OP_CONTAIN(\"01\")", "OP_NOTCONTAIN(\"X\")" };
-                decimal[] expected = { 6m, 9m, 5m, 12m };
-                var cache = Batch(db, formulas);
+                // A number parameter (type 3) compares numbers.
+                Define(db, 125, "OP_AMOUNT", "T_TEST_OPS t1", "", 1, "t1.FAMOUNT", P("Amount", 3, "BETWEEN", "t1.FAMOUNT"));
+                string[] formulas = { "OP_BETWEEN(\"X-02:Y-01\")", "OP_IN(\"X-01,Z-03\")", "OP_CONTAIN(\"01\")", "OP_NOTCONTAIN(\"X\")", "OP_AMOUNT(\"1.5:10\")" };
+                decimal[] expected = { 6m, 9m, 5m, 12m, 14m };
                 var service = new KDSFunctionCalculateService();
-                for (int i = 0; i < ops.Length; i++)
+                Assert.Equal(expected, formulas.Select(f => Convert.ToDecimal(service.CalculateFunctionExpression(db.Context, f))));
+                foreach (bool memory in new[] { false, true })
                 {
-                    string argument = formulas[i].Split('"')[1];
-                    Assert.Equal(expected[i], Cached(cache, "OP_" + ops[i], argument + "__"));
-                    Assert.Equal(expected[i], Convert.ToDecimal(service.CalculateFunctionExpression(db.Context, formulas[i])));
+                    if (memory)
+                    {
+                        UseMemoryDB(db);
+                    }
+                    var cache = Batch(db, formulas);
+                    Assert.Equal(expected, formulas.Select(f => Cached(cache, f.Split('(')[0], f.Split('"')[1] + "__")));
                 }
             });
         }
@@ -334,6 +342,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 Assert.Equal(12m, Cached(Batch(db, "PRICE(\"M1\",\"2024-04-01\")"), "PRICE", "M1__2024-04-01__"));
             });
         }
+
         [Fact]
         public void CustomFunctionProfitCentre()
         {
@@ -408,7 +417,6 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 ReportProperty property = Property();
                 property.AcctParameter.Year = 2023;
                 property.AcctParameter.StartDate = new DateTime(2023, 7, 1);
-                property.SheetPropertyList = null;
                 var kds = new KDSContext();
                 var date = factory.GetFunctionService(db.Context, "RptDate", null);
                 date.ReportProperty = property;
@@ -434,6 +442,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 Assert.Equal("2023/07", new KDSFunctionCalculateService().CalculateFunctionExpression(db.Context, "RptDate(\"yyyy/mm\",\"S\")"));
             });
         }
+
         /// <summary>
         /// Two dimensions of base data: CUST (customers C001-C003) and DEPT (departments D01, D02).
         /// </summary>
@@ -456,24 +465,25 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 FlexItems(db);
                 // Receivables less advances, per customer C001-C002 and department, positive part.
                 string dims = "[CUST~+~ ~+~C001:C002]|[DEPT~+~ ~+~ALL]";
-                var reAcct = new Kingdee.BOS.KDSReportEntity.Expressions.Expression("ReAcct(\"[1122]|" + dims + "-[2203]|" + dims + "\",\"\",\"Y\",0)").ListFunctions[0];
+                var reAcct = new Expression("ReAcct(\"[1122]|" + dims + "-[2203]|" + dims + "\",\"\",\"Y\",0)").ListFunctions[0];
                 var result = KDSCalSvcCommonFunction.AnalyseReAcctFormula(db.Context, reAcct);
                 var combinations = from c in new[] { "C001", "C002", "FlexNumber_IsWLR" } from d in new[] { "D01", "D02", "FlexNumber_IsWLR" } select "|[CUST~+~ ~+~" + c + "]|[DEPT~+~ ~+~" + d + "]";
                 Func<string, string, string> acct = (a, c) => "Acct(\"\",\"" + a + c + "\",\"Y\",\"\",0,0,0)";
                 Assert.Equal(combinations.SelectMany(c => new[] { acct("1122", c), acct("2203", c) }).OrderBy(f => f), result.Item2.OrderBy(f => f));
                 Assert.Equal(new[] { string.Join("+", combinations.Select(c => "Max(" + acct("1122", c) + "-" + acct("2203", c) + ",0)")) }, result.Item1);
                 // The recalculation files the expanded calls under Acct, next to the Acct calls it had.
-                var other = new Kingdee.BOS.KDSReportEntity.Expressions.Expression("Acct(\"\",\"1001\",\"Y\",\"\",0,0,0)").ListFunctions[0];
-                var categories = new Dictionary<string, List<Kingdee.BOS.KDSReportEntity.Expressions.FunctionExpression>>(StringComparer.OrdinalIgnoreCase)
+                var other = new Expression("Acct(\"\",\"1001\",\"Y\",\"\",0,0,0)").ListFunctions[0];
+                var categories = new Dictionary<string, List<FunctionExpression>>(StringComparer.OrdinalIgnoreCase)
                 {
-                    { "ReAcct", new List<Kingdee.BOS.KDSReportEntity.Expressions.FunctionExpression> { reAcct } },
-                    { "Acct", new List<Kingdee.BOS.KDSReportEntity.Expressions.FunctionExpression> { other } },
+                    { "ReAcct", new List<FunctionExpression> { reAcct } },
+                    { "Acct", new List<FunctionExpression> { other } },
                 };
                 BaseRecalFormulaService.ConvertReAcctToAcct(db.Context, categories, Property());
                 Assert.Equal(new[] { "Acct" }, categories.Keys);
                 Assert.Equal(new[] { "1001" }.Concat(result.Item2.Select(f => f.Split('"')[3])), categories["Acct"].Select(f => f.ParamerValue[1].Trim('"')));
             });
         }
+
         [Fact]
         public void AnalyseReAcctFormulaWithControlDimension()
         {
@@ -487,7 +497,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 db.Execute("INSERT INTO T_BD_PROFITCENTER (FPROFITCENTERID, FNUMBER, FNAME, FORGID, FFORBIDSTATUS) VALUES (5, 'PC05', 'Five', 1, 'A'), (6, 'PC06', 'Six', 0, 'A')");
                 db.Execute("INSERT INTO T_META_LOOKUPCLASS VALUES ('ORG_Organizations', 'T_ORG_ORGANIZATIONS', 'FORGID', 0, 'FNUMBER', 'FNAME', 0, ''), ('BD_ProfitCenter', 'T_BD_PROFITCENTER', 'FPROFITCENTERID', 0, 'FNUMBER', 'FNAME', 0, '')");
                 db.Execute("INSERT INTO t_bd_flexitemproperty VALUES (3, 'ORG', 'FFLEX6', '0', 'ORG_Organizations', 'C', 'A'), (4, 'PC', 'FFLEX7', '0', 'BD_ProfitCenter', 'C', 'A')");
-                var reAcct = new Kingdee.BOS.KDSReportEntity.Expressions.Expression("ReAcct(\"[1122]|[ORG~+~ ~+~ALL]|[DEPT~+~ ~+~D01:D01]-[2203]|[PC~+~ ~+~ALL]|[DEPT~+~ ~+~D01:D01]+[6001]|[CUST~+~ ~+~C001:C001]\",\"[ORG]:[PC].[FOrgID]\",\"Y\",0)").ListFunctions[0];
+                var reAcct = new Expression("ReAcct(\"[1122]|[ORG~+~ ~+~ALL]|[DEPT~+~ ~+~D01:D01]-[2203]|[PC~+~ ~+~ALL]|[DEPT~+~ ~+~D01:D01]+[6001]|[CUST~+~ ~+~C001:C001]\",\"[ORG]:[PC].[FOrgID]\",\"Y\",0)").ListFunctions[0];
                 var result = KDSCalSvcCommonFunction.AnalyseReAcctFormula(db.Context, reAcct);
                 // Each account is expanded over its own dimensions only; an organisation takes its
                 // profit centre's 2203 and keeps the department.
@@ -529,9 +539,13 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
 
         public override object GetFunctionValue(Context ctx, KDSContext kdsContext, params string[] args)
         {
+            if (Context == null || FunctionElement == null || ReportProperty == null)
+            {
+                throw new KDException("", "#not set up");
+            }
             decimal sales = Kingdee.BOS.App.Data.DBUtils.ExecuteScalar<decimal>(Context, "SELECT SUM(FAMOUNT) FROM T_TEST_SALES WHERE FNUMBER = @p", 0m,
                 new SqlParam("@p", KDDbType.String, args[0]));
-            return sales * (args.Length > 1 ? decimal.Parse(args[1]) : 1m) + (FunctionElement.Name == "PLUG" ? 0 : 1000);
+            return sales * (args.Length > 1 ? decimal.Parse(args[1]) : 1m);
         }
     }
 }
