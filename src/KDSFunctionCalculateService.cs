@@ -287,6 +287,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
 
             KDSContext kdsContext = new KDSContext() { SubSystemName = "KDS" };
             kdsContext.CustomParams.Add("ReportProperty", reportProperty);
+            kdsContext.CustomParams.Add("EKDReport", KdsCalcCacheMananger.GetNamedSlotData("EKDReport"));
 
             if (strDetailExpression.Expressions.Count > 0)
             {

@@ -431,12 +431,10 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 page.ReportProperty = property;
                 KdsCalcCacheMananger.SetNamedSlotData("KDSCalContext", new KDSCalContext { ActivieSheetIndex = 1 });
                 Assert.Equal("S2", page.GetFunctionValue(db.Context, kds, new[] { "0" }));
-                // REF reads the report the caller puts into the run-time context.
+                // REF reads the report of the thread, which the calculation service hands it.
                 EKDReport report = TestData.Report("R", TestData.Sheet("S1", "A1", 2m, "B1", 3m), TestData.Sheet("S2", "A1", 5m));
-                kds.CustomParams["EKDReport"] = report;
-                var reference = factory.GetFunctionService(db.Context, "REF", null);
-                Assert.Equal(10m, reference.GetFunctionValue(db.Context, kds, new[] { "S2", "A1*2" }));
-                Assert.Equal(7m, reference.GetFunctionValue(db.Context, kds, new[] { "S1:S2", "A1" }));
+                KdsCalcCacheMananger.SetNamedSlotData("EKDReport", report);
+                Assert.Equal(17m, new KDSFunctionCalculateService().CalculateFunctionExpression(db.Context, "REF(\"S2\",\"A1*2\")+REF(\"S1:S2\",\"A1\")"));
                 // RptDate through the function calculation service reads the report property of the thread.
                 KdsCalcCacheMananger.SetNamedSlotData("ReportProperty", property);
                 Assert.Equal("2023/07", new KDSFunctionCalculateService().CalculateFunctionExpression(db.Context, "RptDate(\"yyyy/mm\",\"S\")"));

@@ -576,7 +576,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
                                                 }
                                                 break;
                                             default:
-                                                retObj = dtFuncData.Select(where).Sum(p => p.IsNull(selectDef.SelectKey) ? 0 : Convert.ToDecimal(p[selectDef.SelectKey]));
+                                                retObj = dtFuncData.Select(where).Sum(p => Convert.ToDecimal(p[selectDef.SelectKey]));
                                                 break;
                                         }
                                     }
