@@ -310,9 +310,8 @@ namespace Kingdee.BOS.App.KDSCaculateService
 
         #region 重算报表
         /// <summary>
-        /// Reopens each report blob in a spread control, reloads its formulas and writes the XML
-        /// back into the report's Blob. The returned list is always empty; results are only visible
-        /// through the input list. All iterations share one spread control.
+        /// Reopens each report blob in a spread control of its own, reloads its formulas and writes
+        /// the XML back into the report's Blob. The reports are returned.
         /// </summary>
         public List<EKDReport> BatchCalculateAll(Context ctx, KDSContext kdsContext, List<EKDReport> listReport)
         {
@@ -320,13 +319,12 @@ namespace Kingdee.BOS.App.KDSCaculateService
             if (null == listReport || listReport.Count == 0)
                 return result;
 
-            FpSpread mKDSCtrl = new FpSpread();
-
             Parallel.For(0, listReport.Count,
                     i =>
                     {
                         try
                         {
+                            FpSpread mKDSCtrl = new FpSpread();
                             var one = listReport[i];
 
                             MemoryStream mOStream = new MemoryStream(one.Blob);
@@ -344,6 +342,8 @@ namespace Kingdee.BOS.App.KDSCaculateService
                             bufferStream.Close();
 
                             listReport[i].Blob = byArry;
+                            mKDSCtrl.Dispose();
+                            mKDSCtrl = null;
                         }
                         catch (Exception e)
                         {
@@ -353,9 +353,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                         return;
                     });
 
-            mKDSCtrl.Dispose();
-            mKDSCtrl = null;
-
+            result.AddRange(listReport);
             return result;
         }
 
