@@ -638,6 +638,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                                 }
                             }
 
+                            calContext.ActivieSheetIndex = sheetIndex;
                             ekdSheet = report.Sheets[sheetIndex];
                             funcRecalulate(ctx, calContext, rptProperty, report, ekdSheet, model); // 调用注入的函数
                             dctResult.Add(sheetIndex, ekdSheet.SheetRecalulateResult);
