@@ -74,9 +74,6 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
 
         protected override string BuildArgsFilter(object[] args)
         {
-            // InitArgs overwrites args[1] and args[2] in place, so the caller's array holds
-            // absolute year and period afterwards.
-            InitArgs(args);
             StringBuilder sb = new StringBuilder();
             sb.AppendFormat(" Year = {0} And Period = {1} ", args[1], args[2]);
             // Single quotes are doubled for the filter literal. The data type comes from args[0]
