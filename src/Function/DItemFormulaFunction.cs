@@ -175,10 +175,8 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
             string itemNumber = CharCheckUtil.HtmlDecode(args[0].ToString()).Replace("\"", "");
             sbFilter.AppendFormat("ItemNumber = '{0}' And Year = {1} ", itemNumber, Convert.ToInt32(args[1]));
             sbFilter.AppendFormat(" And Period = {0} ", Convert.ToInt32(args[2]));
-            // For date-based items the data type and dimension arguments sit one position later
-            // than for other items.
-            sbFilter.AppendFormat(" And ItemDataTypeNumber = '{0}'", IsDateRptItem ? args[4].ToString().Replace("\"", "") : args[3].ToString().Replace("\"", ""));
-            sbFilter.AppendFormat(" And RptDimension='{0}'", IsDateRptItem ? args[5] : args[4]);
+            sbFilter.AppendFormat(" And ItemDataTypeNumber = '{0}'", args[3].ToString().Replace("\"", ""));
+            sbFilter.AppendFormat(" And RptDimension='{0}'", args[4]);
             return sbFilter.ToString();
         }
     }
