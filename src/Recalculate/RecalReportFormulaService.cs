@@ -44,13 +44,8 @@ namespace Kingdee.BOS.App.KDSCaculateService.Recalculate
         public EKDSheet CalculateSingleSheetFormula(Context ctx, KDSContext kdsContext, EKDReport report, int sheetIndex)
         {
             EKDSheet ekdSheet = report[sheetIndex];
-            // A locked sheet is skipped, as for item formulas, when its report type honours locking
-            // and locked sheets may not be recalculated.
-            if (ekdSheet.FIsLocked && Kingdee.BOS.KDSReportCommon.CommonHelper.SheetLockStatu(report.FRptType) && !CommonHelper.IsLockedSheetCanRecal(ctx))
+            if (IsSkippedLockedSheet(ctx, report, ekdSheet))
             {
-                ekdSheet.SheetRecalulateResult = new EKDSheetRecalulateResult();
-                ekdSheet.SheetRecalulateResult.Scucess = false;
-                ekdSheet.SheetRecalulateResult.ResultMessage = ResManager.LoadKDString("锁定的表页不执行重算。如需重算，请在表页右键菜单点解锁表页，或在报表参数设置勾选锁定的报表表页允许重算。", "002407000009127", SubSystemType.FI);
                 return ekdSheet;
             }
 
@@ -88,6 +83,10 @@ namespace Kingdee.BOS.App.KDSCaculateService.Recalculate
         /// <param name="model"></param>
         public void RecalculateSheetDataModelFormula(Context ctx, KDSCalContext caContext, ReportProperty rptProperty, EKDReport report, EKDSheet ekdSheet, DefaultSheetDataModel model)
         {
+            if (IsSkippedLockedSheet(ctx, report, ekdSheet))
+            {
+                return;
+            }
             EKDSheetRecalulateResult rectlResult = new EKDSheetRecalulateResult();
             try
             {
@@ -126,6 +125,22 @@ namespace Kingdee.BOS.App.KDSCaculateService.Recalculate
                 log.WriteLog(ctx, logObj);
             }
             ekdSheet.SheetRecalulateResult = rectlResult;
+        }
+
+        /// <summary>
+        /// A locked sheet is skipped, as for item formulas, when its report type honours locking
+        /// and locked sheets may not be recalculated; the sheet then records why.
+        /// </summary>
+        private static bool IsSkippedLockedSheet(Context ctx, EKDReport report, EKDSheet ekdSheet)
+        {
+            if (ekdSheet.FIsLocked && Kingdee.BOS.KDSReportCommon.CommonHelper.SheetLockStatu(report.FRptType) && !CommonHelper.IsLockedSheetCanRecal(ctx))
+            {
+                ekdSheet.SheetRecalulateResult = new EKDSheetRecalulateResult();
+                ekdSheet.SheetRecalulateResult.Scucess = false;
+                ekdSheet.SheetRecalulateResult.ResultMessage = ResManager.LoadKDString("锁定的表页不执行重算。如需重算，请在表页右键菜单点解锁表页，或在报表参数设置勾选锁定的报表表页允许重算。", "002407000009127", SubSystemType.FI);
+                return true;
+            }
+            return false;
         }
     }
 }
