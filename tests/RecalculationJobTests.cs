@@ -102,8 +102,9 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
         // ---- Job 5 ----------------------------------------------------------------------------
 
         /// <summary>
-        /// Two reports of different content recalculated together: each blob comes back with its
-        /// own sheet and its own formulas calculated, and the reports are returned.
+        /// Two reports of different content recalculated together (a thousand rows each, so that
+        /// both are at work at once): each blob comes back with its own sheet and its own formulas
+        /// calculated, and the reports are returned.
         /// </summary>
         [Fact]
         public void BatchCalculateAll_Reports()
@@ -173,7 +174,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 Amounts(db);
                 TestData.SqlFunction(db, 101, "BadAmt", "T_MISSING t1", 1, "=");
                 EKDSheet bad = TestData.Sheet("S0", "A1", 1m, "B1", "=BadAmt(\"A\")", "C1", "=A1+1");
-                EKDSheet s1 = TestData.Sheet("S1", "A1", 2m, "B1", "=A1*3", "C1", "=SumAmt(\"A\")+B1", "D1", "=RptInfo(\"RN\")", "E1", "=REF(\"S2\",\"A1\")+1", "F1", "=Sum(A1:C1)");
+                EKDSheet s1 = TestData.Sheet("S1", "A1", 2m, "B1", "=A1*3", "C1", "=SumAmt(\"A\")+B1", "D1", "=RptInfo(\"RN\")", "E1", "=REF(\"S2\",\"A1\")+1", "F1", "=Sum(A1:C1)", "G1", "=REF(\"S2\")");
                 EKDSheet s2 = TestData.Sheet("S2", "A1", 40m, "B1", "=SumAmt(\"B\")*2");
                 EKDReport report = TestData.Report("Balance", bad, s1, s2);
 
@@ -184,6 +185,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 Assert.Equal("Balance", TestData.Cell(result[1], "D1"));
                 Assert.Equal(41m, Num(result[1], "E1"));
                 Assert.Equal(29m, Num(result[1], "F1"));
+                Assert.StartsWith("#", (string)TestData.Cell(result[1], "G1"));
                 Assert.Equal(14m, Num(result[2], "B1"));
                 Assert.True(result[1].SheetRecalulateResult.Scucess && result[2].SheetRecalulateResult.Scucess);
                 Assert.False(result[0].SheetRecalulateResult.Scucess);
@@ -272,7 +274,8 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
         /// <summary>
         /// Item formulas in cell tags take their values from the item rows, with year and period
         /// relative to the report's (0 = current, negative = back); a cell formula that reads the
-        /// item cells is calculated after them.
+        /// item cells is calculated after them. The memory-table path (here with a sheet order)
+        /// gives the same values.
         /// </summary>
         [Fact]
         public void RecalculateReportItem()
@@ -283,20 +286,28 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                     new object[] { "I01", 2024, 3, "YE", "", 100m, 0m, 0m },
                     new object[] { "I01", 2023, 3, "YE", "", 80m, 0m, 0m },
                     new object[] { "I01", 2024, 2, "YE", "", 90m, 0m, 0m },
+                    new object[] { "I01", 2023, 1, "YE", "", 70m, 0m, 0m },
                     new object[] { "I02", 2024, 3, "YE", "", 5m, 0m, 0m });
-                EKDSheet s1 = TestData.Sheet("S1", "B1", "=A1+A2+A3");
-                Tag(s1, "A1", "Item(I01,0,0,YE)");
-                Tag(s1, "A2", "Item(I01,-1,0,YE)");
-                Tag(s1, "A3", "Item(I01,2024,-1,YE)");
-                EKDSheet s2 = TestData.Sheet("S2", "B1", "=A1*2");
-                Tag(s2, "A1", "Item(I02,0,0,YE)");
-                EKDReport report = TestData.Report("R", s1, s2);
+                foreach (bool memory in new[] { false, true })
+                {
+                    UseMemoryDB(db, memory);
+                    EKDSheet s1 = TestData.Sheet("S1", "B1", "=A1+A2+A3-A4");
+                    Tag(s1, "A1", "Item(I01,0,0,YE)");
+                    Tag(s1, "A2", "Item(I01,-1,0,YE)");
+                    Tag(s1, "A3", "Item(I01,2024,-1,YE)");
+                    Tag(s1, "A4", "Item(I01,-1,-2,YE)");
+                    EKDSheet s2 = TestData.Sheet("S2", "B1", "=A1*2");
+                    Tag(s2, "A1", "Item(I02,0,0,YE)");
 
-                EKDReport result = new KDSCaculateService().RecalculateReportItem(db.Context, Kds(), report, items);
+                    EKDReport report = TestData.Report("R", s1, s2);
+                    report.RecalSheetOrder = memory ? new Dictionary<int, string> { { 1, "S2" }, { 2, "S1" } } : null;
 
-                Assert.Equal(new[] { 100m, 80m, 90m, 270m }, new[] { Num(result[0], "A1"), Num(result[0], "A2"), Num(result[0], "A3"), Num(result[0], "B1") });
-                Assert.Equal(new[] { 5m, 10m }, new[] { Num(result[1], "A1"), Num(result[1], "B1") });
-                Assert.True(result[0].SheetRecalulateResult.Scucess && result[1].SheetRecalulateResult.Scucess);
+                    EKDReport result = new KDSCaculateService().RecalculateReportItem(db.Context, Kds(), report, items);
+
+                    Assert.Equal(new[] { 100m, 80m, 90m, 70m, 200m }, new[] { "A1", "A2", "A3", "A4", "B1" }.Select(c => Num(result[0], c)).ToArray());
+                    Assert.Equal(new[] { 5m, 10m }, new[] { Num(result[1], "A1"), Num(result[1], "B1") });
+                    Assert.True(result[0].SheetRecalulateResult.Scucess && result[1].SheetRecalulateResult.Scucess);
+                }
             });
         }
 
@@ -384,26 +395,25 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
         }
 
         /// <summary>
-        /// The memory-table path gives the values of the plain path, relative year and period
-        /// included.
+        /// An item formula with too few or too many arguments gives an error text starting with
+        /// "#" in its cell; the other cells are calculated.
         /// </summary>
         [Fact]
-        public void RecalculateSheetItem_MemoryTable()
+        public void RecalculateSheetItem_ArgumentCounts()
         {
             TestDatabase.Run(db =>
             {
-                DataTable items = Items(
-                    new object[] { "I01", 2024, 3, "YE", "", 100m, 0m, 0m },
-                    new object[] { "I01", 2023, 2, "YE", "", 80m, 0m, 0m });
-                EKDSheet sheet = TestData.Sheet("S1", "B1", "=A1-A2");
-                Tag(sheet, "A1", "Item(I01,0,0,YE)");
-                Tag(sheet, "A2", "Item(I01,-1,-1,YE)");
-                EKDReport report = TestData.Report("R", sheet);
-                UseMemoryDB(db, true);
+                EKDSheet sheet = TestData.Sheet("S1");
+                Tag(sheet, "A1", "Item(I01,0,0)");
+                Tag(sheet, "A2", "Item(I01,0,0,YE,a,b,c,d)");
+                Tag(sheet, "A3", "Item(I01,0,0,YE,a)");
 
-                EKDSheet result = new KDSCaculateService().RecalculateSheetItem(db.Context, Kds(), report, items, 0);
+                EKDSheet result = new KDSCaculateService().RecalculateSheetItem(db.Context, Kds(), TestData.Report("R", sheet), Items(new object[] { "I01", 2024, 3, "YE", "", 100m, 0m, 0m }), 0);
 
-                Assert.Equal(new[] { 100m, 80m, 20m }, new[] { Num(result, "A1"), Num(result, "A2"), Num(result, "B1") });
+                Assert.StartsWith("#", (string)TestData.Cell(result, "A1"));
+                Assert.StartsWith("#", (string)TestData.Cell(result, "A2"));
+                Assert.Equal(100m, Num(result, "A3"));
+                Assert.True(result.SheetRecalulateResult.Scucess);
             });
         }
 
