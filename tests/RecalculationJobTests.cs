@@ -442,11 +442,8 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
         // ---- Job 10 ---------------------------------------------------------------------------
 
         /// <summary>
-        /// One task per sheet and one more for a single sheet, run in the background at the same
-        /// time; each comes back with its sheet calculated. The function cache is filled first by
-        /// one calculation: tasks that all build the element of the same custom function at once
-        /// race on the shared cache (FunctionElementFactory sorts the cached parameter entries in
-        /// place; FunctionObject.GetFunctionElement checks and adds without a lock).
+        /// One task per sheet and one more for a single sheet, run in the background; each comes
+        /// back with its sheet calculated.
         /// </summary>
         [Fact]
         public void AddRecalculateReportComputeTask()
@@ -454,13 +451,11 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             TestDatabase.Run(db =>
             {
                 Amounts(db);
-                Func<EKDReport> build = () => TestData.Report("R",
+                EKDReport report = TestData.Report("R",
                     TestData.Sheet("S1", "A1", 2m, "B1", "=A1*3", "C1", "=SumAmt(\"A\")+B1"),
                     TestData.Sheet("S2", "A1", 4m, "B1", "=SumAmt(\"B\")-A1"),
                     TestData.Sheet("S3", "A1", 5m, "B1", "=SumAmt(\"A\")*A1"));
                 KDSCaculateService service = new KDSCaculateService();
-                service.RecalculateSheet(db.Context, Kds(), build(), 0);
-                EKDReport report = build();
 
                 Dictionary<string, string> tasks = service.AddRecalculateReportComputeTask(db.Context, Kds(), report);
                 string single = service.AddRecalculateSheetComputeTask(db.Context, Kds(), report, 1);

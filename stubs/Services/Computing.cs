@@ -2,6 +2,7 @@
 // process on a background thread, through the executor type it names; tasks are kept in a
 // process-wide store.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
@@ -109,12 +110,28 @@ namespace Kingdee.BOS.Computing
     }
 
     /// <summary>
-    /// Runs each submitted task at once on a background thread of its own (priorities are not
+    /// Runs the submitted tasks one after another on a background thread (priorities are not
     /// needed) and keeps every task, by ComputeId, for the life of the process.
     /// </summary>
     public class ComputeService : IComputeService
     {
         private static readonly Dictionary<string, ComputeTask> _tasks = new Dictionary<string, ComputeTask>();
+        private static readonly BlockingCollection<Action> _queue = StartWorker();
+
+        private static BlockingCollection<Action> StartWorker()
+        {
+            BlockingCollection<Action> queue = new BlockingCollection<Action>();
+            Thread thread = new Thread(() =>
+            {
+                foreach (Action run in queue.GetConsumingEnumerable())
+                {
+                    run();
+                }
+            });
+            thread.IsBackground = true;
+            thread.Start();
+            return queue;
+        }
 
         public void SubmitTask(Context ctx, ComputeTask task)
         {
@@ -122,9 +139,7 @@ namespace Kingdee.BOS.Computing
             task.Status = ComputeStatus.Submitted;
             ComputeTask running = task.Copy(true);
             Store(task.Copy(false));
-            Thread thread = new Thread(() => Run(ctx, running));
-            thread.IsBackground = true;
-            thread.Start();
+            _queue.Add(() => Run(ctx, running));
         }
 
         /// <summary>
