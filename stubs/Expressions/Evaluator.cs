@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Text;
 using FarPoint.Win.Spread.Model;
 using Kingdee.BOS.KDSReportEntity.Entity;
 using Kingdee.BOS.Resource;
@@ -328,12 +327,7 @@ namespace Kingdee.BOS.KDSReportEntity.Expressions
         /// </summary>
         public static string GetName(int row, int column)
         {
-            StringBuilder letters = new StringBuilder();
-            for (int value = column + 1; value > 0; value = (value - 1) / 26)
-            {
-                letters.Insert(0, (char)('A' + (value - 1) % 26));
-            }
-            return letters.ToString() + (row + 1).ToString(CultureInfo.InvariantCulture);
+            return Kingdee.BOS.KDSReportCommon.Util.Tools.ConvertFrom26(column) + (row + 1).ToString(CultureInfo.InvariantCulture);
         }
     }
 }

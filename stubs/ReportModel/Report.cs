@@ -297,8 +297,6 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
             _sheets = sheets;
         }
 
-        public int SheetCount { get { return _sheets.Count; } }
-
         public KDSheet GetSheet(int index)
         {
             return new KDSheet(_sheets[index]);

@@ -91,8 +91,6 @@ namespace Kingdee.BOS.Core.Metadata.FormElement
 {
     public class Form
     {
-        public string Id { get; set; }
-
         public string PkFieldName { get; set; }
 
         public EnumPkFieldType PkFieldType { get; set; }
@@ -232,7 +230,6 @@ namespace Kingdee.BOS.App.Core
             FormEntity form = FormMap.Get(formId);
             Form head = new Form
             {
-                Id = form.Id,
                 PkFieldName = form.Pk.Key,
                 PkFieldType = form.Pk.Type == "string" ? EnumPkFieldType.String : form.Pk.Type == "int" ? EnumPkFieldType.Int : EnumPkFieldType.Long,
                 NumberFieldKey = form.NumberKey
