@@ -197,7 +197,8 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
 
         /// <summary>
         /// With a recalculation order, only the listed sheets have their platform formulas
-        /// calculated, and RptPage(0) names the sheet being calculated.
+        /// calculated, RptPage(0) names the sheet being calculated, and REF reads a sheet
+        /// calculated earlier in the run as recalculated, a later one as stored.
         /// </summary>
         [Fact]
         public void RecalculateReport_RecalSheetOrder()
@@ -205,8 +206,10 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             TestDatabase.Run(db =>
             {
                 Amounts(db);
-                EKDSheet s1 = TestData.Sheet("S1", "A1", "=RptPage(0)", "B1", "=SumAmt(\"A\")");
-                EKDSheet s2 = TestData.Sheet("S2", "A1", "=RptPage(0)", "B1", "=SumAmt(\"B\")");
+                EKDSheet s1 = TestData.Sheet("S1", "A1", "=RptPage(0)", "B1", "=SumAmt(\"A\")", "C1", "=REF(\"S2\",\"B1\")");
+                EKDSheet s2 = TestData.Sheet("S2", "A1", "=RptPage(0)", "B1", "=SumAmt(\"B\")", "C1", "=REF(\"S1\",\"B1\")");
+                Stale(s1, "B1", 1m);
+                Stale(s2, "B1", 1m);
                 EKDSheet s3 = TestData.Sheet("S3", "A1", 3m, "B1", "=SumAmt(\"A\")", "C1", "=A1*2");
                 Stale(s3, "B1", 1m);
                 EKDReport report = TestData.Report("R", s1, s2, s3);
@@ -218,6 +221,8 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 Assert.Equal("S2", TestData.Cell(result[1], "A1"));
                 Assert.Equal(15m, Num(result[0], "B1"));
                 Assert.Equal(7m, Num(result[1], "B1"));
+                Assert.Equal(7m, Num(result[0], "C1"));
+                Assert.Equal(1m, Num(result[1], "C1"));
                 Assert.Equal(1m, Num(result[2], "B1"));
                 Assert.Equal(6m, Num(result[2], "C1"));
             });

@@ -62,12 +62,6 @@ namespace Kingdee.BOS.App.KDSCaculateService.Recalculate
                 DefaultSheetDataModel model = mKDSCtrl.Sheets[sheetIndex].Models.Data as DefaultSheetDataModel;
                 model.AutoCalculation = false;
                 RecalculateSheetDataModelFormula(ctx, calContext, rptProperty, report, ekdSheet, model);
-                ekdSheet.SetDefaultDataModel(new KDDefaultSheetDataModel(model));
-            }
-            // The cached model of this sheet is freed, so REF reads the recalculated values.
-            if (report.IsExistsREF(false))
-            {
-                CallContext.FreeNamedDataSlot(GetCacheKey(ctx, $"{ekdSheet.FSheetID}_{report.FModifyDate}", "GetDefaultSheetDataModel"));
             }
             return ekdSheet;
         }
@@ -125,6 +119,12 @@ namespace Kingdee.BOS.App.KDSCaculateService.Recalculate
                 log.WriteLog(ctx, logObj);
             }
             ekdSheet.SheetRecalulateResult = rectlResult;
+            ekdSheet.SetDefaultDataModel(new KDDefaultSheetDataModel(model));
+            // The cached model of this sheet is freed, so REF from a later sheet reads the recalculated values.
+            if (report.IsExistsREF(false))
+            {
+                CallContext.FreeNamedDataSlot(GetCacheKey(ctx, $"{ekdSheet.FSheetID}_{report.FModifyDate}", "GetDefaultSheetDataModel"));
+            }
         }
 
         /// <summary>
