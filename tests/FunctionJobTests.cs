@@ -430,7 +430,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 property.SheetPropertyList = new List<SheetProperty> { new SheetProperty { SheetIndex = 0, SheetName = "S1" }, new SheetProperty { SheetIndex = 1, SheetName = "S2" } };
                 page.ReportProperty = property;
                 KdsCalcCacheMananger.SetNamedSlotData("KDSCalContext", new KDSCalContext { ActivieSheetIndex = 1 });
-                Assert.Equal("S2", page.GetFunctionValue(db.Context, kds, new[] { "0" }));
+                Assert.Equal(new object[] { "S2", "S1", "S2", "" }, new[] { "0", "1", "2", "3" }.Select(n => page.GetFunctionValue(db.Context, kds, new[] { n })).ToArray());
                 // REF reads the report of the thread, which the calculation service hands it.
                 EKDReport report = TestData.Report("R", TestData.Sheet("S1", "A1", 2m, "B1", 3m), TestData.Sheet("S2", "A1", 5m));
                 KdsCalcCacheMananger.SetNamedSlotData("EKDReport", report);

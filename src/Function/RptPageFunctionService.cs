@@ -25,12 +25,12 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
             {
                 int cusSheetIndex;
                 int.TryParse(args[0].ToString(), out cusSheetIndex);
-                // A positive index must be below the list count, so the list is assumed to hold
-                // sheets indexed from 0. Find throws if no sheet has the requested SheetIndex.
+                // n from 1 to the sheet count is 1-based and names the sheet whose 0-based
+                // SheetIndex is n-1. Find throws if no sheet has that SheetIndex.
                 // Non-numeric text parses to 0 and means the current sheet.
-                if (cusSheetIndex > 0 && cusSheetIndex < ReportProperty.SheetPropertyList.Count)
+                if (cusSheetIndex > 0 && cusSheetIndex <= ReportProperty.SheetPropertyList.Count)
                 {
-                    result = ReportProperty.SheetPropertyList.Find(s => s.SheetIndex == cusSheetIndex).SheetName;
+                    result = ReportProperty.SheetPropertyList.Find(s => s.SheetIndex == cusSheetIndex - 1).SheetName;
                 }
                 else if (cusSheetIndex == 0)
                 {
