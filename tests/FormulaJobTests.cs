@@ -180,6 +180,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 Assert.Equal("2023/02/01", service.CalculateFunction4Excel(db.Context, "RPT01", "RptDate", new[] { "YYYY/mm/DD", "S" }));
                 // No saved parameters for another report id, or no id: the built-in defaults.
                 Assert.Equal("0", service.CalculateFunction4Excel(db.Context, "RPT02", "RptInfo", new[] { "RY" }));
+                Assert.Equal("", service.CalculateFunction4Excel(db.Context, "RPT01", "RptInfo", new[] { "RN" }));
                 Assert.Equal("0001/01/01", service.CalculateFunction4Excel(db.Context, "", "RptDate", new[] { "YYYY/mm/DD", "S" }));
             });
         }

@@ -23,6 +23,7 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
         {
             Sheets = new List<EKDSheet>();
             FRptID = Guid.NewGuid();
+            FName = string.Empty;
             FDay = DateTime.Today;
             FModifyDate = DateTime.Now;
         }
