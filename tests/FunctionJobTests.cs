@@ -405,6 +405,11 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 // Its own check and its argument counts give their messages.
                 Assert.Equal("#number", Assert.Throws<KDException>(() => service.CalculateFunction4Excel(db.Context, "", "PLUG", new[] { "" })).Message);
                 Assert.Contains("PLUG", Assert.Throws<KDException>(() => service.CalculateFunction4Excel(db.Context, "", "PLUG", new[] { "A", "1", "2" })).Message);
+                // Through the function calculation service the plug-in is prepared and checked the same way.
+                var calculation = new KDSFunctionCalculateService();
+                Assert.Equal(30m, Convert.ToDecimal(calculation.CalculateFunctionExpression(db.Context, "PLUG(\"A\",\"\")")));
+                Assert.Equal("#number", calculation.CalculateFunctionExpression(db.Context, "PLUG(\"\")").ToString());
+                Assert.Contains("PLUG", calculation.CalculateFunctionExpression(db.Context, "PLUG(\"A\",\"1\",\"2\")").ToString());
             });
         }
 
