@@ -120,7 +120,8 @@ namespace Kingdee.BOS.App.KDSCaculateService.Recalculate
             }
             ekdSheet.SheetRecalulateResult = rectlResult;
             ekdSheet.SetDefaultDataModel(new KDDefaultSheetDataModel(model));
-            // The cached model of this sheet is freed, so REF from a later sheet reads the recalculated values.
+            // The cached model of this sheet is freed, so REF from a later sheet reads the
+            // recalculated values.
             if (report.IsExistsREF(false))
             {
                 CallContext.FreeNamedDataSlot(GetCacheKey(ctx, $"{ekdSheet.FSheetID}_{report.FModifyDate}", "GetDefaultSheetDataModel"));

@@ -15,9 +15,9 @@ namespace Kingdee.BOS.App.Core
     /// A function whose CR_CustomFunction row names a data service class, or names no function
     /// class of its own (a custom SQL function), is computed by its data service, found as the
     /// project finds it (KDSFunctionServiceFactory; CustomFunctionService when the class is
-    /// blank or is a plug-in). Any other function (one with its own class, such as RptDate or RptInfo, and no data
-    /// service) is evaluated by its own class through the project's KDSFunctionFactory, as in a
-    /// formula; a name the factory does not know gives its error text.
+    /// blank or is a plug-in). Any other function (one with its own class, such as RptDate or
+    /// RptInfo, and no data service) is evaluated by its own class through the project's
+    /// KDSFunctionFactory, as in a formula; a name the factory does not know gives its error text.
     /// </summary>
     public class KDSFunctionInfoService : IKDSFunctionInfoService
     {
@@ -60,7 +60,8 @@ namespace Kingdee.BOS.App.Core
             }
             if (ProjectType("Function.AbstractCustomServicePlugIn").IsInstanceOfType(service))
             {
-                // A plug-in is prepared, checked and run by the project's CustomFunctionService, as in a formula.
+                // A plug-in is prepared, checked and run by the project's CustomFunctionService,
+                // as in a formula.
                 service = Activator.CreateInstance(ProjectType("Function.CustomFunctionService"));
             }
             Type contract = ProjectType("Function.IFunctionDataService");
