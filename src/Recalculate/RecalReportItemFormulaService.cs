@@ -538,7 +538,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Recalculate
         }
         private string TransSpecialCode(string str)
         {
-            return str.Replace("&amp;", "&").Replace("&gt;", ">").Replace("&lt;", "<");
+            return str.Replace("&gt;", ">").Replace("&lt;", "<").Replace("&amp;", "&");
         }
 
         /// <summary>

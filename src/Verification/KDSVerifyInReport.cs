@@ -151,7 +151,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
                     {
                         v_escapeVars = this.GetEscapeVar(v_FormulaPair[1]);
                     }
-                    v_Expression = this.ParseExpression(v_FormulaPair[0]);
+                    v_Expression = this.ParseExpression(v_FormulaPair.Length > 0 ? v_FormulaPair[0] : string.Empty);
                 }
                 catch (ParseException exc)
                 {
