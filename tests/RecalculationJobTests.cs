@@ -372,7 +372,8 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
 
         /// <summary>
         /// Relative periods: one period back from period 1 is period 0 for every item function
-        /// (it is not resolved twice), and DItem on a date-report sheet reads its own arguments.
+        /// (it is not resolved twice), and DItem on a date-report sheet reads its own arguments;
+        /// there an Item with four arguments (no data type) gives an error text.
         /// </summary>
         [Fact]
         public void RecalculateSheetItem_RelativePeriodAndDateSheet()
@@ -385,6 +386,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 EKDSheet sheet = TestData.Sheet("S1");
                 Tag(sheet, "A1", "DItem(I01)$" + "{\"ItemNumber\":\"I01\",\"Year\":0,\"Period\":-1,\"ItemDataTypeNumber\":\"YE\",\"DimensionKey\":\"D1\"}");
                 Tag(sheet, "A2", "SDItem(Occur,0,-1,YE,I01,x)$" + "{\"DimensionKey\":\"D1\"}");
+                Tag(sheet, "A3", "Item(I01,0,0,YE)");
                 EKDReport report = TestData.Report("R", sheet);
                 report.FPeriod = 1;
                 KDSCaculateService service = new KDSCaculateService();
@@ -396,6 +398,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 result = service.RecalculateSheetItem(db.Context, Kds(), report, items, 0);
                 Assert.True(result.SheetRecalulateResult.Scucess, result.SheetRecalulateResult.ResultMessage);
                 Assert.Equal(50m, Num(result, "A1"));
+                Assert.StartsWith("#", (string)TestData.Cell(result, "A3"));
             });
         }
 

@@ -39,7 +39,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
         /// Arguments are item number, year, period and data type. The data type is at index 4
         /// instead when IsDateRptItem is true, so at least five arguments are then needed.
         /// </summary>
-        public override int MinArgs { get { return 4; } }
+        public override int MinArgs { get { return IsDateRptItem ? 5 : 4; } }
 
         public override int MaxArgs { get { return 7; } }
 
