@@ -101,6 +101,9 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
             // A wrong argument count returns the "#VALUE?" text instead of throwing.
             if (args == null || args.Length < minArgs || args.Length > maxArgs)
                 return "#VALUE?";
+            // Contexts kept from an earlier call may be another report's, so each call reads the
+            // slots afresh.
+            ClearCacheFieldValue();
             Dictionary<string, Object> dctCache = null;
             if (KDSCalContext != null && KDSCalContext.CacheData != null && KDSCalContext.CacheData.ContainsKey(strFuncName))
             {
@@ -109,11 +112,11 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
             if (dctCache != null)
             {
                 // The cache key is every argument's text followed by "__". For example, the
-                // arguments A and 1 give "A__1__". A null argument would throw here.
+                // arguments A and 1 give "A__1__"; a null argument gives an empty text.
                 string argStr = "";
                 for (int i = 0; i < args.Length; i++)
                 {
-                    argStr += (args[i].ToString() + "__");
+                    argStr += (args[i] + "__");
                 }
                 // A cached result is returned before validation, so cached entries skip the
                 // Validate call.
@@ -164,7 +167,11 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
             //智能识别函数参数
             var lstFuncToBatch = IntelligentValidate(listFunctions, expressionVisitor, ref dctResultDatas, ref dctFuncArg, iKdsFunctionCalulate);
             //不需要重新取数
-            if (lstFuncToBatch == null || lstFuncToBatch.Count == 0) return dctResultDatas;
+            if (lstFuncToBatch == null || lstFuncToBatch.Count == 0)
+            {
+                ClearCacheFieldValue();
+                return dctResultDatas;
+            }
             //智能分析
             var dctFuncArgs = IntelligentAnalyse(lstFuncToBatch, dctFuncArg, iKdsFunctionCalulate);
             //智能计算
@@ -312,7 +319,10 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
         private void ClearCacheFieldValue()
         {
             _ctx = null;
+            _kdsCtx = null;
+            _kdsCalCtx = null;
             _ekdReport = null;
+            _reportProperty = null;
         }
         #endregion
     }
