@@ -38,7 +38,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
         /// <summary>
         /// 返回函数执行错误提示
         /// </summary>
-        public IList<string> ErrorMsgList => new List<string>();
+        public IList<string> ErrorMsgList { get; } = new List<string>();
 
         /// <summary>
         /// 是否存在错误
