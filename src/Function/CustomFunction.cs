@@ -608,8 +608,8 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
         }
         /// <summary>
         /// Text that parses as an invariant-culture decimal is written bare, so "1,5" is not
-        /// numeric and "1e3" becomes 1000. Anything else is written as a quoted string with its
-        /// single quotes doubled.
+        /// numeric and "1e3" becomes 1000. Anything else is written as a quoted string; its
+        /// single quotes were already doubled with the parameter's value.
         /// </summary>
         private static string ToNumericLiteral(string value)
         {
@@ -618,7 +618,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
             {
                 return number.ToString(CultureInfo.InvariantCulture);
             }
-            return "'" + value.Replace("'", "''") + "'";
+            return "'" + value + "'";
         }
 
         /// <summary>

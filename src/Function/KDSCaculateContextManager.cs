@@ -129,7 +129,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
             string sSlotName = sSlotKey;
 
             // GetNamedDataSlot allocates the slot when it is missing, so the branch below does not
-            // run after this call and the slot is not freed.
+            // run after this call and the slot is not freed; the current thread's value is cleared.
             var slot = System.Threading.Thread.GetNamedDataSlot(sSlotName);
             if (slot == null)
             {
@@ -137,6 +137,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
                 slot = System.Threading.Thread.GetNamedDataSlot(sSlotName);
                 System.Threading.Thread.FreeNamedDataSlot(sSlotKey);
             }
+            System.Threading.Thread.SetData(slot, null);
 
         }
         #endregion
