@@ -53,11 +53,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
             Dictionary<Tuple<string, string>, List<Tuple<string, string>>> rtn = new Dictionary<Tuple<string, string>, List<Tuple<string, string>>>();
 
             //核算项目多选范围（编码）
-            string cacheKey = GetCacheKey(ctx, $@"{String.Join("|", flexItems)}", "GetFlexToDetailNumberName");
-            // Results are cached in CallContext for the logical call, keyed only by the joined
-            // flex item strings. strFetchType, the memory DB setting and the report property are
-            // not part of the key, so a second call in the same flow with another fetch type
-            // returns the first result unchanged.
+            string cacheKey = GetCacheKey(ctx, $@"{strFetchType}|{String.Join("|", flexItems)}", "GetFlexToDetailNumberName");
+            // Results are cached in CallContext for the logical call, keyed by the fetch type and
+            // the joined flex item strings, as the memory DB query below depends on both. The
+            // memory DB setting and the report property are not part of the key.
             object rqOrder = CallContext.GetData(cacheKey);
             if (rqOrder != null)
             {
@@ -155,7 +154,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                         {
                             // "ALL", an empty code or a bare ":" means every item, so the filter
                             // is only "number is not blank". Any ranges collected before it are
-                            // still kept and ANDed with it, and codes after it are ignored.
+                            // still kept and ORed with it, and codes after it are ignored.
                             if (item.Equals("ALL") || item.Equals("") || item.Trim().Equals(":"))
                             {
                                 //包括所有下级
@@ -192,17 +191,18 @@ namespace Kingdee.BOS.App.KDSCaculateService
                                 {
                                     if (!string.IsNullOrWhiteSpace(fromNumber))
                                     {
-                                        // The "1" and "2" infixes keep range parameter names apart
-                                        // from the equality name. For example, with pindex 0 the
-                                        // names are @FNumber10 and @FNumber20 against @FNumber0.
+                                        // The "1_" and "2_" infixes keep range parameter names apart
+                                        // from the equality names. For example, with pindex 0 the
+                                        // names are @FNumber1_0 and @FNumber2_0 against @FNumber0,
+                                        // and @FNumber10 stays the equality name of pindex 10.
                                         // pindex only moves for codes that added a filter.
-                                        var pname1 = $"@{fNUMBERFIELDNAME}1{pindex}";
+                                        var pname1 = $"@{fNUMBERFIELDNAME}1_{pindex}";
                                         strFilter = $"{fNUMBERFIELDNAME}>={pname1}";
                                         parameters.Add(new SqlParam(pname1, KDDbType.AnsiString, fromNumber));
                                     }
                                     if (!string.IsNullOrWhiteSpace(toNumber))
                                     {
-                                        var pname2 = $"@{fNUMBERFIELDNAME}2{pindex}";
+                                        var pname2 = $"@{fNUMBERFIELDNAME}2_{pindex}";
                                         // The AND is added only when a lower bound was already
                                         // written. With just "to", the text is " number<=@x".
                                         strFilter += $@" {(strFilter.Length > 0 ? "AND" : "")} {fNUMBERFIELDNAME}<={pname2}";
@@ -297,10 +297,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
                                 enumQuery.AppendFormat(@" and bal.FDetailID=dv.FID");
                             }
                         }
-                        // Code filters are joined with AND. With several ranges, an item must fall
-                        // in every range. If no code produced a filter, the where clause is empty
-                        // and the SQL is invalid.
-                        enumQuery.AppendFormat(@" where ({0})", string.Join(" and ", strings));
+                        // Code filters are joined with OR. With several codes or ranges, an item
+                        // must fall in one of them. If no code produced a filter, the where clause
+                        // is empty and the SQL is invalid.
+                        enumQuery.AppendFormat(@" where ({0})", string.Join(" or ", strings));
                         LoggerWithContext.Info(ctx, "KDS", enumQuery.ToString());
                         List<Tuple<string, string>> rtnList = new List<Tuple<string, string>>();
                         using (var reader = DBUtils.ExecuteReader(ctx, enumQuery.ToString(), parameters))
@@ -642,12 +642,14 @@ namespace Kingdee.BOS.App.KDSCaculateService
             long fTableId = 0;
             if (!string.IsNullOrWhiteSpace(acctBookNumber))
             {
-                // This throws if the number matches no book, because Rows[0] is read. A blank
-                // number instead gives (0,0,0).
+                // A number that matches no book, like a blank number, gives (0,0,0).
                 var dt = GetInfoWithQueryService(ctx, "BD_AccountBook", $"FBOOKID,FAccountOrgID,FACCTTABLEID", $@"FNUMBER='{acctBookNumber.Replace("'", "''")}'", "");
-                fBookId = Convert.ToInt64(dt.Rows[0]["FBOOKID"]);
-                fOrgId = Convert.ToInt64(dt.Rows[0]["FAccountOrgID"]);
-                fTableId = Convert.ToInt64(dt.Rows[0]["FACCTTABLEID"]);
+                if (dt.Rows.Count > 0)
+                {
+                    fBookId = Convert.ToInt64(dt.Rows[0]["FBOOKID"]);
+                    fOrgId = Convert.ToInt64(dt.Rows[0]["FAccountOrgID"]);
+                    fTableId = Convert.ToInt64(dt.Rows[0]["FACCTTABLEID"]);
+                }
             }
             var tuple = new Tuple<long, long, long>(fBookId, fOrgId, fTableId);
             CallContext.SetData(cacheKey, tuple);

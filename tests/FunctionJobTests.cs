@@ -487,6 +487,48 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             });
         }
 
+        /// <summary>
+        /// The customers of the Acct calls that a ReAcct of account 1122 over the given CUST codes
+        /// and fetch type expands into, in order.
+        /// </summary>
+        private static IEnumerable<string> ReAcctCustomers(TestDatabase db, string codes, string fetchType)
+        {
+            string dims = string.Join("|", codes.Split(',').Select(c => "[CUST~+~ ~+~" + c + "]"));
+            var reAcct = new Expression("ReAcct(\"[1122]|" + dims + "\",\"\",\"" + fetchType + "\",0)").ListFunctions[0];
+            return KDSCalSvcCommonFunction.AnalyseReAcctFormula(db.Context, reAcct).Item2.Select(f => f.Split(new[] { "~+~" }, StringSplitOptions.None)[2].Split(']')[0]).OrderBy(c => c);
+        }
+
+        [Fact]
+        public void AnalyseReAcctFormulaMultiSelect()
+        {
+            TestDatabase.Run(db =>
+            {
+                FlexItems(db);
+                // Codes of one dimension are alternatives, also past ten of them behind a range.
+                Assert.Equal(new[] { "C001", "C003", "FlexNumber_IsWLR" }, ReAcctCustomers(db, "C001:C001,C003:C003", "Y"));
+                string unknown = string.Join(",", Enumerable.Range(1, 9).Select(i => "X0" + i + ":X0" + i));
+                Assert.Equal(new[] { "C001", "C002", "C003", "FlexNumber_IsWLR" }, ReAcctCustomers(db, "C001:C002," + unknown + ",C003:C003", "Y"));
+            });
+        }
+
+        [Fact]
+        public void AnalyseReAcctFormulaFetchTypes()
+        {
+            TestDatabase.Run(db =>
+            {
+                FlexItems(db);
+                UseMemoryDB(db);
+                // The report's default book, in period 2024/6; C001 has a balance in period 1, C002 in period 3.
+                db.Execute("INSERT INTO T_BD_ACCOUNTBOOK (FBOOKID, FNUMBER, FNAME, FBOOKTYPE, FACCTSYSTEMID, FACCOUNTORGID, FCURRENTYEAR, FCURRENTPERIOD, FDOCUMENTSTATUS, FFORBIDSTATUS) VALUES (1, 'B01', 'Book', '1', 1, 1, 2024, 6, 'C', 'A')");
+                db.Execute("INSERT INTO T_BD_FLEXITEMDETAIL (FID, FFLEX4) VALUES (11, 1), (12, 2)");
+                db.Execute("INSERT INTO T_GL_BALANCE VALUES (1, 2024, 1, 202401, 11), (1, 2024, 3, 202403, 12)");
+                KdsCalcCacheMananger.SetNamedSlotData("ReportProperty", Property());
+                // The year's opening takes the items of period 1, the end of period 3 those of period 3.
+                Assert.Equal(new[] { "C001", "FlexNumber_IsWLR" }, ReAcctCustomers(db, "ALL", "C"));
+                Assert.Equal(new[] { "C002", "FlexNumber_IsWLR" }, ReAcctCustomers(db, "ALL", "Y"));
+            });
+        }
+
         [Fact]
         public void AnalyseReAcctFormulaWithControlDimension()
         {
