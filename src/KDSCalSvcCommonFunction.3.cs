@@ -212,7 +212,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 // The number is embedded in the OQL filter text, so single quotes are doubled to
                 // keep the literal intact.
                 DynamicObject[] valueObject = viewService.LoadFromCache(ctx, valueSource, SelectorItemInfo.CreateItems(pkName), OQLFilter.CreateHeadEntityFilter($"{numberFName} = '{baseDataNumber?.Replace("'", "''")}'"));
-                returnValue = valueObject[0]["Id"];
+                if (valueObject.Length > 0)
+                {
+                    returnValue = valueObject[0]["Id"];
+                }
             }
             else if (valueType == "1")  //1 自定义
             {
@@ -517,8 +520,13 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 string minValue = multiNumber.Split(':').Min();
                 string maxValue = multiNumber.Split(':').Max();
                 // An empty side leaves that bound open, for example ":200" yields only
-                // FNumber<='200'. Because the empty string is the smallest value, it always
-                // becomes minValue here and is skipped.
+                // FNumber<='200' and "100:" only FNumber>='100'. The empty string is the smallest
+                // value, so with an empty upper side the given number moves to minValue.
+                if (string.IsNullOrWhiteSpace(multiNumber.Split(':').Last()))
+                {
+                    minValue = maxValue;
+                    maxValue = string.Empty;
+                }
                 if (!string.IsNullOrWhiteSpace(minValue))
                 {
                     bTmp.AppendFormat("{0}>='{1}'", numberFieldKey, minValue.Replace("'", "''"));

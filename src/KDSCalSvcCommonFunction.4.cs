@@ -146,9 +146,12 @@ namespace Kingdee.BOS.App.KDSCaculateService
             {
                 while (reader.Read())
                 {
-                    // The left join can give a null FSUBORGID, and long.Parse throws on the empty
-                    // string that null produces.
-                    lstOrgs.Add(long.Parse(reader["FSUBORGID"].ToString()));
+                    // The left join gives a null FSUBORGID for an entry without detail rows; it adds
+                    // no organisation.
+                    if (reader["FSUBORGID"] != DBNull.Value)
+                    {
+                        lstOrgs.Add(long.Parse(reader["FSUBORGID"].ToString()));
+                    }
                 }
             }
             return lstOrgs;
@@ -156,7 +159,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
 
         /// <summary>
         /// An unknown book gives (0, 0), and that pair is cached like a real one. The numeric
-        /// overload below uses the same method tag but keys on the id.
+        /// overload below keys on the id under a tag of its own.
         /// </summary>
         public static Tuple<int, int> GetCurrentYearAndPeriod(Context ctx, string bookNumber)
         {
@@ -191,7 +194,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
 
         public static Tuple<int, int> GetCurrentYearAndPeriod(Context ctx, long acctBookId)
         {
-            string cachekey = GetCacheKey(ctx, acctBookId, "GetCurrentYearAndPeriod");
+            string cachekey = GetCacheKey(ctx, acctBookId, "GetCurrentYearAndPeriodById");
             object cache = CallContext.GetData(cachekey);
             if (cache != null)
             {

@@ -557,9 +557,9 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 new SqlParam("@FPERIOD", KDDbType.Int32, period)
             };
             // The fallback when no calendar row matches is the last day of calendar month
-            // 'period'. For example, year 2024 and period 2 give 2024-02-29. A period outside 1 to
-            // 12 makes this constructor throw even when a calendar row exists.
-            DateTime dtSDefault = new DateTime(year, period, 1).AddMonths(1).AddDays(-1);
+            // 'period'. For example, year 2024 and period 2 give 2024-02-29; an adjustment period
+            // past 12 gives the year's last day.
+            DateTime dtSDefault = new DateTime(year, Math.Min(period, 12), 1).AddMonths(1).AddDays(-1);
             DateTime dtEndDate = DBUtils.ExecuteScalar<DateTime>(ctx, strSql, dtSDefault, paramList.ToArray());
 
             CallContext.SetData(cacheKey, dtEndDate);
