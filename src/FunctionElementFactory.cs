@@ -279,8 +279,8 @@ namespace Kingdee.BOS.App.KDSCaculateService
             {
                 return ret;
             }
-            // The left join keeps entries that lack text in the user's language, but then column 0
-            // is DBNull, and GetString on it throws.
+            // The left join keeps entries that lack text in the user's language; their caption is
+            // then empty.
             var selectSql = @" SELECT b.FDataValue,a.FEntryId,a.FSeq,a.FNumber 
             FROM T_BAS_AssistantDataEntry a
             LEFT JOIN T_BAS_AssistantDataEntry_L b 
@@ -300,7 +300,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 while (reader.Read())
                 {
                     enumItem = new EnumItem();
-                    enumItem.Caption = new LocaleValue(reader.GetString(0));
+                    enumItem.Caption = new LocaleValue(reader.IsDBNull(0) ? "" : reader.GetString(0));
                     enumItem.EnumId = reader.GetString(1);
                     enumItem.Seq = reader.GetInt32(2);
                     enumItem.Value = reader.GetString(3);

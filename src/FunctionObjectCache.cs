@@ -194,8 +194,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
         public void DeleteFunctionObject(Context ctx, string functionName)
         {
             FunctionObject funcObject = GetFunctionObjectInstance(ctx);
-            // Only the cached maps are cleared here. The element cache inside FunctionObject keeps
-            // its entry for this name.
+            // The cached maps and the element cache inside FunctionObject drop this name.
             funcObject.DeleteFunctionObject(functionName);
             KDSFunctionFactory.Instance(ctx).ResetFactory(ctx);
         }
@@ -206,20 +205,23 @@ namespace Kingdee.BOS.App.KDSCaculateService
         /// <returns></returns>
         public void RefreshFunctionObjectCache(Context ctx)
         {
-            // Unlike GetFunctionObjectInstance, this path takes no lock. If the area is new, it
+            // This path takes the same lock as GetFunctionObjectInstance. If the area is new, it
             // builds the FunctionObject and adds it directly.
             string key = ctx.GetAreaCacheKey();
             FunctionObject funcObject;
-            if (_functionObjects.TryGetValue(key, out funcObject))
+            lock (_lockObj)
             {
-                funcObject.RefreshFunctionObjectCache(ctx);
-            }
-            else
-            {
-                // A fresh FunctionObject already loads everything in its constructor, so no
-                // separate refresh call is needed.
-                funcObject = new FunctionObject(ctx);
-                _functionObjects.Add(key, funcObject);
+                if (_functionObjects.TryGetValue(key, out funcObject))
+                {
+                    funcObject.RefreshFunctionObjectCache(ctx);
+                }
+                else
+                {
+                    // A fresh FunctionObject already loads everything in its constructor, so no
+                    // separate refresh call is needed.
+                    funcObject = new FunctionObject(ctx);
+                    _functionObjects.Add(key, funcObject);
+                }
             }
 
             // The factory is reset in both branches so that it drops anything built from the old
@@ -250,6 +252,11 @@ namespace Kingdee.BOS.App.KDSCaculateService
         /// 自定义函数元素
         /// </summary>
         private Dictionary<string, FunctionElement> _functionElements;
+
+        /// <summary>
+        /// Guards the writes to _functionElements by threads of the same area.
+        /// </summary>
+        private object _lockObj = new object();
 
         /// <summary>
         /// 自定义函数实现类
@@ -360,6 +367,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                             ParameterType = Convert.ToInt32(paramId["ParameterType"]),
                             IsParamMust = Convert.ToBoolean(paramObj["IsParamMust"])
                         };
+                        AddParamRula(ctx, paramId, param);
 
                         paramList.Add(param);
                     }
@@ -523,13 +531,16 @@ namespace Kingdee.BOS.App.KDSCaculateService
             FunctionElementFactory factory = new FunctionElementFactory();
             element = factory.GetFunctionElement(ctx, functionName, initParameterValue);
 
-            if (this._functionElements.ContainsKey(functionName))
+            lock (_lockObj)
             {
-                this._functionElements[functionName] = element;
-            }
-            else
-            {
-                this._functionElements.Add(functionName, element);
+                if (this._functionElements.ContainsKey(functionName))
+                {
+                    this._functionElements[functionName] = element;
+                }
+                else
+                {
+                    this._functionElements.Add(functionName, element);
+                }
             }
 
             return element;
@@ -684,6 +695,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             this._functionClasses.Remove(functionName);
             _functionDataServiceClasses.Remove(functionName);
             _functionDatas.Remove(functionName);
+            _functionElements.Remove(functionName);
         }
 
         /// <summary>

@@ -149,6 +149,9 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 string filter = service.GetBuilderFilter(db.Context, new StringBuilder("FAMOUNT > 0"), "{\"OrgId\":1,\"AcctSystemId\":1}", new[] { "" }, "SALESUM", out formId);
                 Assert.Equal("FAMOUNT > 0 AND (FOrgId = '1')", filter);
                 Assert.Equal("TEST_Sales", formId);
+                // Without a report property the context's organisation is taken.
+                filter = service.GetBuilderFilter(db.Context, new StringBuilder("FAMOUNT > 0"), null, new[] { "" }, "SALESUM", out formId);
+                Assert.Equal("FAMOUNT > 0 AND (FOrgId = '1')", filter);
             });
         }
 
@@ -200,13 +203,35 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 // An updated definition is used at once.
                 DynamicObject row = ServiceFactory.GetViewService(db.Context).Load(db.Context, "CR_CustomFunction", null, Kingdee.BOS.Core.Metadata.OQLFilter.CreateHeadEntityFilter("FID=100"))[0];
                 row["SQLWhere"] = "t1.FAMOUNT > 6";
+                var rule = new DynamicObject();
+                rule["RulaDesc"] = "One letter";
+                rule["RulaValidator"] = "^[A-Z]$";
+                ((DynamicObject)((DynamicObjectCollection)row["ParameterEntry"])[0]["ParameterId"])["ParameterRula"] = new DynamicObjectCollection { rule };
                 CommonHelper.UpdateFunctionObject(db.Context, row);
                 Assert.Equal(10m, Convert.ToDecimal(service.CalculateFunctionExpression(db.Context, "SALESUM(\"A\")")));
+                Assert.Equal("^[A-Z]$", FunctionObjectCache.Instance.GetFunctionDatas(db.Context)["SALESUM"].ParameterList[0].ValidatorList.Single().Validator);
                 // A deleted one is gone.
                 CommonHelper.DeleteFunctionObject(db.Context, "SALECOUNT");
                 Assert.Null(FunctionObjectCache.Instance.GetFunctionObject(db.Context, "SALECOUNT"));
+                Assert.Null(FunctionObjectCache.Instance.GetFunctionElement(db.Context, "SALECOUNT", false));
                 Assert.Null(KDSFunctionFactory.Instance(db.Context).GetFunction("SALECOUNT"));
                 Assert.NotNull(KDSFunctionFactory.Instance(db.Context).GetFunction("SALESUM"));
+            });
+        }
+
+        [Fact]
+        public void FunctionElementLinkedDataOptions()
+        {
+            TestDatabase.Run(db =>
+            {
+                Sales(db);
+                // The parameter offers the entries of a linked-data category; one has no caption
+                // in the user's language.
+                db.Execute("UPDATE T_CR_FUNCTIONPARAMETER SET FPARAMETERTYPE=2, FOBJECTKEY='CAT1' WHERE FID=1001");
+                db.Execute("INSERT INTO T_BAS_ASSISTANTDATAENTRY VALUES ('E1', 'CAT1', '01', 1), ('E2', 'CAT1', '02', 2)");
+                db.Execute("INSERT INTO T_BAS_ASSISTANTDATAENTRY_L VALUES ('E1', 2052, 'North')");
+                var items = FunctionObjectCache.Instance.GetFunctionElement(db.Context, "SALESUM", false).Params["Number"].Parameter.EnumItems;
+                Assert.Equal(new[] { "North|01", "|02" }, items.Select(i => i.Caption + "|" + i.Value));
             });
         }
 
