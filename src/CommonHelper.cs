@@ -853,8 +853,8 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 }
 
                 // The From and To numbers are looked up in one query and joined with a comma, so
-                // they are resolved together.
-                if (numbers.Count > 0)
+                // they are resolved together; without a property row there is no source to read.
+                if (numbers.Count > 0 && rowFlexItemInfoList.FirstOrDefault() != null)
                 {
                     // 判断多选资料是基础资料还是辅助资料
                     int valueType = Convert.ToInt32((rowFlexItemInfoList.FirstOrDefault()).Field<string>("FVALUETYPE"));

@@ -194,8 +194,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
 
         /// <summary>
         /// Evaluates a parsed expression. Missing report data is built from the calculation
-        /// context, and any exception during evaluation yields 0 instead of propagating, so a
-        /// failed formula cannot be told apart from a true zero.
+        /// context, and an exception during evaluation reaches the caller.
         /// </summary>
         public Object CalculateExpression(CalculateAppContext ctx, BaseExpression expression,
             CREKDReport ekdReport = null,
@@ -271,7 +270,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             }
             catch (Exception)
             {
-                return 0;
+                throw;
             }
             return expression.ExpressionResult;
             #endregion 表达式计算处理
@@ -406,8 +405,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
         #region kds重算
         /// <summary>
         /// Recalculates all sheets and stamps the server time. Failures are logged with stack trace
-        /// and rethrown; "throw ex" resets the stack trace seen by callers, so the logged one is
-        /// the accurate one.
+        /// and rethrown with it.
         /// </summary>
         public EKDReport RecalculateReport(Context ctx, KDSContext kdsContext, EKDReport report)
         {
@@ -428,7 +426,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
 
                 Log log = new Log();
                 log.WriteLog(ctx, logObject);
-                throw ex;
+                throw;
             }
 
 
@@ -452,7 +450,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 logObject.OperateName = "RecalculateReport";
                 logObject.Description = String.Format("StackTrace:{0}||Message:{1}", ex.StackTrace, ex.Message);
                 log.WriteLog(ctx, logObject);
-                throw ex;
+                throw;
             }
             return result;
         }

@@ -185,7 +185,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 // so that the text matches the unquoted call, for example "A(\"x\",1)" becomes
                 // "A(x,1)" before it is replaced.
                 strExpression = strExpression.Replace("\"", "").Replace(
-                    string.Format("{0}({1})", element.Name, string.Join(",", JoinExprssionToList(element))), runValue);
+                    string.Format("{0}({1})", element.Name, string.Join(",", JoinExprssionToList(element, true))), runValue);
             }
 
             // 如果在 parse过程中抛错
@@ -226,14 +226,13 @@ namespace Kingdee.BOS.App.KDSCaculateService
 
             if (ifDataService.ReportProperty == null)
             {
-                ReportProperty reportProperty = null;
+                ReportProperty reportProperty = new ReportProperty();
                 if (obj != null)
                 {
                     reportProperty = KDObjectConverter.DeserializeObject<ReportProperty>(obj.ToString());
                 }
 
-                // reportProperty is still null when obj is null, so a caller must pass obj
-                // whenever the service has no ReportProperty.
+                // Without obj the property starts empty and takes the defaults below.
                 if (reportProperty.OrgId == 0)
                 {
                     reportProperty.OrgId = ctx.CurrentOrganizationInfo.ID;
@@ -378,8 +377,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             {
                 if (dctDetailFuncValue.ContainsKey(strDetail))
                 {
-                    // The replacements change only the local string, and the tree already parsed
-                    // from the input is what gets evaluated.
+                    // The replacements change the local string, which is parsed again below.
                     strExpression = strExpression.Replace(strDetail, dctDetailFuncValue[strDetail].ToString());
                 }
                 else
@@ -387,6 +385,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                     strExpression = strExpression.Replace(strDetail, "0");
                 }
             }
+            tempEx = new Expression(strExpression);
             return tempEx.Evaluate();
         }
 

@@ -199,7 +199,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 Assert.Equal("S2", Calc(db, "RptPage(RptInfo(\"RP\"))", report));
                 Assert.Equal(202402m, Calc(db, "RptInfo(\"RY\")*100+RptInfo(\"RP\")", report));
                 Assert.Equal(true, Calc(db, "RptInfo(\"RY\")>2000", report));
-                Assert.Equal(0, Calc(db, "NoSuchFunction(1)", report));
+                Assert.Throws<KDException>(() => Calc(db, "NoSuchFunction(1)", report));
                 Assert.Equal("Balance", service.CalculateExpression(AppContext(db), new Expression("RptInfo(\"RN\")").ParsedExpression, report));
             });
         }
@@ -433,6 +433,24 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 report.GetEKDReportFormulaDefaultParams().EndPeriod = -2;
                 Assert.Equal("4", Calc(db, "RptInfo(\"SP\")", report));
                 Assert.Equal("3", Calc(db, "RptInfo(\"EP\")", report));
+            });
+        }
+
+        [Fact]
+        public void RptInfoDimensionsWithoutPropertyRow()
+        {
+            TestDatabase.Run(db =>
+            {
+                TestData.Basics(db);
+                db.Execute("INSERT INTO t_bd_flexitemproperty (FID, FVALUETYPE, FVALUESOURCE) VALUES (1, '0', 'ORG_Organizations'), (2, '2', 'PRJ')");
+                db.Execute("INSERT INTO t_bd_flexitemproperty_L (FID, FLOCALEID, FNAME) VALUES (1, 2052, 'Org'), (2, 2052, 'Project')");
+                CREKDReport report = CrReport(TestData.Sheet("S1"));
+                // A typed-in dimension has no property row to read names from, so it adds an empty
+                // entry.
+                var dimensions = report.GetEKDReportFormulaDefaultParams().FlexItemParamList;
+                dimensions.Add(new Kingdee.BOS.KDSReportEntity.BusinessClass.FlexItemParam { FlexItemName = "PRJ", FlexItemNumberFrom = "P1" });
+                dimensions.Add(new Kingdee.BOS.KDSReportEntity.BusinessClass.FlexItemParam { FlexItemName = "ORG_Organizations", FlexItemNumberFrom = "ORG01", FlexItemNumberTo = "ORG01" });
+                Assert.Equal(",Org:Head office-Head office", Calc(db, "RptInfo(\"FI\")", report));
             });
         }
 
