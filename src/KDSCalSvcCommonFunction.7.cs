@@ -297,10 +297,9 @@ namespace Kingdee.BOS.App.KDSCaculateService
                     {
                         if (reCostDepMap.Item1 == id)
                         {
-                            // Add throws if the same department id is already a key, for example
-                            // when two cost centers map to one department or a department row
-                            // already added it.
-                            deptIdNumber.Add(reCostDepMap.Item2, index);
+                            // A department already keyed, by another cost center or a department
+                            // row, takes the later number.
+                            deptIdNumber[reCostDepMap.Item2] = index;
 
                         }
                     }

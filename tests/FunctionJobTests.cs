@@ -348,11 +348,13 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
         {
             TestDatabase.Run(db =>
             {
-                // Profit centres PC01 (department 10), PC02 (no cost centre or department), PC03
-                // (department 12); sales by department, read within the permitted departments.
+                // Profit centres PC01 (department 10, and cost centre 20 of department 10), PC02 (no
+                // cost centre or department), PC03 (department 12); sales by department, read
+                // within the permitted departments.
                 db.Execute("INSERT INTO T_BD_PROFITSYSTEM VALUES (1, 1)");
                 db.Execute("INSERT INTO T_BD_PROFITCENTER (FPROFITCENTERID, FNUMBER, FNAME, FPROFITSYSTEMID, FORGID, FPARENTPROFITCENTERID, FFORBIDSTATUS) VALUES (1, 'PC01', 'One', 1, 1, 0, 'A'), (2, 'PC02', 'Two', 1, 1, 0, 'A'), (3, 'PC03', 'Three', 1, 1, 0, 'A')");
-                db.Execute("INSERT INTO T_BD_PROFITCBCENTER VALUES (1, 1, 10, 'BD_Department'), (2, 1, NULL, NULL), (3, 1, 12, 'BD_Department')");
+                db.Execute("INSERT INTO T_BD_PROFITCBCENTER VALUES (1, 1, 10, 'BD_Department'), (1, 1, 20, 'CB_COSTCENTER'), (2, 1, NULL, NULL), (3, 1, 12, 'BD_Department')");
+                db.Execute("INSERT INTO T_CB_COSTCENTER VALUES (20, 10)");
                 db.Execute("INSERT INTO T_BD_DEPARTMENT VALUES (10, 10), (11, 11), (12, 12)");
                 db.Execute("CREATE TABLE T_TEST_DEPTSALES (FDEPTID INTEGER, FAMOUNT REAL)");
                 db.Execute("INSERT INTO T_TEST_DEPTSALES VALUES (10, 5), (11, 7), (12, 100)");
