@@ -104,9 +104,14 @@ namespace Kingdee.BOS.App.KDSCaculateService
             foreach (var item in arrayDimeInfosInAcctNumber)
             {
                 // 从 abc["1234|1111|affect"] 得到 abc["1234"]
-                string strAcctAbbrNumber = item.Split(new string[] { "]|[" }, StringSplitOptions.RemoveEmptyEntries)[0] + "]";
+                string strAcctAbbrNumber = item.Split(new string[] { "]|[" }, StringSplitOptions.RemoveEmptyEntries)[0].TrimEnd(']') + "]";
                 // 从 abc["1234|1111|affect"] 得到 1111|affect
                 string strOriDimeInfo = item.Replace(strAcctAbbrNumber, "");
+                // An account without dimensions has no text to remove.
+                if (string.IsNullOrEmpty(strOriDimeInfo))
+                {
+                    continue;
+                }
 
                 // Removing the dimension text leaves only bracketed account tokens such as
                 // "[1001]", so the regex below can find them and each can be replaced with a
@@ -499,7 +504,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             foreach (var item in arrayDimeInfosInAcctNumber)
             {
                 // 从 abc["1234|1111|affect"] 得到 abc["1234"]
-                string strAcctAbbrNumber = item.Split(new string[] { "]|[" }, StringSplitOptions.RemoveEmptyEntries)[0] + "]";
+                string strAcctAbbrNumber = item.Split(new string[] { "]|[" }, StringSplitOptions.RemoveEmptyEntries)[0].TrimEnd(']') + "]";
                 // 从 abc["1234|1111|affect"] 得到 1111|affect
                 string strOriDimeInfo = item.Replace(strAcctAbbrNumber, "").Trim(new char[] { '|' });
                 List<string> lstDimInfos = new List<string>();
@@ -534,7 +539,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             foreach (var item in arrayDimeInfosInAcctNumber)
             {
                 // 从 abc["1234|1111|affect"] 得到 abc["1234"]
-                string strAcctAbbrNumber = item.Split(new string[] { "]|[" }, StringSplitOptions.RemoveEmptyEntries)[0] + "]";
+                string strAcctAbbrNumber = item.Split(new string[] { "]|[" }, StringSplitOptions.RemoveEmptyEntries)[0].TrimEnd(']') + "]";
                 // 从 abc["1234|1111|affect"] 得到 1111|affect
                 string strOriDimeInfo = item.Replace(strAcctAbbrNumber, "").Trim(new char[] { '|' });
                 result[strAcctAbbrNumber] = strOriDimeInfo;

@@ -476,6 +476,8 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 Func<string, string, string> acct = (a, c) => "Acct(\"\",\"" + a + c + "\",\"Y\",\"\",0,0,0)";
                 Assert.Equal(combinations.SelectMany(c => new[] { acct("1122", c), acct("2203", c) }).OrderBy(f => f), result.Item2.OrderBy(f => f));
                 Assert.Equal(new[] { string.Join("+", combinations.Select(c => "Max(" + acct("1122", c) + "-" + acct("2203", c) + ",0)")) }, result.Item1);
+                // An account without dimensions takes each combination of the first account's.
+                Assert.Equal(result.Item1, KDSCalSvcCommonFunction.AnalyseReAcctFormula(db.Context, "ReAcct(\"[1122]|" + dims + "-[2203]\",\"\",\"Y\",0)").Item1);
                 // The recalculation files the expanded calls under Acct, next to the Acct calls it had.
                 var other = new Expression("Acct(\"\",\"1001\",\"Y\",\"\",0,0,0)").ListFunctions[0];
                 var categories = new Dictionary<string, List<FunctionExpression>>(StringComparer.OrdinalIgnoreCase)
