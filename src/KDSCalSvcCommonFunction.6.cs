@@ -285,8 +285,8 @@ namespace Kingdee.BOS.App.KDSCaculateService
 
             // When isFlexFullMatch is false the WHERE has no dimension terms. The " And " on the
             // next step is then left out so that the priority exists-clauses follow "where"
-            // directly. If both lists are empty, the statement ends in a bare "where".
-            strSql.AppendFormat("select t0.FID as FAcctDetailId from t_bd_flexitemdetailv t0  where {0} ", isFlexFullMatch ? string.Join(" And ", whereListDim) : "");
+            // directly. If both lists are empty, the WHERE is "1 = 1" and takes every detail.
+            strSql.AppendFormat("select t0.FID as FAcctDetailId from t_bd_flexitemdetailv t0  where {0} ", isFlexFullMatch && whereListDim.Count > 0 ? string.Join(" And ", whereListDim) : whereListPrio.Count > 0 ? "" : " 1 = 1 ");
             if (whereListPrio.Count > 0)
             {
                 strSql.AppendFormat(" {0}  {1} ", (isFlexFullMatch && whereListDim.Count > 0) ? " And " : "", string.Join(" And ", whereListPrio));

@@ -492,6 +492,20 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
         }
 
         [Fact]
+        public void GetFlexDetailIdFilter()
+        {
+            TestDatabase.Run(db =>
+            {
+                FlexItems(db);
+                // Details 1 (customer C001), 2 (C001 and department D01), 3 (no dimension).
+                db.Execute("INSERT INTO T_BD_FLEXITEMDETAIL (FID, FFLEX4, FFLEX5) VALUES (1, 1, 0), (2, 1, 1), (3, 0, 0)");
+                Assert.Equal("1,2", KDSCalSvcCommonFunction.GetFlexDetailIdFilter(db.Context, new Dictionary<string, string> { { "CUST", "C001" } }, 1, false));
+                // No dimension and no full match: every detail.
+                Assert.Equal("1,2,3", KDSCalSvcCommonFunction.GetFlexDetailIdFilter(db.Context, new Dictionary<string, string>(), 1, false));
+            });
+        }
+
+        [Fact]
         public void AnalyseReAcctFormulaWithControlDimension()
         {
             TestDatabase.Run(db =>
