@@ -494,11 +494,13 @@ namespace Kingdee.BOS.App.KDSCaculateService
             Type type = Type.GetType(className);
             MethodInfo methodInfo = type.GetMethod("GetVoucherVirPostBalanceTmp");
             object[] objs = new object[5] {ctx, year, period, acctBookId, currencyId};
-            // The returned temporary table name is cached per year, period, book and currency for
-            // the rest of the call.
+            // The returned temporary table name is cached per year, period, book and currency
+            // until the caller drops the table, which frees the entry through the key kept under
+            // the table name.
             var resultTableName =
                 ObjectUtils.GetString(methodInfo.Invoke(null, objs));
             CallContext.SetData(cacheKey, resultTableName);
+            CallContext.SetData(GetCacheKey(ctx, resultTableName, "GetVoucherVirPostBalanceTmp"), cacheKey);
             return resultTableName;
         }
 

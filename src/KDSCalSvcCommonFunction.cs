@@ -445,6 +445,9 @@ namespace Kingdee.BOS.App.KDSCaculateService
                     // Each table is dropped in its own call, so an empty or whitespace name is
                     // skipped instead of being passed to the service.
                     tmpTableService.DropTable(ctx, new HashSet<string> { tmpTable });
+                    // GetVoucherVirPostBalanceTmp no longer hands out the dropped table's name.
+                    object tmpTableCacheKey = System.Runtime.Remoting.Messaging.CallContext.GetData(GetCacheKey(ctx, tmpTable, "GetVoucherVirPostBalanceTmp"));
+                    System.Runtime.Remoting.Messaging.CallContext.FreeNamedDataSlot(Convert.ToString(tmpTableCacheKey));
                 }
             }
 

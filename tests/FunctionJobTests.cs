@@ -492,6 +492,29 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
         }
 
         [Fact]
+        public void AnalyseReAcctFormulaWithUnpostedVouchers()
+        {
+            TestDatabase.Run(db =>
+            {
+                FlexItems(db);
+                UseMemoryDB(db);
+                // Book B01 in 2024/3, balances on details 1 (customer C001) and 2 (C001, department
+                // D01); the report includes unposted vouchers, so each expansion makes a balance table.
+                db.Execute("INSERT INTO T_BD_ACCOUNTBOOK (FBOOKID, FNUMBER, FNAME, FACCTSYSTEMID, FACCOUNTORGID, FACCTTABLEID, FCURRENTYEAR, FCURRENTPERIOD, FDOCUMENTSTATUS, FFORBIDSTATUS) VALUES (1, 'B01', 'Book', 1, 1, 1, 2024, 3, 'C', 'A')");
+                db.Execute("INSERT INTO T_BD_FLEXITEMDETAIL (FID, FFLEX4, FFLEX5) VALUES (1, 1, 0), (2, 1, 1)");
+                db.Execute("INSERT INTO T_GL_BALANCE VALUES (1, 2024, 3, 202403, 1), (1, 2024, 3, 202403, 2)");
+                var property = Property();
+                property.AcctParameter.AcctBookNumber = "B01";
+                property.AcctParameter.IncludeUnPostVch = true;
+                KdsCalcCacheMananger.SetNamedSlotData("ReportProperty", property);
+                Func<string, List<string>> expand = f => KDSCalSvcCommonFunction.AnalyseReAcctFormula(db.Context, "ReAcct(\"" + f + "\",\"\",\"Y\",0)").Item2;
+                Assert.Contains("Acct(\"\",\"1122|[CUST~+~ ~+~C001]\",\"Y\",\"\",0,0,0)", expand("[1122]|[CUST~+~ ~+~C001:C002]"));
+                // A second formula in the same call does not join the first one's dropped table.
+                Assert.Contains("Acct(\"\",\"1122|[DEPT~+~ ~+~D01]\",\"Y\",\"\",0,0,0)", expand("[1122]|[DEPT~+~ ~+~ALL]"));
+            });
+        }
+
+        [Fact]
         public void GetFlexDetailIdFilter()
         {
             TestDatabase.Run(db =>
