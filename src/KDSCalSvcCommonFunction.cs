@@ -139,254 +139,48 @@ namespace Kingdee.BOS.App.KDSCaculateService
             List<string> forCacuRealValueSql = new List<string>();
             StringBuilder sqlBuilder = new StringBuilder();
             HashSet<string> shouldDeleteTmpTables = new HashSet<string>();
-            // 如果用户执行了维度控制开关，则维度排序，以明细形式展开
-            if (isControlDimeFormula == false)
+            try
             {
-                // Without the control switch, only the first account's dimension array drives the
-                // Cartesian expansion; a formula with no account dimension group throws here
-                // because First() is called on an empty dictionary.
-                KeyValuePair<string, Tuple<string, string[]>> kv = mapAcctNumberWithCToDimeInfos.First();
-                // ~+~索引组
-                List<List<string>> lstCartesianValues = GetCartesianFlexInfos(ctx, strReAcctFetchType, kv.Value.Item2, shouldDeleteTmpTables);
-                int counter = 0;
-                foreach (List<string> lstCartesian in lstCartesianValues)
+                // 如果用户执行了维度控制开关，则维度排序，以明细形式展开
+                if (isControlDimeFormula == false)
                 {
-                    string strDimeFormula = string.Join("|", lstCartesian);
-                    string strAcctNumber = strReAcctFormula;
-                    foreach (var k in arrayDimeInfosNotInAcctNumber)
-                    {
-                        string strAcctAbbrNumber = k.Trim(new char[] { '[', ']' });
-                        string strAcctNumberToRewriteFormula = string.Format("{0}|{1}", strAcctAbbrNumber, strDimeFormula);
-                        string strRewritedFormula = string.Empty;
-                        // Fetch type is compared after upper-casing, so "c" also takes the branch
-                        // whose last two flags are 1,1.
-                        if (strReAcctFetchType == "C")
-                        {
-                            // ReWriteType[2] 中 1:取会计下级科目数据 2:仅取会计科目本身的数据 0:表示手动录入值仅按会计科目明细累计，或者表示关向分析的拆分账目的科目本身不用取数 
-                            strRewritedFormula = string.Format("Acct(\"\",\"{0}\",\"{1}\",\"\",0,1,1)", strAcctNumberToRewriteFormula, strReAcctFetchType);
-                        }
-                        else
-                        {
-                            strRewritedFormula = string.Format("Acct(\"\",\"{0}\",\"{1}\",\"\",0,0,0)", strAcctNumberToRewriteFormula, strReAcctFetchType);
-                        }
-
-                        forCacuRealValueInfo.Add(strRewritedFormula);
-                        // String.Replace substitutes every occurrence, so a token that is also a
-                        // substring of a longer token is rewritten inside it as well.
-                        strAcctNumber = strAcctNumber.Replace(k, strRewritedFormula);
-                    }
-
-                    #region [转换后公式优化：拆分成若干个子公式进行操作]
-                    // A combination whose every token became Const(0) has no Acct left and adds
-                    // nothing to the sum.
-                    if (strAcctNumber.Contains("Acct"))
-                    {
-                        if (sqlBuilder.Length > 0)
-                        {
-                            sqlBuilder.Append("+");
-                        }
-
-                        if (strReAcctRetType == NetWorthType.Positive)
-                        {
-                            // Max(abc,0)
-                            sqlBuilder.Append($"Max({strAcctNumber},0)");
-                        }
-                        else
-                        {
-                            sqlBuilder.Append($"Min({strAcctNumber},0)");
-                        }
-
-                        // The counter only advances for combinations whose rewritten text still
-                        // contains an Acct call, so combinations that collapse to constants never
-                        // count toward a chunk.
-                        if (counter > 0)
-                        {
-                            if (counter % 100 == 0)
-                            {
-                                forCacuRealValueSql.Add(sqlBuilder.ToString());
-                                // Resetting after every hundredth appended term keeps each
-                                // sub-formula bounded; the check runs after the append, so the
-                                // first chunk holds 101 terms (counter values 0 through 100) and
-                                // later chunks hold 100 each.
-                                sqlBuilder.Clear();
-                            }
-                        }
-                        counter++;
-                    }
-                    #endregion [转换后公式优化：拆分成若干个子公式进行操作]
-                }
-
-                if (sqlBuilder.Length > 0)
-                {
-                    forCacuRealValueSql.Add(sqlBuilder.ToString());
-                    sqlBuilder.Clear();
-                }
-            }
-            else
-            {
-                HashSet<string> hasSet = new HashSet<string>();
-                foreach (var kv in mapExceptShouldCacuAcctInfos)
-                {
-                    // Accounts whose first "~+~" segment was already expanded are skipped, so
-                    // accounts sharing a leading dimension are expanded only once.
-                    string dimeInfoWithMainDimeNumber = kv.Value.Item1.Split(new string[] { "~+~" }, StringSplitOptions.RemoveEmptyEntries)[0];
-                    if (hasSet.Contains(dimeInfoWithMainDimeNumber))
-                    {
-                        continue;
-                    }
-                    hasSet.Add(dimeInfoWithMainDimeNumber);
+                    // Without the control switch, only the first account's dimension array drives the
+                    // Cartesian expansion; a formula with no account dimension group throws here
+                    // because First() is called on an empty dictionary.
+                    KeyValuePair<string, Tuple<string, string[]>> kv = mapAcctNumberWithCToDimeInfos.First();
                     // ~+~索引组
                     List<List<string>> lstCartesianValues = GetCartesianFlexInfos(ctx, strReAcctFetchType, kv.Value.Item2, shouldDeleteTmpTables);
                     int counter = 0;
                     foreach (List<string> lstCartesian in lstCartesianValues)
                     {
-                        // 交叉组合后科目公式
                         string strDimeFormula = string.Join("|", lstCartesian);
-                        // 当前科目公式
                         string strAcctNumber = strReAcctFormula;
-
-                        // Accounts that use the main dimension fetch each matching token with the
-                        // current combination; for other tokens, control-dimension mapped values
-                        // are substituted where they apply.
-                        if (shouldReturnAccts.Contains(kv.Key))
+                        foreach (var k in arrayDimeInfosNotInAcctNumber)
                         {
-                            foreach (var item in arrayDimeInfosNotInAcctNumber)
+                            string strAcctAbbrNumber = k.Trim(new char[] { '[', ']' });
+                            string strAcctNumberToRewriteFormula = string.Format("{0}|{1}", strAcctAbbrNumber, strDimeFormula);
+                            string strRewritedFormula = string.Empty;
+                            // Fetch type is compared after upper-casing, so "c" also takes the branch
+                            // whose last two flags are 1,1.
+                            if (strReAcctFetchType == "C")
                             {
-                                // A token that gets no rewrite stays Const(0), which keeps the
-                                // arithmetic valid while contributing zero.
-                                string strRewritedFormula = "Const(0)";
-                                string strAcctNumberInFormula = item.Trim(new char[] { '[', ']' });
-                                string strAcctNumberInFormali = string.Empty;
-                                // 如果包含取数变量，可以不管返回的公式有无，直接按照当前组合进行反算
-                                if (shouldReturnAccts.Contains(item))
-                                {
-                                    strAcctNumberInFormali = string.Format("{0}|{1}", strAcctNumberInFormula, strDimeFormula);
-                                }
-                                else if (shouldReturnAccts.Contains(item) == false)
-                                {
-                                    // 判断下，主维度控制维度变量下，该维度详细信息在全套包含的账套的详细信息中是否存在，如果不存在，则是全部维度取简化值
-                                    // 提交反算仅考虑，取简化值的情况，不考虑取个别值的情况
-                                    bool shouldRewrite = false;
-                                    StringBuilder controlDimeBuilder = new StringBuilder();
-                                    foreach (var keyInfo in lstCartesian)
-                                    {
-                                        shouldRewrite = false;
-                                        if (controlDimeBuilder.Length > 0)
-                                        {
-                                            controlDimeBuilder.Append("|");
-                                        }
-
-                                        foreach (var cctrlDimInfo in mapControlDimeInfo.Item1)
-                                        {
-                                            // This lookup assumes each token is a key of the
-                                            // account map and throws KeyNotFoundException
-                                            // otherwise.
-                                            if (cctrlDimInfo.Key.Item1 == keyInfo && mapAcctNumberWithCToDimeInfos[item].Item1.Contains(cctrlDimInfo.Key.Item2))
-                                            {
-                                                controlDimeBuilder.Append(cctrlDimInfo.Value);
-                                                shouldRewrite = true;
-                                            }
-                                        }
-
-                                        // A value no mapping matched is kept as it is.
-                                        if (!shouldRewrite)
-                                        {
-                                            controlDimeBuilder.Append(keyInfo);
-                                        }
-                                    }
-
-                                    string strTempExceptDimeInfo = mapAcctNumberWithCToDimeInfos[item].Item1;
-                                    bool isGlobalSimpleValue = true;
-                                    string controlDimeString = controlDimeBuilder.ToString();
-                                    foreach (var value in controlDimeString.Split(new char[] { '|' }))
-                                    {
-                                        if (!string.IsNullOrWhiteSpace(value))
-                                        {
-                                            if (strTempExceptDimeInfo.Contains(value.Split(new string[] { "~+~" }, StringSplitOptions.RemoveEmptyEntries)[0]) == false)
-                                            {
-                                                // 如果不包含，就不许重新组合
-                                                isGlobalSimpleValue = false;
-                                                break;
-                                            }
-                                        }
-                                    }
-
-                                    if (isGlobalSimpleValue) // 如果符合重新组合条件
-                                    {
-                                        strAcctNumberInFormali = string.Format("{0}|{1}", strAcctNumberInFormula, controlDimeBuilder.ToString());
-                                    }
-                                }
-
-
-                                // 如果组合变量信息为空，则返回为0
-                                if (!string.IsNullOrWhiteSpace(strAcctNumberInFormali))
-                                {
-                                    if (strReAcctFetchType == "C")
-                                    {
-                                        // ReWriteType[2] 中 1:取会计下级科目数据 2:仅取会计科目本身的数据 0:表示手动录入值仅按会计科目明细累计，或者表示关向分析的拆分账目的科目本身不用取数 
-                                        strRewritedFormula = string.Format("Acct(\"\",\"{0}\",\"{1}\",\"\",0,1,1)", strAcctNumberInFormali, strReAcctFetchType);
-                                    }
-                                    else
-                                    {
-                                        strRewritedFormula = string.Format("Acct(\"\",\"{0}\",\"{1}\",\"\",0,0,0)", strAcctNumberInFormali, strReAcctFetchType);
-                                    }
-
-                                    forCacuRealValueInfo.Add(strRewritedFormula);
-                                }
-
-                                strAcctNumber = strAcctNumber.Replace(item, strRewritedFormula);
+                                // ReWriteType[2] 中 1:取会计下级科目数据 2:仅取会计科目本身的数据 0:表示手动录入值仅按会计科目明细累计，或者表示关向分析的拆分账目的科目本身不用取数 
+                                strRewritedFormula = string.Format("Acct(\"\",\"{0}\",\"{1}\",\"\",0,1,1)", strAcctNumberToRewriteFormula, strReAcctFetchType);
                             }
-                        }
-                        else
-                        {
-                            foreach (var item in arrayDimeInfosNotInAcctNumber)
+                            else
                             {
-                                string strRewritedFormula = "Const(0)";
-                                if (shouldReturnAccts.Contains(item) == false)
-                                {
-                                    // Skip combinations containing any mapped control-dimension
-                                    // value; for those, the token stays Const(0).
-                                    if (mapControlDimeInfo.Item2.Keys.Any(k => lstCartesian.Contains(k)) == false)
-                                    {
-                                        // 判断下，主维度控制维度变量下，该维度详细信息在全套包含的账套的详细信息中是否存在，如果不存在，则是全部维度取简化值
-                                        string strTempExceptDimeInfo = mapAcctNumberWithCToDimeInfos[item].Item1;
-                                        bool isExceptGlobalSimpleValue = true;
-                                        foreach (var keyInfo in lstCartesian)
-                                        {
-                                            // Each value looks like "[code~+~ ~+~number]", so the
-                                            // part before the first "~+~" is "[code" and is
-                                            // matched as a substring of the account's dimension
-                                            // text.
-                                            if (strTempExceptDimeInfo.Contains(keyInfo.Split(new string[] { "~+~" }, StringSplitOptions.RemoveEmptyEntries)[0]) == false)
-                                            {
-                                                isExceptGlobalSimpleValue = false;
-                                                break;
-                                            }
-                                        }
-
-                                        if (isExceptGlobalSimpleValue)
-                                        {
-                                            // ReWriteType[2] 中 1:取会计下级科目数据 2:仅取会计科目本身的数据 0:表示手动录入值仅按会计科目明细累计，或者表示关向分析的拆分账目的科目本身不用取数 
-                                            string strAcctNumberToRewriteFormula = item.Trim(new char[] { '[', ']' });
-                                            strAcctNumberToRewriteFormula = string.Format("{0}|{1}", strAcctNumberToRewriteFormula, strDimeFormula);
-                                            if (strReAcctFetchType == "C")
-                                            {
-                                                // ReWriteType[2] 中 1:取会计下级科目数据 2:仅取会计科目本身的数据 0:表示手动录入值仅按会计科目明细累计，或者表示关向分析的拆分账目的科目本身不用取数 
-                                                strRewritedFormula = string.Format("Acct(\"\",\"{0}\",\"{1}\",\"\",0,1,1)", strAcctNumberToRewriteFormula, strReAcctFetchType);
-                                            }
-                                            else
-                                            {
-                                                strRewritedFormula = string.Format("Acct(\"\",\"{0}\",\"{1}\",\"\",0,0,0)", strAcctNumberToRewriteFormula, strReAcctFetchType);
-                                            }
-                                            forCacuRealValueInfo.Add(strRewritedFormula);
-                                        }
-                                    }
-                                }
-                                strAcctNumber = strAcctNumber.Replace(item, strRewritedFormula);
+                                strRewritedFormula = string.Format("Acct(\"\",\"{0}\",\"{1}\",\"\",0,0,0)", strAcctNumberToRewriteFormula, strReAcctFetchType);
                             }
+
+                            forCacuRealValueInfo.Add(strRewritedFormula);
+                            // String.Replace substitutes every occurrence, so a token that is also a
+                            // substring of a longer token is rewritten inside it as well.
+                            strAcctNumber = strAcctNumber.Replace(k, strRewritedFormula);
                         }
 
                         #region [转换后公式优化：拆分成若干个子公式进行操作]
+                        // A combination whose every token became Const(0) has no Acct left and adds
+                        // nothing to the sum.
                         if (strAcctNumber.Contains("Acct"))
                         {
                             if (sqlBuilder.Length > 0)
@@ -404,11 +198,18 @@ namespace Kingdee.BOS.App.KDSCaculateService
                                 sqlBuilder.Append($"Min({strAcctNumber},0)");
                             }
 
+                            // The counter only advances for combinations whose rewritten text still
+                            // contains an Acct call, so combinations that collapse to constants never
+                            // count toward a chunk.
                             if (counter > 0)
                             {
                                 if (counter % 100 == 0)
                                 {
                                     forCacuRealValueSql.Add(sqlBuilder.ToString());
+                                    // Resetting after every hundredth appended term keeps each
+                                    // sub-formula bounded; the check runs after the append, so the
+                                    // first chunk holds 101 terms (counter values 0 through 100) and
+                                    // later chunks hold 100 each.
                                     sqlBuilder.Clear();
                                 }
                             }
@@ -417,37 +218,241 @@ namespace Kingdee.BOS.App.KDSCaculateService
                         #endregion [转换后公式优化：拆分成若干个子公式进行操作]
                     }
 
-                    // Any remainder shorter than a full chunk is flushed per account group;
-                    // because the builder is shared, flushing here keeps groups from merging.
                     if (sqlBuilder.Length > 0)
                     {
                         forCacuRealValueSql.Add(sqlBuilder.ToString());
                         sqlBuilder.Clear();
                     }
                 }
-            }
-
-            // Item1 is the chunked Max/Min sums; Item2 holds the distinct rewritten fetch
-            // formulas, in HashSet order.
-            result = new Tuple<List<string>, List<string>>(forCacuRealValueSql, forCacuRealValueInfo.ToList());
-
-            // 删除可能创建的临时表
-            var tmpTableService = ServiceHelper.GetService<ITemporaryTableService>();
-            if (shouldDeleteTmpTables.Count > 0)
-            {
-                foreach (var tmpTable in shouldDeleteTmpTables)
+                else
                 {
-                    if (string.IsNullOrWhiteSpace(tmpTable))
+                    HashSet<string> hasSet = new HashSet<string>();
+                    foreach (var kv in mapExceptShouldCacuAcctInfos)
                     {
-                        continue;
-                    }
+                        // Accounts whose first "~+~" segment was already expanded are skipped, so
+                        // accounts sharing a leading dimension are expanded only once.
+                        string dimeInfoWithMainDimeNumber = kv.Value.Item1.Split(new string[] { "~+~" }, StringSplitOptions.RemoveEmptyEntries)[0];
+                        if (hasSet.Contains(dimeInfoWithMainDimeNumber))
+                        {
+                            continue;
+                        }
+                        hasSet.Add(dimeInfoWithMainDimeNumber);
+                        // ~+~索引组
+                        List<List<string>> lstCartesianValues = GetCartesianFlexInfos(ctx, strReAcctFetchType, kv.Value.Item2, shouldDeleteTmpTables);
+                        int counter = 0;
+                        foreach (List<string> lstCartesian in lstCartesianValues)
+                        {
+                            // 交叉组合后科目公式
+                            string strDimeFormula = string.Join("|", lstCartesian);
+                            // 当前科目公式
+                            string strAcctNumber = strReAcctFormula;
 
-                    // Each table is dropped in its own call, so an empty or whitespace name is
-                    // skipped instead of being passed to the service.
-                    tmpTableService.DropTable(ctx, new HashSet<string> { tmpTable });
-                    // GetVoucherVirPostBalanceTmp no longer hands out the dropped table's name.
-                    object tmpTableCacheKey = System.Runtime.Remoting.Messaging.CallContext.GetData(GetCacheKey(ctx, tmpTable, "GetVoucherVirPostBalanceTmp"));
-                    System.Runtime.Remoting.Messaging.CallContext.FreeNamedDataSlot(Convert.ToString(tmpTableCacheKey));
+                            // Accounts that use the main dimension fetch each matching token with the
+                            // current combination; for other tokens, control-dimension mapped values
+                            // are substituted where they apply.
+                            if (shouldReturnAccts.Contains(kv.Key))
+                            {
+                                foreach (var item in arrayDimeInfosNotInAcctNumber)
+                                {
+                                    // A token that gets no rewrite stays Const(0), which keeps the
+                                    // arithmetic valid while contributing zero.
+                                    string strRewritedFormula = "Const(0)";
+                                    string strAcctNumberInFormula = item.Trim(new char[] { '[', ']' });
+                                    string strAcctNumberInFormali = string.Empty;
+                                    // 如果包含取数变量，可以不管返回的公式有无，直接按照当前组合进行反算
+                                    if (shouldReturnAccts.Contains(item))
+                                    {
+                                        strAcctNumberInFormali = string.Format("{0}|{1}", strAcctNumberInFormula, strDimeFormula);
+                                    }
+                                    else if (shouldReturnAccts.Contains(item) == false)
+                                    {
+                                        // 判断下，主维度控制维度变量下，该维度详细信息在全套包含的账套的详细信息中是否存在，如果不存在，则是全部维度取简化值
+                                        // 提交反算仅考虑，取简化值的情况，不考虑取个别值的情况
+                                        bool shouldRewrite = false;
+                                        StringBuilder controlDimeBuilder = new StringBuilder();
+                                        foreach (var keyInfo in lstCartesian)
+                                        {
+                                            shouldRewrite = false;
+                                            if (controlDimeBuilder.Length > 0)
+                                            {
+                                                controlDimeBuilder.Append("|");
+                                            }
+
+                                            foreach (var cctrlDimInfo in mapControlDimeInfo.Item1)
+                                            {
+                                                // This lookup assumes each token is a key of the
+                                                // account map and throws KeyNotFoundException
+                                                // otherwise.
+                                                if (cctrlDimInfo.Key.Item1 == keyInfo && mapAcctNumberWithCToDimeInfos[item].Item1.Contains(cctrlDimInfo.Key.Item2))
+                                                {
+                                                    controlDimeBuilder.Append(cctrlDimInfo.Value);
+                                                    shouldRewrite = true;
+                                                }
+                                            }
+
+                                            // A value no mapping matched is kept as it is.
+                                            if (!shouldRewrite)
+                                            {
+                                                controlDimeBuilder.Append(keyInfo);
+                                            }
+                                        }
+
+                                        string strTempExceptDimeInfo = mapAcctNumberWithCToDimeInfos[item].Item1;
+                                        bool isGlobalSimpleValue = true;
+                                        string controlDimeString = controlDimeBuilder.ToString();
+                                        foreach (var value in controlDimeString.Split(new char[] { '|' }))
+                                        {
+                                            if (!string.IsNullOrWhiteSpace(value))
+                                            {
+                                                if (strTempExceptDimeInfo.Contains(value.Split(new string[] { "~+~" }, StringSplitOptions.RemoveEmptyEntries)[0]) == false)
+                                                {
+                                                    // 如果不包含，就不许重新组合
+                                                    isGlobalSimpleValue = false;
+                                                    break;
+                                                }
+                                            }
+                                        }
+
+                                        if (isGlobalSimpleValue) // 如果符合重新组合条件
+                                        {
+                                            strAcctNumberInFormali = string.Format("{0}|{1}", strAcctNumberInFormula, controlDimeBuilder.ToString());
+                                        }
+                                    }
+
+
+                                    // 如果组合变量信息为空，则返回为0
+                                    if (!string.IsNullOrWhiteSpace(strAcctNumberInFormali))
+                                    {
+                                        if (strReAcctFetchType == "C")
+                                        {
+                                            // ReWriteType[2] 中 1:取会计下级科目数据 2:仅取会计科目本身的数据 0:表示手动录入值仅按会计科目明细累计，或者表示关向分析的拆分账目的科目本身不用取数 
+                                            strRewritedFormula = string.Format("Acct(\"\",\"{0}\",\"{1}\",\"\",0,1,1)", strAcctNumberInFormali, strReAcctFetchType);
+                                        }
+                                        else
+                                        {
+                                            strRewritedFormula = string.Format("Acct(\"\",\"{0}\",\"{1}\",\"\",0,0,0)", strAcctNumberInFormali, strReAcctFetchType);
+                                        }
+
+                                        forCacuRealValueInfo.Add(strRewritedFormula);
+                                    }
+
+                                    strAcctNumber = strAcctNumber.Replace(item, strRewritedFormula);
+                                }
+                            }
+                            else
+                            {
+                                foreach (var item in arrayDimeInfosNotInAcctNumber)
+                                {
+                                    string strRewritedFormula = "Const(0)";
+                                    if (shouldReturnAccts.Contains(item) == false)
+                                    {
+                                        // Skip combinations containing any mapped control-dimension
+                                        // value; for those, the token stays Const(0).
+                                        if (mapControlDimeInfo.Item2.Keys.Any(k => lstCartesian.Contains(k)) == false)
+                                        {
+                                            // 判断下，主维度控制维度变量下，该维度详细信息在全套包含的账套的详细信息中是否存在，如果不存在，则是全部维度取简化值
+                                            string strTempExceptDimeInfo = mapAcctNumberWithCToDimeInfos[item].Item1;
+                                            bool isExceptGlobalSimpleValue = true;
+                                            foreach (var keyInfo in lstCartesian)
+                                            {
+                                                // Each value looks like "[code~+~ ~+~number]", so the
+                                                // part before the first "~+~" is "[code" and is
+                                                // matched as a substring of the account's dimension
+                                                // text.
+                                                if (strTempExceptDimeInfo.Contains(keyInfo.Split(new string[] { "~+~" }, StringSplitOptions.RemoveEmptyEntries)[0]) == false)
+                                                {
+                                                    isExceptGlobalSimpleValue = false;
+                                                    break;
+                                                }
+                                            }
+
+                                            if (isExceptGlobalSimpleValue)
+                                            {
+                                                // ReWriteType[2] 中 1:取会计下级科目数据 2:仅取会计科目本身的数据 0:表示手动录入值仅按会计科目明细累计，或者表示关向分析的拆分账目的科目本身不用取数 
+                                                string strAcctNumberToRewriteFormula = item.Trim(new char[] { '[', ']' });
+                                                strAcctNumberToRewriteFormula = string.Format("{0}|{1}", strAcctNumberToRewriteFormula, strDimeFormula);
+                                                if (strReAcctFetchType == "C")
+                                                {
+                                                    // ReWriteType[2] 中 1:取会计下级科目数据 2:仅取会计科目本身的数据 0:表示手动录入值仅按会计科目明细累计，或者表示关向分析的拆分账目的科目本身不用取数 
+                                                    strRewritedFormula = string.Format("Acct(\"\",\"{0}\",\"{1}\",\"\",0,1,1)", strAcctNumberToRewriteFormula, strReAcctFetchType);
+                                                }
+                                                else
+                                                {
+                                                    strRewritedFormula = string.Format("Acct(\"\",\"{0}\",\"{1}\",\"\",0,0,0)", strAcctNumberToRewriteFormula, strReAcctFetchType);
+                                                }
+                                                forCacuRealValueInfo.Add(strRewritedFormula);
+                                            }
+                                        }
+                                    }
+                                    strAcctNumber = strAcctNumber.Replace(item, strRewritedFormula);
+                                }
+                            }
+
+                            #region [转换后公式优化：拆分成若干个子公式进行操作]
+                            if (strAcctNumber.Contains("Acct"))
+                            {
+                                if (sqlBuilder.Length > 0)
+                                {
+                                    sqlBuilder.Append("+");
+                                }
+
+                                if (strReAcctRetType == NetWorthType.Positive)
+                                {
+                                    // Max(abc,0)
+                                    sqlBuilder.Append($"Max({strAcctNumber},0)");
+                                }
+                                else
+                                {
+                                    sqlBuilder.Append($"Min({strAcctNumber},0)");
+                                }
+
+                                if (counter > 0)
+                                {
+                                    if (counter % 100 == 0)
+                                    {
+                                        forCacuRealValueSql.Add(sqlBuilder.ToString());
+                                        sqlBuilder.Clear();
+                                    }
+                                }
+                                counter++;
+                            }
+                            #endregion [转换后公式优化：拆分成若干个子公式进行操作]
+                        }
+
+                        // Any remainder shorter than a full chunk is flushed per account group;
+                        // because the builder is shared, flushing here keeps groups from merging.
+                        if (sqlBuilder.Length > 0)
+                        {
+                            forCacuRealValueSql.Add(sqlBuilder.ToString());
+                            sqlBuilder.Clear();
+                        }
+                    }
+                }
+
+                // Item1 is the chunked Max/Min sums; Item2 holds the distinct rewritten fetch
+                // formulas, in HashSet order.
+                result = new Tuple<List<string>, List<string>>(forCacuRealValueSql, forCacuRealValueInfo.ToList());
+            }
+            finally
+            {
+                // 删除可能创建的临时表
+                var tmpTableService = ServiceHelper.GetService<ITemporaryTableService>();
+                if (shouldDeleteTmpTables.Count > 0)
+                {
+                    foreach (var tmpTable in shouldDeleteTmpTables)
+                    {
+                        if (string.IsNullOrWhiteSpace(tmpTable))
+                        {
+                            continue;
+                        }
+
+                        // Each table is dropped in its own call, so an empty or whitespace name is
+                        // skipped instead of being passed to the service.
+                        tmpTableService.DropTable(ctx, new HashSet<string> { tmpTable });
+                        // GetVoucherVirPostBalanceTmp no longer hands out the dropped table's name.
+                        object tmpTableCacheKey = System.Runtime.Remoting.Messaging.CallContext.GetData(GetCacheKey(ctx, tmpTable, "GetVoucherVirPostBalanceTmp"));
+                        System.Runtime.Remoting.Messaging.CallContext.FreeNamedDataSlot(Convert.ToString(tmpTableCacheKey));
+                    }
                 }
             }
 

@@ -511,6 +511,10 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 Assert.Contains("Acct(\"\",\"1122|[CUST~+~ ~+~C001]\",\"Y\",\"\",0,0,0)", expand("[1122]|[CUST~+~ ~+~C001:C002]"));
                 // A second formula in the same call does not join the first one's dropped table.
                 Assert.Contains("Acct(\"\",\"1122|[DEPT~+~ ~+~D01]\",\"Y\",\"\",0,0,0)", expand("[1122]|[DEPT~+~ ~+~ALL]"));
+                // An expansion that fails drops its table as well.
+                db.Execute("DROP TABLE T_TEST_CUST");
+                Assert.ThrowsAny<Exception>(() => expand("[1122]|[CUST~+~ ~+~C001:C003]"));
+                Assert.Equal(0L, Kingdee.BOS.App.Data.DBUtils.ExecuteScalar<long>(db.Context, "SELECT COUNT(*) FROM sqlite_master WHERE name LIKE 'TMP%'", -1L));
             });
         }
 
