@@ -434,11 +434,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 .EqualsIgnoreCase(numberStart));
             DynamicObject endData = datas.FirstOrDefault(p => Convert.ToString(p["FNumber"])
                 .EqualsIgnoreCase(numberEnd));
-            // A number not found falls back to index 0.
+            // A start not found falls back to the first row, an end not found to the last.
             int startIndex = startData == null ? 0 : datas.IndexOf(startData);
-            int endIndex = endData == null ? 0 : datas.IndexOf(endData);
-            // When numberEnd is not found endIndex is 0, so a found start after position 0 gives a
-            // negative Take count and an empty result; both missing selects only the first row.
+            int endIndex = endData == null ? datas.Count - 1 : datas.IndexOf(endData);
+            // An end before the start gives a negative Take count and an empty result.
             DynamicObject[] selectedDatas = datas.Skip(startIndex).Take(endIndex - startIndex + 1).ToArray();
             return selectedDatas;
         }
@@ -529,16 +528,19 @@ namespace Kingdee.BOS.App.KDSCaculateService
         private static int GetRecalculateReportLimitMinutes(Context ctx)
         {
             IUserParameterService userParameterService = ServiceFactory.GetUserParameterService(ctx);
-            // Defaults to 30 minutes when the setting is empty.
+            // Defaults to 30 minutes when the setting is empty or not a number.
             int minutes = 30;
 
             var userParameterValue = userParameterService.Load(ctx, "RecalculateReportLimitMinutes", 0, "");
 
             if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(userParameterValue))
             {
-                // TryParse sets minutes to 0 when the value is not a number, so an unreadable
-                // setting makes the limit zero rather than 30.
-                int.TryParse(userParameterValue, out minutes);
+                // TryParse sets minutes to 0 when the value is not a number, so the default is
+                // put back.
+                if (!int.TryParse(userParameterValue, out minutes))
+                {
+                    minutes = 30;
+                }
             }
 
             return minutes;
