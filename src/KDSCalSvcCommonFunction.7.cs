@@ -297,10 +297,9 @@ namespace Kingdee.BOS.App.KDSCaculateService
                     {
                         if (reCostDepMap.Item1 == id)
                         {
-                            // Add throws if the same department id is already a key, for example
-                            // when two cost centers map to one department or a department row
-                            // already added it.
-                            deptIdNumber.Add(reCostDepMap.Item2, index);
+                            // A department already keyed, by another cost center or a department
+                            // row, takes the later number.
+                            deptIdNumber[reCostDepMap.Item2] = index;
 
                         }
                     }
@@ -435,11 +434,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 .EqualsIgnoreCase(numberStart));
             DynamicObject endData = datas.FirstOrDefault(p => Convert.ToString(p["FNumber"])
                 .EqualsIgnoreCase(numberEnd));
-            // A number not found falls back to index 0.
+            // A start not found falls back to the first row, an end not found to the last.
             int startIndex = startData == null ? 0 : datas.IndexOf(startData);
-            int endIndex = endData == null ? 0 : datas.IndexOf(endData);
-            // When numberEnd is not found endIndex is 0, so a found start after position 0 gives a
-            // negative Take count and an empty result; both missing selects only the first row.
+            int endIndex = endData == null ? datas.Count - 1 : datas.IndexOf(endData);
+            // An end before the start gives a negative Take count and an empty result.
             DynamicObject[] selectedDatas = datas.Skip(startIndex).Take(endIndex - startIndex + 1).ToArray();
             return selectedDatas;
         }
@@ -495,11 +493,13 @@ namespace Kingdee.BOS.App.KDSCaculateService
             Type type = Type.GetType(className);
             MethodInfo methodInfo = type.GetMethod("GetVoucherVirPostBalanceTmp");
             object[] objs = new object[5] {ctx, year, period, acctBookId, currencyId};
-            // The returned temporary table name is cached per year, period, book and currency for
-            // the rest of the call.
+            // The returned temporary table name is cached per year, period, book and currency
+            // until the caller drops the table, which frees the entry through the key kept under
+            // the table name.
             var resultTableName =
                 ObjectUtils.GetString(methodInfo.Invoke(null, objs));
             CallContext.SetData(cacheKey, resultTableName);
+            CallContext.SetData(GetCacheKey(ctx, resultTableName, "GetVoucherVirPostBalanceTmp"), cacheKey);
             return resultTableName;
         }
 
@@ -528,16 +528,19 @@ namespace Kingdee.BOS.App.KDSCaculateService
         private static int GetRecalculateReportLimitMinutes(Context ctx)
         {
             IUserParameterService userParameterService = ServiceFactory.GetUserParameterService(ctx);
-            // Defaults to 30 minutes when the setting is empty.
+            // Defaults to 30 minutes when the setting is empty or not a number.
             int minutes = 30;
 
             var userParameterValue = userParameterService.Load(ctx, "RecalculateReportLimitMinutes", 0, "");
 
             if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(userParameterValue))
             {
-                // TryParse sets minutes to 0 when the value is not a number, so an unreadable
-                // setting makes the limit zero rather than 30.
-                int.TryParse(userParameterValue, out minutes);
+                // TryParse sets minutes to 0 when the value is not a number, so the default is
+                // put back.
+                if (!int.TryParse(userParameterValue, out minutes))
+                {
+                    minutes = 30;
+                }
             }
 
             return minutes;

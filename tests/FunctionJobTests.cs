@@ -373,11 +373,13 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
         {
             TestDatabase.Run(db =>
             {
-                // Profit centres PC01 (department 10), PC02 (no cost centre or department), PC03
-                // (department 12); sales by department, read within the permitted departments.
+                // Profit centres PC01 (department 10, and cost centre 20 of department 10), PC02 (no
+                // cost centre or department), PC03 (department 12); sales by department, read
+                // within the permitted departments.
                 db.Execute("INSERT INTO T_BD_PROFITSYSTEM VALUES (1, 1)");
                 db.Execute("INSERT INTO T_BD_PROFITCENTER (FPROFITCENTERID, FNUMBER, FNAME, FPROFITSYSTEMID, FORGID, FPARENTPROFITCENTERID, FFORBIDSTATUS) VALUES (1, 'PC01', 'One', 1, 1, 0, 'A'), (2, 'PC02', 'Two', 1, 1, 0, 'A'), (3, 'PC03', 'Three', 1, 1, 0, 'A')");
-                db.Execute("INSERT INTO T_BD_PROFITCBCENTER VALUES (1, 1, 10, 'BD_Department'), (2, 1, NULL, NULL), (3, 1, 12, 'BD_Department')");
+                db.Execute("INSERT INTO T_BD_PROFITCBCENTER VALUES (1, 1, 10, 'BD_Department'), (1, 1, 20, 'CB_COSTCENTER'), (2, 1, NULL, NULL), (3, 1, 12, 'BD_Department')");
+                db.Execute("INSERT INTO T_CB_COSTCENTER VALUES (20, 10)");
                 db.Execute("INSERT INTO T_BD_DEPARTMENT VALUES (10, 10), (11, 11), (12, 12)");
                 db.Execute("CREATE TABLE T_TEST_DEPTSALES (FDEPTID INTEGER, FAMOUNT REAL)");
                 db.Execute("INSERT INTO T_TEST_DEPTSALES VALUES (10, 5), (11, 7), (12, 100)");
@@ -499,6 +501,8 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 Func<string, string, string> acct = (a, c) => "Acct(\"\",\"" + a + c + "\",\"Y\",\"\",0,0,0)";
                 Assert.Equal(combinations.SelectMany(c => new[] { acct("1122", c), acct("2203", c) }).OrderBy(f => f), result.Item2.OrderBy(f => f));
                 Assert.Equal(new[] { string.Join("+", combinations.Select(c => "Max(" + acct("1122", c) + "-" + acct("2203", c) + ",0)")) }, result.Item1);
+                // An account without dimensions takes each combination of the first account's.
+                Assert.Equal(result.Item1, KDSCalSvcCommonFunction.AnalyseReAcctFormula(db.Context, "ReAcct(\"[1122]|" + dims + "-[2203]\",\"\",\"Y\",0)").Item1);
                 // The recalculation files the expanded calls under Acct, next to the Acct calls it had.
                 var other = new Expression("Acct(\"\",\"1001\",\"Y\",\"\",0,0,0)").ListFunctions[0];
                 var categories = new Dictionary<string, List<FunctionExpression>>(StringComparer.OrdinalIgnoreCase)
@@ -551,6 +555,47 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
                 // The year's opening takes the items of period 1, the end of period 3 those of period 3.
                 Assert.Equal(new[] { "C001", "FlexNumber_IsWLR" }, ReAcctCustomers(db, "ALL", "C"));
                 Assert.Equal(new[] { "C002", "FlexNumber_IsWLR" }, ReAcctCustomers(db, "ALL", "Y"));
+            });
+        }
+
+        [Fact]
+        public void AnalyseReAcctFormulaWithUnpostedVouchers()
+        {
+            TestDatabase.Run(db =>
+            {
+                FlexItems(db);
+                UseMemoryDB(db);
+                // Book B01 in 2024/3, balances on details 1 (customer C001) and 2 (C001, department
+                // D01); the report includes unposted vouchers, so each expansion makes a balance table.
+                db.Execute("INSERT INTO T_BD_ACCOUNTBOOK (FBOOKID, FNUMBER, FNAME, FACCTSYSTEMID, FACCOUNTORGID, FACCTTABLEID, FCURRENTYEAR, FCURRENTPERIOD, FDOCUMENTSTATUS, FFORBIDSTATUS) VALUES (1, 'B01', 'Book', 1, 1, 1, 2024, 3, 'C', 'A')");
+                db.Execute("INSERT INTO T_BD_FLEXITEMDETAIL (FID, FFLEX4, FFLEX5) VALUES (1, 1, 0), (2, 1, 1)");
+                db.Execute("INSERT INTO T_GL_BALANCE VALUES (1, 2024, 3, 202403, 1), (1, 2024, 3, 202403, 2)");
+                var property = Property();
+                property.AcctParameter.AcctBookNumber = "B01";
+                property.AcctParameter.IncludeUnPostVch = true;
+                KdsCalcCacheMananger.SetNamedSlotData("ReportProperty", property);
+                Func<string, List<string>> expand = f => KDSCalSvcCommonFunction.AnalyseReAcctFormula(db.Context, "ReAcct(\"" + f + "\",\"\",\"Y\",0)").Item2;
+                Assert.Contains("Acct(\"\",\"1122|[CUST~+~ ~+~C001]\",\"Y\",\"\",0,0,0)", expand("[1122]|[CUST~+~ ~+~C001:C002]"));
+                // A second formula in the same call does not join the first one's dropped table.
+                Assert.Contains("Acct(\"\",\"1122|[DEPT~+~ ~+~D01]\",\"Y\",\"\",0,0,0)", expand("[1122]|[DEPT~+~ ~+~ALL]"));
+                // An expansion that fails drops its table as well.
+                db.Execute("DROP TABLE T_TEST_CUST");
+                Assert.ThrowsAny<Exception>(() => expand("[1122]|[CUST~+~ ~+~C001:C003]"));
+                Assert.Equal(0L, Kingdee.BOS.App.Data.DBUtils.ExecuteScalar<long>(db.Context, "SELECT COUNT(*) FROM sqlite_master WHERE name LIKE 'TMP%'", -1L));
+            });
+        }
+
+        [Fact]
+        public void GetFlexDetailIdFilter()
+        {
+            TestDatabase.Run(db =>
+            {
+                FlexItems(db);
+                // Details 1 (customer C001), 2 (C001 and department D01), 3 (no dimension).
+                db.Execute("INSERT INTO T_BD_FLEXITEMDETAIL (FID, FFLEX4, FFLEX5) VALUES (1, 1, 0), (2, 1, 1), (3, 0, 0)");
+                Assert.Equal("1,2", KDSCalSvcCommonFunction.GetFlexDetailIdFilter(db.Context, new Dictionary<string, string> { { "CUST", "C001" } }, 1, false));
+                // No dimension and no full match: every detail.
+                Assert.Equal("1,2,3", KDSCalSvcCommonFunction.GetFlexDetailIdFilter(db.Context, new Dictionary<string, string>(), 1, false));
             });
         }
 
