@@ -320,8 +320,9 @@ namespace Kingdee.BOS.KDSReportEntity.OuterFunc.CustomFunc
     {
         /// <summary>
         /// The price tables: the profit center price list, whose table T_BD_ProfitCenterPrice the
-        /// project reads (KDSCalSvcCommonFunction.3.cs:257), named like the other forms after their
-        /// table. Its rows carry the FEFFECTIVEDATE that price functions sort and filter on.
+        /// project reads (KDSCalSvcCommonFunction.GetDefaultPriceListNumberByProfitCenterId), named
+        /// like the other forms after their table. Its rows carry the FEFFECTIVEDATE that price
+        /// functions sort and filter on.
         /// </summary>
         private static readonly HashSet<string> _formIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "BD_ProfitCenterPrice" };
 
