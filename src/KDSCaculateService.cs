@@ -113,8 +113,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
         /// </summary>
         private string GetExpression(string strFuncName, string[] strArgs)
         {
-            //StringBuilder represents a string-like object whose value is a mutable sequence of characters.
-            System.Text.StringBuilder builder = new System.Text.StringBuilder();
+            StringBuilder builder = new StringBuilder();
 
             builder.Append(strFuncName).Append("(");
             for (int i = 0; i < strArgs.Length; i++)
