@@ -333,7 +333,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
 
                             MemoryStream bufferStream = new MemoryStream();
                             StreamWriter streamWriter = new StreamWriter(bufferStream);
-                            SpreadSerializer.SaveXml(mKDSCtrl, (Stream)bufferStream, false);
+                            SpreadSerializer.SaveXml(mKDSCtrl, bufferStream, false);
                             bufferStream.Position = 0;
                             byte[] byArry = new byte[bufferStream.Length];
                             bufferStream.Read(byArry, 0, Convert.ToInt32(bufferStream.Length));
