@@ -67,8 +67,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             rptVerifyIn.ReportEntity = report;
             rptVerifyIn.ReportTitle = reportTitle;
 
-            IRptVerifyResult result = rptVerifyIn.Verify(ctx);
-            return result;
+            return rptVerifyIn.Verify(ctx);
 
 
         }
@@ -100,8 +99,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             rptItemVerify.Year = year;
             rptItemVerify.DecimalPlaces = decimalCount;
 
-            IRptVerifyResult result = rptItemVerify.Verify(ctx);
-            return result;
+            return rptItemVerify.Verify(ctx);
         }
         #endregion
 
