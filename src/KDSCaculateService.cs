@@ -659,24 +659,24 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 }
 
 
-                var iTmp = 0;
+                var iSheetIndex = 0;
                 //最后设置，kd公式和 临时存储的excel公式计算结果
                 foreach (SheetView sheet in mKDSCtrl.Sheets)
                 {
                     model = sheet.Models.Data as DefaultSheetDataModel;
                     model.AutoCalculation = false;
 
-                    if (dctExcelFormula.TryGetValue(iTmp, out var list))
+                    if (dctExcelFormula.TryGetValue(iSheetIndex, out var list))
                     {
-                        foreach (var excelFormula in dctExcelFormula[iTmp])
+                        foreach (var excelFormula in dctExcelFormula[iSheetIndex])
                         {
                             model.SetFormula(excelFormula.Item1, excelFormula.Item2, excelFormula.Item3);
                         }
                     }
 
-                    if (dctTempExcelFormulaValue.ContainsKey(iTmp))
+                    if (dctTempExcelFormulaValue.ContainsKey(iSheetIndex))
                     {
-                        foreach (var excelTempFColVal in dctTempExcelFormulaValue[iTmp])
+                        foreach (var excelTempFColVal in dctTempExcelFormulaValue[iSheetIndex])
                         {
                             model.SetValue(excelTempFColVal.Item1, excelTempFColVal.Item2, excelTempFColVal.Item3);
                         }
@@ -685,8 +685,8 @@ namespace Kingdee.BOS.App.KDSCaculateService
                     var dataModel = new KDDefaultSheetDataModel(model);
                     // The spread sheet position is used as the report sheet index here, which
                     // assumes both lists share the same order.
-                    report.Sheets[iTmp].SetDefaultDataModel(dataModel);
-                    iTmp++;
+                    report.Sheets[iSheetIndex].SetDefaultDataModel(dataModel);
+                    iSheetIndex++;
                 }
 
                 // Results are written back after all sheets are processed so a later sheet's
