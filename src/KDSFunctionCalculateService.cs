@@ -292,7 +292,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             {
                 args = JoinExprssionToList(strDetailExpression, true);
 
-                object cpmCompanyResult = null;
+                object cachedFuncValue = null;
                 string funcupper = strDetailExpression.Name.ToUpperInvariant();
                 if (cacheData != null)
                 {
@@ -302,12 +302,12 @@ namespace Kingdee.BOS.App.KDSCaculateService
                     var tempFuncKey = cacheData.Keys.FirstOrDefault(key => key.ToUpperInvariant() == funcupper);
                     if (tempFuncKey != null && !string.IsNullOrWhiteSpace(tempFuncKey))
                     {
-                        cpmCompanyResult = cacheData[tempFuncKey];
+                        cachedFuncValue = cacheData[tempFuncKey];
                     }
                 }
-                if (null != cpmCompanyResult)
+                if (null != cachedFuncValue)
                 {
-                    var dctCacheValue = cpmCompanyResult as Dictionary<string, object>;
+                    var dctCacheValue = cachedFuncValue as Dictionary<string, object>;
                     if (dctCacheValue != null && dctCacheValue.Count > 0)
                     {
                         string cacheKey = GenCacheKey(args.ToArray());
