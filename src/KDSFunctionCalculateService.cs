@@ -268,10 +268,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
         /// 计算详细的取函数
         /// </summary>
         /// <param name="ctx"></param>
-        /// <param name="strDetailExpression"></param>
+        /// <param name="funcExpression"></param>
         /// <param name="cacheData"></param>
         /// <returns></returns>
-        private string CalculateDeteilExpression(Context ctx, FunctionExpression strDetailExpression, Dictionary<string, object> cacheData = null)
+        private string CalculateDeteilExpression(Context ctx, FunctionExpression funcExpression, Dictionary<string, object> cacheData = null)
         {
             List<string> args = null;
             IKDSFunctionInfoService ifsFuncationInfo = ServiceFactory.GetKDSFunctionInfoService(ctx);
@@ -288,12 +288,12 @@ namespace Kingdee.BOS.App.KDSCaculateService
             kdsContext.CustomParams.Add("ReportProperty", reportProperty);
             kdsContext.CustomParams.Add("EKDReport", KdsCalcCacheMananger.GetNamedSlotData("EKDReport"));
 
-            if (strDetailExpression.Expressions.Count > 0)
+            if (funcExpression.Expressions.Count > 0)
             {
-                args = JoinExprssionToList(strDetailExpression, true);
+                args = JoinExprssionToList(funcExpression, true);
 
                 object cachedFuncValue = null;
-                string funcupper = strDetailExpression.Name.ToUpperInvariant();
+                string funcupper = funcExpression.Name.ToUpperInvariant();
                 if (cacheData != null)
                 {
                     // Matching on the function name ignores case. The cached value must be a
@@ -325,7 +325,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                     }
                 }
 
-                return ifsFuncationInfo.QueryFunctionInfo(ctx, kdsContext, strDetailExpression.Name, strDetailExpression.Expressions.Count, args.ToArray());
+                return ifsFuncationInfo.QueryFunctionInfo(ctx, kdsContext, funcExpression.Name, funcExpression.Expressions.Count, args.ToArray());
             }
             // A function with no argument expressions always evaluates to "0".
             return "0";
