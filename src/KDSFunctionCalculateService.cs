@@ -101,7 +101,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             var rltFuncValue = recalFormulaSrv.CalculateCategoryFunctionExpression(dctFuncFlatExpressionCache, funcFactory);
             // Results are written into a copy, so the caller's dictionary keeps its original
             // values.
-            var rltFuncValues = Util.ObjectUtils.CreateCopy(dctFuncExpression) as IDictionary<string, KDSFuncInfo>;
+            var rltFuncValues = ObjectUtils.CreateCopy(dctFuncExpression) as IDictionary<string, KDSFuncInfo>;
             foreach (KeyValuePair<string, KDSFuncInfo> kvp in dctFuncExpression)
             {
                 strError = "";
