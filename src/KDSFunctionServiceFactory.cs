@@ -30,7 +30,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
         /// <param name="funcName">函数名称</param>
         /// <param name="args">函数参数</param>
         /// <returns>计算服务类</returns>
-        public IFunctionDataService GetFunctionService(BOS.Context ctx, string funcName, string[] args)
+        public IFunctionDataService GetFunctionService(Context ctx, string funcName, string[] args)
         {
             IFunctionDataService funcService = null;
             if (_funcServiceManager.TryGetValue(funcName, out funcService))
