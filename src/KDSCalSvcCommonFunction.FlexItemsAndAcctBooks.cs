@@ -13,7 +13,6 @@ using Kingdee.BOS.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using S = System;
 using Kingdee.BOS.App.Data.SqlBuilder;
 using Kingdee.BOS.KDSReportCommon;
 using Kingdee.BOS.Log;
@@ -340,7 +339,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             if (string.IsNullOrWhiteSpace(strDimensionMaps)) { return tupDefaultValue; }
             // This reads ReportProperty straight from CallContext, not through
             // KdsCalcCacheMananger, so it only sees a value stored under that exact slot name.
-            ReportProperty reportProperty = S.Runtime.Remoting.Messaging.CallContext.GetData("ReportProperty") as ReportProperty;
+            ReportProperty reportProperty = CallContext.GetData("ReportProperty") as ReportProperty;
             long acctOrgId = 0;
             if (reportProperty != null)
             {
