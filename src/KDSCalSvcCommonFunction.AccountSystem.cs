@@ -47,8 +47,8 @@ namespace Kingdee.BOS.App.KDSCaculateService
             // The collection is cached in the call context under "Org_AccountSystem", so it is
             // queried at most once per logical call flow and later calls reuse it without
             // re-querying.
-            var _lstAccountSystem = System.Runtime.Remoting.Messaging.CallContext.GetData("Org_AccountSystem") as DynamicObjectCollection;
-            if (_lstAccountSystem == null)
+            var lstAccountSystem = System.Runtime.Remoting.Messaging.CallContext.GetData("Org_AccountSystem") as DynamicObjectCollection;
+            if (lstAccountSystem == null)
             {
                 QueryBuilderParemeter sqlParam = new QueryBuilderParemeter();
                 sqlParam.FormId = "Org_AccountSystem";
@@ -58,12 +58,12 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 selects.Add(new SelectorItemInfo("FSubOrgID"));
                 sqlParam.SelectItems = selects;
                 // 获取会计政策对象集合
-                _lstAccountSystem = prox.GetDynamicObjectCollection(ctx, sqlParam, null);
+                lstAccountSystem = prox.GetDynamicObjectCollection(ctx, sqlParam, null);
                 // Storing the result here lets later calls in the same call context skip the
                 // query; a null result is stored too, so the next call queries again.
-                System.Runtime.Remoting.Messaging.CallContext.SetData("Org_AccountSystem", _lstAccountSystem);
+                System.Runtime.Remoting.Messaging.CallContext.SetData("Org_AccountSystem", lstAccountSystem);
             }
-            return _lstAccountSystem;
+            return lstAccountSystem;
         }
         #endregion 方法
     }
