@@ -56,10 +56,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
             // Results are cached in CallContext for the logical call, keyed by the fetch type and
             // the joined flex item strings, as the memory DB query below depends on both. The
             // memory DB setting and the report property are not part of the key.
-            object rqOrder = CallContext.GetData(cacheKey);
-            if (rqOrder != null)
+            object cacheData = CallContext.GetData(cacheKey);
+            if (cacheData != null)
             {
-                rtn = rqOrder as Dictionary<Tuple<string, string>, List<Tuple<string, string>>>;
+                rtn = cacheData as Dictionary<Tuple<string, string>, List<Tuple<string, string>>>;
                 return rtn;
             }
             if (flexItemSchema == null)
@@ -536,10 +536,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
         public static string GetDefaultAcctBookNumber(Context ctx, long acctSysId, long acctOrgId)
         {
             string cacheKey = GetCacheKey(ctx, $@"{acctSysId}_{acctOrgId}", "DefaultAcctBookNumber");
-            object rqOrder = CallContext.GetData(cacheKey);
-            if (rqOrder != null)
+            object cacheData = CallContext.GetData(cacheKey);
+            if (cacheData != null)
             {
-                return rqOrder as string;
+                return cacheData as string;
             }
             // An audited (C), unforbidden (A) book is chosen, highest FBookType first, then the
             // lowest number. The result is null if there is none.
@@ -559,10 +559,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
         public static long GetAcctBookIdByNumber(Context ctx, string nubmer)
         {
             string cacheKey = GetCacheKey(ctx, nubmer, "GetAcctBookIdByNumberLong");
-            object rqOrder = CallContext.GetData(cacheKey);
-            if (rqOrder != null)
+            object cacheData = CallContext.GetData(cacheKey);
+            if (cacheData != null)
             {
-                return Convert.ToInt64(rqOrder);
+                return Convert.ToInt64(cacheData);
             }
             var sql = $@"SELECT FBookID FROM T_BD_AccountBook WHERE FNumber = @FNumber";
             List<SqlParam> parameters = new List<SqlParam>
@@ -578,10 +578,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
         {
             // Order matters in the key: the same orgs in a different order are cached separately.
             string cacheKey = GetCacheKey(ctx, string.Join(",", orgIds), "GetAcctBookIdsByOrgIds");
-            object rqOrder = CallContext.GetData(cacheKey);
-            if (rqOrder != null)
+            object cacheData = CallContext.GetData(cacheKey);
+            if (cacheData != null)
             {
-                return rqOrder as List<long>;
+                return cacheData as List<long>;
             }
             var rtn = new List<long>();
             // Org ids are longs joined into IN. An empty list would give "IN ()", which is invalid
@@ -607,10 +607,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
         {
             // There is no user in the key, so the result holds for the whole logical call.
             string cacheKey = GetCacheKey(ctx, "", "GetPermissionAcctBookIds");
-            object rqOrder = CallContext.GetData(cacheKey);
-            if (rqOrder != null)
+            object cacheData = CallContext.GetData(cacheKey);
+            if (cacheData != null)
             {
-                return rqOrder as List<long>;
+                return cacheData as List<long>;
             }
             var rtn = new List<long>();
             var permissionServiceHelper = ServiceHelper.GetService<IPermissionService>();
@@ -631,10 +631,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
         public static Tuple<long, long, long> GetAcctBookIDByNumber(Context ctx, string acctBookNumber)
         {
             string cacheKey = GetCacheKey(ctx, acctBookNumber, "GetAcctBookIDByNumberTuple3");
-            object rqOrder = CallContext.GetData(cacheKey);
-            if (rqOrder != null)
+            object cacheData = CallContext.GetData(cacheKey);
+            if (cacheData != null)
             {
-                return rqOrder as Tuple<long, long, long>;
+                return cacheData as Tuple<long, long, long>;
             }
             long fBookId = 0;
             long fOrgId = 0;
@@ -662,10 +662,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
         public static Dictionary<string, long> GetAllAcctBook(Context ctx)
         {
             string cacheKey = GetCacheKey(ctx, "", "GetAllAcctBook");
-            object rqOrder = CallContext.GetData(cacheKey);
-            if (rqOrder != null)
+            object cacheData = CallContext.GetData(cacheKey);
+            if (cacheData != null)
             {
-                return rqOrder as Dictionary<string, long>;
+                return cacheData as Dictionary<string, long>;
             }
             var rtn = new Dictionary<string, long>();
             var sql = $@"SELECT FBOOKID,FNUMBER FROM T_BD_ACCOUNTBOOK WHERE FDOCUMENTSTATUS='C'";
@@ -696,10 +696,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 return rtn;
             }
             string cacheKey = GetCacheKey(ctx, string.Join(",", accBookNumbers), "GetAcctBookDetailInfos");
-            object rqOrder = CallContext.GetData(cacheKey);
-            if (rqOrder != null)
+            object cacheData = CallContext.GetData(cacheKey);
+            if (cacheData != null)
             {
-                return rqOrder as Dictionary<string, DynamicObject>;
+                return cacheData as Dictionary<string, DynamicObject>;
             }
             StringBuilder enumQuery = new StringBuilder();
             enumQuery.Append($"select FBookID,FNumber,FBookType,FAcctSystemId, FAccountOrgId, FACCTTABLEID, FCurrentYear, FCurrentPeriod,FSTARTYEAR,FSTARTPERIOD FROM {"T_BD_AccountBook"} acctbook ");
