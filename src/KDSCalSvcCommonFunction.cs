@@ -27,8 +27,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
         public static Tuple<List<string>, List<string>> AnalyseReAcctFormula(Context ctx, string strReAcctFormula, DynamicObjectCollection flexItemSchema = null)
         {
             Expression expression = new Expression(strReAcctFormula);
-            Tuple<List<string>, List<string>> result = AnalyseReAcctFormula(ctx, expression.ListFunctions[0], flexItemSchema);
-            return result;
+            return AnalyseReAcctFormula(ctx, expression.ListFunctions[0], flexItemSchema);
         }
 
         public static Tuple<List<string>, List<string>> AnalyseReAcctFormula(Context ctx, FunctionExpression funcReAcct, DynamicObjectCollection flexItemSchema = null)
