@@ -374,11 +374,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
             var dimensionMaps = strDimensionMaps.Split(new string[] { @"]|[" }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var itm in dimensionMaps)
             {
-                var str1 = itm;
-                var grpDimension = str1.Split(new string[] { @"]:[" }, StringSplitOptions.RemoveEmptyEntries)[0];
+                var grpDimension = itm.Split(new string[] { @"]:[" }, StringSplitOptions.RemoveEmptyEntries)[0];
                 var grpDimensionFix = grpDimension.TrimStart(new char[] { '[' });
-                var assisDimeNumber = str1.Split(new string[] { @"]:[" }, StringSplitOptions.RemoveEmptyEntries)[1].Split(new string[] { @"].[" }, StringSplitOptions.RemoveEmptyEntries)[0];
-                var assisDime = str1.Split(new string[] { @"]:[" }, StringSplitOptions.RemoveEmptyEntries)[1].Split(new string[] { @"].[" }, StringSplitOptions.RemoveEmptyEntries)[1];
+                var assisDimeNumber = itm.Split(new string[] { @"]:[" }, StringSplitOptions.RemoveEmptyEntries)[1].Split(new string[] { @"].[" }, StringSplitOptions.RemoveEmptyEntries)[0];
+                var assisDime = itm.Split(new string[] { @"]:[" }, StringSplitOptions.RemoveEmptyEntries)[1].Split(new string[] { @"].[" }, StringSplitOptions.RemoveEmptyEntries)[1];
                 var assisDimeFix = assisDime.TrimEnd(new char[] { ']' });
                 // Dimensions not in the schema are skipped. A duplicate FNUMBER in the schema
                 // throws.
