@@ -522,8 +522,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             parameter.SelectItems = SelectorItemInfo.CreateItems(selectKeys);
             parameter.FilterClauseWihtKey = strFilter;
             parameter.OrderByClauseWihtKey = strOrderBy;
-            var dt = queryService.GetDataTable(ctx, parameter);
-            return dt;
+            return queryService.GetDataTable(ctx, parameter);
         }
         #endregion
         #region 获取账簿信息
