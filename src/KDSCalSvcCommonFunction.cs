@@ -131,7 +131,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             string strReAcctFetchType = funcReAcct.ParamerValue[2].ToUpperInvariant();
             // Parameter 3 must parse as an integer; any value other than Positive is treated as
             // the negative branch and wrapped in Min.
-            NetWorthType strReAcctRetType = (NetWorthType)Convert.ToInt32(funcReAcct.ParamerValue[3]);
+            NetWorthType reAcctRetType = (NetWorthType)Convert.ToInt32(funcReAcct.ParamerValue[3]);
 
             // 执行反算变换后，需要先将新的公式放进集合中，根据集合元素个数，拆分成若干个子公式，确保系统不会出现超过200个入参的异常
             HashSet<string> forCacuRealValueInfo = new HashSet<string>();
@@ -187,7 +187,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                                 sqlBuilder.Append("+");
                             }
 
-                            if (strReAcctRetType == NetWorthType.Positive)
+                            if (reAcctRetType == NetWorthType.Positive)
                             {
                                 // Max(abc,0)
                                 sqlBuilder.Append($"Max({strAcctNumber},0)");
@@ -395,7 +395,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                                     sqlBuilder.Append("+");
                                 }
 
-                                if (strReAcctRetType == NetWorthType.Positive)
+                                if (reAcctRetType == NetWorthType.Positive)
                                 {
                                     // Max(abc,0)
                                     sqlBuilder.Append($"Max({strAcctNumber},0)");
