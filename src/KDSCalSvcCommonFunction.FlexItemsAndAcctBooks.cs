@@ -703,12 +703,12 @@ namespace Kingdee.BOS.App.KDSCaculateService
             enumQuery.Append($"select FBookID,FNumber,FBookType,FAcctSystemId, FAccountOrgId, FACCTTABLEID, FCurrentYear, FCurrentPeriod,FSTARTYEAR,FSTARTPERIOD FROM {"T_BD_AccountBook"} acctbook ");
             // Numbers are de-duplicated before being passed as a table-valued parameter. The cache
             // key still uses the raw array, so duplicates and order change the key.
-            var newtables = accBookNumbers.Distinct().ToArray();
-            var itemFilterSql = Kingdee.BOS.Util.StringUtils.GetSqlWithCardinality(newtables.Length, "@acctbooknumber", 2, true);
+            var distinctBookNumbers = accBookNumbers.Distinct().ToArray();
+            var itemFilterSql = Kingdee.BOS.Util.StringUtils.GetSqlWithCardinality(distinctBookNumbers.Length, "@acctbooknumber", 2, true);
             enumQuery.Append(" inner join " + itemFilterSql + " fs on acctbook.FNumber= fs.FID ");
             enumQuery.Append($" where acctbook.FDOCUMENTSTATUS = 'C'");
             List<SqlParam> parameters = new List<SqlParam>();
-            parameters.Add(new SqlParam("@acctbooknumber", KDDbType.udt_varchartable, newtables));
+            parameters.Add(new SqlParam("@acctbooknumber", KDDbType.udt_varchartable, distinctBookNumbers));
             var dyn = DBUtils.ExecuteDynamicObject(ctx, enumQuery.ToString(), null, null, System.Data.CommandType.Text, parameters.ToArray());
             foreach (DynamicObject item in dyn)
             {
