@@ -13,7 +13,6 @@ using Kingdee.BOS.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using S = System;
 using Kingdee.BOS.App.Data.SqlBuilder;
 using Kingdee.BOS.KDSReportCommon;
 using Kingdee.BOS.Log;
@@ -57,10 +56,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
             // Results are cached in CallContext for the logical call, keyed by the fetch type and
             // the joined flex item strings, as the memory DB query below depends on both. The
             // memory DB setting and the report property are not part of the key.
-            object rqOrder = CallContext.GetData(cacheKey);
-            if (rqOrder != null)
+            object cacheData = CallContext.GetData(cacheKey);
+            if (cacheData != null)
             {
-                rtn = rqOrder as Dictionary<Tuple<string, string>, List<Tuple<string, string>>>;
+                rtn = cacheData as Dictionary<Tuple<string, string>, List<Tuple<string, string>>>;
                 return rtn;
             }
             if (flexItemSchema == null)
@@ -340,7 +339,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             if (string.IsNullOrWhiteSpace(strDimensionMaps)) { return tupDefaultValue; }
             // This reads ReportProperty straight from CallContext, not through
             // KdsCalcCacheMananger, so it only sees a value stored under that exact slot name.
-            ReportProperty reportProperty = S.Runtime.Remoting.Messaging.CallContext.GetData("ReportProperty") as ReportProperty;
+            ReportProperty reportProperty = CallContext.GetData("ReportProperty") as ReportProperty;
             long acctOrgId = 0;
             if (reportProperty != null)
             {
@@ -375,11 +374,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
             var dimensionMaps = strDimensionMaps.Split(new string[] { @"]|[" }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var itm in dimensionMaps)
             {
-                var str1 = itm;
-                var grpDimension = str1.Split(new string[] { @"]:[" }, StringSplitOptions.RemoveEmptyEntries)[0];
+                var grpDimension = itm.Split(new string[] { @"]:[" }, StringSplitOptions.RemoveEmptyEntries)[0];
                 var grpDimensionFix = grpDimension.TrimStart(new char[] { '[' });
-                var assisDimeNumber = str1.Split(new string[] { @"]:[" }, StringSplitOptions.RemoveEmptyEntries)[1].Split(new string[] { @"].[" }, StringSplitOptions.RemoveEmptyEntries)[0];
-                var assisDime = str1.Split(new string[] { @"]:[" }, StringSplitOptions.RemoveEmptyEntries)[1].Split(new string[] { @"].[" }, StringSplitOptions.RemoveEmptyEntries)[1];
+                var assisDimeNumber = itm.Split(new string[] { @"]:[" }, StringSplitOptions.RemoveEmptyEntries)[1].Split(new string[] { @"].[" }, StringSplitOptions.RemoveEmptyEntries)[0];
+                var assisDime = itm.Split(new string[] { @"]:[" }, StringSplitOptions.RemoveEmptyEntries)[1].Split(new string[] { @"].[" }, StringSplitOptions.RemoveEmptyEntries)[1];
                 var assisDimeFix = assisDime.TrimEnd(new char[] { ']' });
                 // Dimensions not in the schema are skipped. A duplicate FNUMBER in the schema
                 // throws.
@@ -524,8 +522,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             parameter.SelectItems = SelectorItemInfo.CreateItems(selectKeys);
             parameter.FilterClauseWihtKey = strFilter;
             parameter.OrderByClauseWihtKey = strOrderBy;
-            var dt = queryService.GetDataTable(ctx, parameter);
-            return dt;
+            return queryService.GetDataTable(ctx, parameter);
         }
         #endregion
         #region 获取账簿信息
@@ -537,10 +534,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
         public static string GetDefaultAcctBookNumber(Context ctx, long acctSysId, long acctOrgId)
         {
             string cacheKey = GetCacheKey(ctx, $@"{acctSysId}_{acctOrgId}", "DefaultAcctBookNumber");
-            object rqOrder = CallContext.GetData(cacheKey);
-            if (rqOrder != null)
+            object cacheData = CallContext.GetData(cacheKey);
+            if (cacheData != null)
             {
-                return rqOrder as string;
+                return cacheData as string;
             }
             // An audited (C), unforbidden (A) book is chosen, highest FBookType first, then the
             // lowest number. The result is null if there is none.
@@ -560,10 +557,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
         public static long GetAcctBookIdByNumber(Context ctx, string nubmer)
         {
             string cacheKey = GetCacheKey(ctx, nubmer, "GetAcctBookIdByNumberLong");
-            object rqOrder = CallContext.GetData(cacheKey);
-            if (rqOrder != null)
+            object cacheData = CallContext.GetData(cacheKey);
+            if (cacheData != null)
             {
-                return Convert.ToInt64(rqOrder);
+                return Convert.ToInt64(cacheData);
             }
             var sql = $@"SELECT FBookID FROM T_BD_AccountBook WHERE FNumber = @FNumber";
             List<SqlParam> parameters = new List<SqlParam>
@@ -579,10 +576,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
         {
             // Order matters in the key: the same orgs in a different order are cached separately.
             string cacheKey = GetCacheKey(ctx, string.Join(",", orgIds), "GetAcctBookIdsByOrgIds");
-            object rqOrder = CallContext.GetData(cacheKey);
-            if (rqOrder != null)
+            object cacheData = CallContext.GetData(cacheKey);
+            if (cacheData != null)
             {
-                return rqOrder as List<long>;
+                return cacheData as List<long>;
             }
             var rtn = new List<long>();
             // Org ids are longs joined into IN. An empty list would give "IN ()", which is invalid
@@ -608,10 +605,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
         {
             // There is no user in the key, so the result holds for the whole logical call.
             string cacheKey = GetCacheKey(ctx, "", "GetPermissionAcctBookIds");
-            object rqOrder = CallContext.GetData(cacheKey);
-            if (rqOrder != null)
+            object cacheData = CallContext.GetData(cacheKey);
+            if (cacheData != null)
             {
-                return rqOrder as List<long>;
+                return cacheData as List<long>;
             }
             var rtn = new List<long>();
             var permissionServiceHelper = ServiceHelper.GetService<IPermissionService>();
@@ -632,10 +629,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
         public static Tuple<long, long, long> GetAcctBookIDByNumber(Context ctx, string acctBookNumber)
         {
             string cacheKey = GetCacheKey(ctx, acctBookNumber, "GetAcctBookIDByNumberTuple3");
-            object rqOrder = CallContext.GetData(cacheKey);
-            if (rqOrder != null)
+            object cacheData = CallContext.GetData(cacheKey);
+            if (cacheData != null)
             {
-                return rqOrder as Tuple<long, long, long>;
+                return cacheData as Tuple<long, long, long>;
             }
             long fBookId = 0;
             long fOrgId = 0;
@@ -663,10 +660,10 @@ namespace Kingdee.BOS.App.KDSCaculateService
         public static Dictionary<string, long> GetAllAcctBook(Context ctx)
         {
             string cacheKey = GetCacheKey(ctx, "", "GetAllAcctBook");
-            object rqOrder = CallContext.GetData(cacheKey);
-            if (rqOrder != null)
+            object cacheData = CallContext.GetData(cacheKey);
+            if (cacheData != null)
             {
-                return rqOrder as Dictionary<string, long>;
+                return cacheData as Dictionary<string, long>;
             }
             var rtn = new Dictionary<string, long>();
             var sql = $@"SELECT FBOOKID,FNUMBER FROM T_BD_ACCOUNTBOOK WHERE FDOCUMENTSTATUS='C'";
@@ -697,21 +694,21 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 return rtn;
             }
             string cacheKey = GetCacheKey(ctx, string.Join(",", accBookNumbers), "GetAcctBookDetailInfos");
-            object rqOrder = CallContext.GetData(cacheKey);
-            if (rqOrder != null)
+            object cacheData = CallContext.GetData(cacheKey);
+            if (cacheData != null)
             {
-                return rqOrder as Dictionary<string, DynamicObject>;
+                return cacheData as Dictionary<string, DynamicObject>;
             }
             StringBuilder enumQuery = new StringBuilder();
             enumQuery.Append($"select FBookID,FNumber,FBookType,FAcctSystemId, FAccountOrgId, FACCTTABLEID, FCurrentYear, FCurrentPeriod,FSTARTYEAR,FSTARTPERIOD FROM {"T_BD_AccountBook"} acctbook ");
             // Numbers are de-duplicated before being passed as a table-valued parameter. The cache
             // key still uses the raw array, so duplicates and order change the key.
-            var newtables = accBookNumbers.Distinct().ToArray();
-            var itemFilterSql = Kingdee.BOS.Util.StringUtils.GetSqlWithCardinality(newtables.Length, "@acctbooknumber", 2, true);
+            var distinctBookNumbers = accBookNumbers.Distinct().ToArray();
+            var itemFilterSql = Kingdee.BOS.Util.StringUtils.GetSqlWithCardinality(distinctBookNumbers.Length, "@acctbooknumber", 2, true);
             enumQuery.Append(" inner join " + itemFilterSql + " fs on acctbook.FNumber= fs.FID ");
             enumQuery.Append($" where acctbook.FDOCUMENTSTATUS = 'C'");
             List<SqlParam> parameters = new List<SqlParam>();
-            parameters.Add(new SqlParam("@acctbooknumber", KDDbType.udt_varchartable, newtables));
+            parameters.Add(new SqlParam("@acctbooknumber", KDDbType.udt_varchartable, distinctBookNumbers));
             var dyn = DBUtils.ExecuteDynamicObject(ctx, enumQuery.ToString(), null, null, System.Data.CommandType.Text, parameters.ToArray());
             foreach (DynamicObject item in dyn)
             {
