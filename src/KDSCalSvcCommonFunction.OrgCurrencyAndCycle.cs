@@ -333,11 +333,11 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 strField = "FNumber";
                 strSql = string.Format("FCurrencyID = {0}", currencyId);
                 //查询币别编码
-                DataTable dt2 = GetInfoWithQueryService(ctx, "BD_Currency", strField, strSql);
-                if (dt2 != null
-                        && dt2.Rows.Count > 0)
+                DataTable dtCurrency = GetInfoWithQueryService(ctx, "BD_Currency", strField, strSql);
+                if (dtCurrency != null
+                        && dtCurrency.Rows.Count > 0)
                 {
-                    currencyNumber = dt2.Rows[0][0].ToString();
+                    currencyNumber = dtCurrency.Rows[0][0].ToString();
                 }
             }
 
