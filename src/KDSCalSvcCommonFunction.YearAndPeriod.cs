@@ -233,8 +233,8 @@ namespace Kingdee.BOS.App.KDSCaculateService
             }
             // The first comma-separated part of the first argument is passed to GetBookMaxPeriod
             // as a book number. An empty first argument gives an empty string.
-            string[] dtArr = listArgs[0].Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-            string FetchDataType = dtArr.Length == 0 ? "" : dtArr[0];
+            string[] firstArgParts = listArgs[0].Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            string bookNumber = firstArgParts.Length == 0 ? "" : firstArgParts[0];
 
             // 年
 
@@ -265,7 +265,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             // 起始期间
             Tuple<int, int> tuple = CommonHelper.GetReportGLPeriodByCycle(ctx, reportProperty);
 
-            bool bIsDiffYears = false;
+            bool bIsStartDiffYears = false;
             int startPeriod = 0;
             if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(listArgs[startPeriodIndexInArgs]))
             {
@@ -288,14 +288,14 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 // it can exceed 12.
                 if (startPeriod <= 0)
                 {
-                    bIsDiffYears = true;
+                    bIsStartDiffYears = true;
                     year = IsContainNegative ? year : year - 1;
-                    startPeriod += GetBookMaxPeriod(ctx, FetchDataType, !reportProperty.AcctParameter.ExcludeAdjustVch, year);
+                    startPeriod += GetBookMaxPeriod(ctx, bookNumber, !reportProperty.AcctParameter.ExcludeAdjustVch, year);
                 }
             }
 
             // 结束期间
-            bool bIsDiffYears2 = false;
+            bool bIsEndDiffYears = false;
             int endPeriod = 0;
             if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(listArgs[endPeriodIndexInArgs]))
             {
@@ -317,13 +317,13 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 // year is not changed again here.
                 if (endPeriod <= 0)
                 {
-                    bIsDiffYears2 = true;
-                    endPeriod += GetBookMaxPeriod(ctx, FetchDataType, !reportProperty.AcctParameter.ExcludeAdjustVch, year);
+                    bIsEndDiffYears = true;
+                    endPeriod += GetBookMaxPeriod(ctx, bookNumber, !reportProperty.AcctParameter.ExcludeAdjustVch, year);
                 }
             }
             // The start and end periods must both stay in one year or both wrap back. A range
             // where only one of them wraps is rejected.
-            if (bIsDiffYears != bIsDiffYears2)
+            if (bIsStartDiffYears != bIsEndDiffYears)
             {
                 // 期间跨年不支持
                 throw new KDBusinessException("PeriodCalculateYearError", ResManager.LoadKDString("期间段不支持跨年","002407000003978",SubSystemType.FORMULA));
@@ -559,8 +559,8 @@ namespace Kingdee.BOS.App.KDSCaculateService
             // The fallback when no calendar row matches is the last day of calendar month
             // 'period'. For example, year 2024 and period 2 give 2024-02-29; an adjustment period
             // past 12 gives the year's last day.
-            DateTime dtSDefault = new DateTime(year, Math.Min(period, 12), 1).AddMonths(1).AddDays(-1);
-            DateTime dtEndDate = DBUtils.ExecuteScalar<DateTime>(ctx, strSql, dtSDefault, paramList.ToArray());
+            DateTime dtDefaultEndDate = new DateTime(year, Math.Min(period, 12), 1).AddMonths(1).AddDays(-1);
+            DateTime dtEndDate = DBUtils.ExecuteScalar<DateTime>(ctx, strSql, dtDefaultEndDate, paramList.ToArray());
 
             CallContext.SetData(cacheKey, dtEndDate);
             return dtEndDate;
