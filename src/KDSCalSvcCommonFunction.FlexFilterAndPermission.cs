@@ -43,35 +43,35 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 int rowCount = kdsSheet.GetMaxRowIndex();
                 int colCount = kdsSheet.GetMaxColIndex();
                 CellBlock cellBlock = CellBlock.GetNewCellBlock(0, 0, rowCount, colCount);
-                ICellsIterator GetCellsIterator = kdsSheet.GetCellsIterator(cellBlock, false, false);
-                KDCell KDCellValue = null;
-                while (GetCellsIterator.MoveNext())
+                ICellsIterator cellsIterator = kdsSheet.GetCellsIterator(cellBlock, false, false);
+                KDCell kdCell = null;
+                while (cellsIterator.MoveNext())
                 {
-                    KDCellValue = GetCellsIterator.Current as KDCell;
-                    if (KDCellValue != null && KDCellValue.Var != null)
+                    kdCell = cellsIterator.Current as KDCell;
+                    if (kdCell != null && kdCell.Var != null)
                     {
-                        object cellValue = sheetModel.GetValue(KDCellValue.Row, KDCellValue.Col);
+                        object cellValue = sheetModel.GetValue(kdCell.Row, kdCell.Col);
                         if (!cellValue.IsNullOrEmptyOrWhiteSpace())
                         {
-                            string NewValue = cellValue.ToString();
-                            if (NewValue.IsNumeric())
+                            string cellText = cellValue.ToString();
+                            if (cellText.IsNumeric())
                             {
-                                if (NewValue.Contains('.'))
+                                if (cellText.Contains('.'))
                                 {
                                     // Only values with a decimal point lose trailing zeros, e.g.
                                     // "12.500" becomes "12.5" and "3.000" becomes "3". Integers
                                     // such as "100" must not be trimmed, or they would turn into
                                     // "1".
-                                    string newNomarliza = NewValue.TrimEnd('0');
-                                    if (newNomarliza.EndsWith("."))
-                                        newNomarliza = newNomarliza.TrimEnd('.');
+                                    string normalizedText = cellText.TrimEnd('0');
+                                    if (normalizedText.EndsWith("."))
+                                        normalizedText = normalizedText.TrimEnd('.');
                                     // The trimmed text is written back as a decimal when it still
                                     // parses, so the cell keeps a numeric type and does not become
                                     // a string.
-                                    if (newNomarliza.IsNumeric())
-                                        sheetModel.SetValue(KDCellValue.Row, KDCellValue.Col, Convert.ToDecimal(newNomarliza));
+                                    if (normalizedText.IsNumeric())
+                                        sheetModel.SetValue(kdCell.Row, kdCell.Col, Convert.ToDecimal(normalizedText));
                                     else
-                                        sheetModel.SetValue(KDCellValue.Row, KDCellValue.Col, newNomarliza);
+                                        sheetModel.SetValue(kdCell.Row, kdCell.Col, normalizedText);
                                 }
                             }
                         }
@@ -141,7 +141,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 strSql.Append(" left join t_meta_lookupclass t1 on t1.FFormId = t0.FValueSource ");
                 strSql.Append(" left join t_meta_basedatatype t2 on t2.FBaseDataTypeId = t1.FFormId ");
                 strSql.Append(" where t0.FNumber=@FNumber");
-                DynamicObjectCollection dyData = Kingdee.BOS.App.Data.DBUtils.ExecuteDynamicObject(ctx, strSql.ToString(), null, null, CommandType.Text, new SqlParam("@FNumber", KDDbType.String, item.Key));
+                DynamicObjectCollection dyData = DBUtils.ExecuteDynamicObject(ctx, strSql.ToString(), null, null, CommandType.Text, new SqlParam("@FNumber", KDDbType.String, item.Key));
                 if (dyData != null && dyData.Count != 0)
                 {
                     DynamicObject dyObj = dyData[0];
@@ -292,8 +292,8 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 strSql.AppendFormat(" {0}  {1} ", (isFlexFullMatch && whereListDim.Count > 0) ? " And " : "", string.Join(" And ", whereListPrio));
             }
 
-            DynamicObjectCollection enuRowsy = DBUtils.ExecuteDynamicObject(ctx, strSql.ToString(), null, null, CommandType.Text, listFlexParam.ToArray());
-            foreach (var row in enuRowsy)
+            DynamicObjectCollection detailRows = DBUtils.ExecuteDynamicObject(ctx, strSql.ToString(), null, null, CommandType.Text, listFlexParam.ToArray());
+            foreach (var row in detailRows)
             {
                 // This builds a comma list with a leading comma, e.g. ",101,205". The Remove below
                 // strips that first character, giving "101,205". No rows gives an empty string.
@@ -339,9 +339,9 @@ namespace Kingdee.BOS.App.KDSCaculateService
             }
             bool result = false;
             PermissionService permissionService = new PermissionService();
-            List<Kingdee.BOS.Core.Permission.Role> roleis = permissionService.GetUserRole(ctx, true);
+            List<Kingdee.BOS.Core.Permission.Role> roles = permissionService.GetUserRole(ctx, true);
             HashSet<long> roleIds = new HashSet<long>();
-            foreach (var role in roleis)
+            foreach (var role in roles)
             {
                 roleIds.Add(role.Id);
             }
@@ -376,9 +376,9 @@ namespace Kingdee.BOS.App.KDSCaculateService
             }
 
             PermissionService permissionService = new PermissionService();
-            List<Kingdee.BOS.Core.Permission.Role> roleis = permissionService.GetUserRole(ctx, true);
+            List<Kingdee.BOS.Core.Permission.Role> roles = permissionService.GetUserRole(ctx, true);
             HashSet<long> roleIds = new HashSet<long>();
-            foreach (var role in roleis)
+            foreach (var role in roles)
             {
                 roleIds.Add(role.Id);
             }
