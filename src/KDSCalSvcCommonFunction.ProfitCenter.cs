@@ -288,9 +288,9 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 //处理部门成本中心类型的
                 foreach (long id in ids)
                 {
-                    string index = string.Empty;
+                    string costCenterNumber = string.Empty;
                     // Cost centers without a recorded number are skipped and keep no entry.
-                    if (!deptIdNumber.TryGetValue(id, out index))
+                    if (!deptIdNumber.TryGetValue(id, out costCenterNumber))
                         continue;
 
                     foreach (Tuple<long, long> reCostDepMap in costcenterDeptIds)
@@ -299,7 +299,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                         {
                             // A department already keyed, by another cost center or a department
                             // row, takes the later number.
-                            deptIdNumber[reCostDepMap.Item2] = index;
+                            deptIdNumber[reCostDepMap.Item2] = costCenterNumber;
 
                         }
                     }
@@ -348,14 +348,14 @@ namespace Kingdee.BOS.App.KDSCaculateService
         private static List<long> AddDetailProfitCenterId(DynamicObjectCollection datas,
             DynamicObject[] selectedDatas)
         {
-            List<long> orgIDs = new List<long>();
+            List<long> profitCenterIds = new List<long>();
             for (int i = 0; i < selectedDatas.Length; i++)
             {
                 DynamicObject data = selectedDatas[i];
                 // A nonzero FProfitDetailId marks a detail profit center, which is taken as is;
                 // any other row is expanded through its children by FParentProfitCenterId.
                 if (data["FProfitDetailId"] != DBNull.Value && Convert.ToInt64(data["FProfitDetailId"]) != 0)
-                    orgIDs.Add(Convert.ToInt64(data["FProfitCenterId"]));
+                    profitCenterIds.Add(Convert.ToInt64(data["FProfitCenterId"]));
                 else
                 {
                     DynamicObject[] selectedChildren =
@@ -365,22 +365,22 @@ namespace Kingdee.BOS.App.KDSCaculateService
                         continue;
                     // Recursion descends one level per call and stops only at details or childless
                     // rows, so a cycle in the parent links would never end.
-                    orgIDs.AddRange(AddDetailProfitCenterId(datas, selectedChildren));
+                    profitCenterIds.AddRange(AddDetailProfitCenterId(datas, selectedChildren));
                 }
             }
 
-            return orgIDs;
+            return profitCenterIds;
         }
 
         private static List<string> AddDetailProfitCenterNumber(DynamicObjectCollection datas,
             DynamicObject[] selectedDatas)
         {
-            List<string> orgNumbers = new List<string>();
+            List<string> profitCenterNumbers = new List<string>();
             for (int i = 0; i < selectedDatas.Length; i++)
             {
                 DynamicObject data = selectedDatas[i];
                 if (data["FProfitDetailId"] != DBNull.Value && Convert.ToInt64(data["FProfitDetailId"]) != 0)
-                    orgNumbers.Add(Convert.ToString(data["FNumber"]));
+                    profitCenterNumbers.Add(Convert.ToString(data["FNumber"]));
                 else
                 {
                     DynamicObject[] selectedChildren =
@@ -388,11 +388,11 @@ namespace Kingdee.BOS.App.KDSCaculateService
                                          Convert.ToInt64(data["FProfitCenterId"])).ToArray();
                     if (selectedChildren.Length == 0)
                         continue;
-                    orgNumbers.AddRange(AddDetailProfitCenterNumber(datas, selectedChildren));
+                    profitCenterNumbers.AddRange(AddDetailProfitCenterNumber(datas, selectedChildren));
                 }
             }
 
-            return orgNumbers;
+            return profitCenterNumbers;
         }
 
         private static IEnumerable<Tuple<long, long>> GetDeptIdFromCostCenterId(Context ctx,
@@ -407,13 +407,13 @@ namespace Kingdee.BOS.App.KDSCaculateService
             StringBuilder sb = new StringBuilder(256);
             sb.AppendLine(" select tccc.FCostCenterId,tccc.FRelation from T_CB_CostCenter tccc ");
 
-            long[] deptIds = costCenterIds.Distinct().ToArray();
-            string sqlCondition = StringUtils.GetSqlWithCardinality(deptIds.Length, "@IDS", 1, true);
+            long[] distinctCostCenterIds = costCenterIds.Distinct().ToArray();
+            string sqlCondition = StringUtils.GetSqlWithCardinality(distinctCostCenterIds.Length, "@IDS", 1, true);
             // The table parameter is joined so only cost centers in the input come back, one row
             // each with its related department.
             sb.AppendFormat("INNER JOIN " + sqlCondition + " tobj on tobj.FID=tccc.FCostCenterId");
 
-            SqlParam param = new SqlParam("@IDS", KDDbType.udt_inttable, deptIds);
+            SqlParam param = new SqlParam("@IDS", KDDbType.udt_inttable, distinctCostCenterIds);
             using (var r = DBUtils.ExecuteReader(ctx, sb.ToString(), param))
             {
                 while (r.Read())
@@ -465,13 +465,13 @@ namespace Kingdee.BOS.App.KDSCaculateService
             }
 
             QueryService qryHander = new QueryService();
-            QueryBuilderParemeter validationQueryParam = new QueryBuilderParemeter();
-            validationQueryParam.FormId = formId;
-            validationQueryParam.SelectItems = SelectorItemInfo.CreateItems(selectKeys);
-            validationQueryParam.FilterClauseWihtKey = filter;
+            QueryBuilderParemeter queryParam = new QueryBuilderParemeter();
+            queryParam.FormId = formId;
+            queryParam.SelectItems = SelectorItemInfo.CreateItems(selectKeys);
+            queryParam.FilterClauseWihtKey = filter;
             // The query result is cached and returned as the same collection object, so a caller
             // changing it changes what later cache hits get.
-            DynamicObjectCollection datas = qryHander.GetDynamicObjectCollection(ctx, validationQueryParam, null);
+            DynamicObjectCollection datas = qryHander.GetDynamicObjectCollection(ctx, queryParam, null);
             CallContext.SetData(cacheKey, datas);
             return datas;
         }
