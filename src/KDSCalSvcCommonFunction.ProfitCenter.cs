@@ -71,8 +71,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             DynamicObject[] selectedDatas = GetSelectedProfitCenter(numberStart, numberEnd, datas);
             if (selectedDatas.Length == 0)
                 return new List<long>() {0};
-            List<long> result = AddDetailProfitCenterId(datas, selectedDatas);
-            return result;
+            return AddDetailProfitCenterId(datas, selectedDatas);
         }
 
         /// <summary>
@@ -341,8 +340,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             DynamicObject[] selectedDatas = GetSelectedProfitCenter(numberStart, numberEnd, datas);
             if (selectedDatas.Length == 0)
                 return new long[1];
-            List<long> result = AddDetailProfitCenterId(datas, selectedDatas);
-            return result;
+            return AddDetailProfitCenterId(datas, selectedDatas);
         }
 
         private static List<long> AddDetailProfitCenterId(DynamicObjectCollection datas,
@@ -438,8 +436,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             int startIndex = startData == null ? 0 : datas.IndexOf(startData);
             int endIndex = endData == null ? datas.Count - 1 : datas.IndexOf(endData);
             // An end before the start gives a negative Take count and an empty result.
-            DynamicObject[] selectedDatas = datas.Skip(startIndex).Take(endIndex - startIndex + 1).ToArray();
-            return selectedDatas;
+            return datas.Skip(startIndex).Take(endIndex - startIndex + 1).ToArray();
         }
 
 
