@@ -72,12 +72,12 @@ namespace Kingdee.BOS.App.KDSCaculateService
         {
             IViewService viewService = ServiceFactory.GetViewService(ctx);
 
-            DynamicObject[] acctPolicys = viewService.LoadFromCache(ctx,
+            DynamicObject[] organizations = viewService.LoadFromCache(ctx,
                                                 "ORG_Organizations", // 组织表
                                                 SelectorItemInfo.CreateItems("FNumber"), // 查询字段：编码
                                                 OQLFilter.CreateHeadEntityFilter(string.Format("FOrgID = {0}", orgID)));
-            if (acctPolicys.Length > 0)
-                return acctPolicys[0]["Number"].ToString();
+            if (organizations.Length > 0)
+                return organizations[0]["Number"].ToString();
             else
                 return string.Empty;
         }
@@ -113,12 +113,12 @@ namespace Kingdee.BOS.App.KDSCaculateService
             IViewService viewService = ServiceFactory.GetViewService(ctx);
 
             // CR_Scope is keyed by its entry id (FEntryId), not by FID.
-            DynamicObject[] acctPolicys = viewService.LoadFromCache(ctx,
+            DynamicObject[] scopes = viewService.LoadFromCache(ctx,
                                                 "CR_Scope", // 账别表
                                                 SelectorItemInfo.CreateItems("FNumber"), // 查询字段：编码
                                                 OQLFilter.CreateHeadEntityFilter(string.Format("FEntryId = {0}", scopeId)));
-            if (acctPolicys.Length > 0)
-                return acctPolicys[0]["Number"].ToString();
+            if (scopes.Length > 0)
+                return scopes[0]["Number"].ToString();
             else
                 return string.Empty;
         }
