@@ -127,17 +127,17 @@ namespace Kingdee.BOS.App.KDSCaculateService
         /// 获取核算维度类型编码
         /// </summary>
         /// <param name="ctx"></param>
-        /// <param name="scopeId"></param>
+        /// <param name="scopeTypeId"></param>
         /// <returns></returns>
-        public static string GetScopeTypeNumberByID(Context ctx, long scopeId)
+        public static string GetScopeTypeNumberByID(Context ctx, long scopeTypeId)
         {
             IViewService viewService = ServiceFactory.GetViewService(ctx);
 
-            // Scope types are keyed by FID. The parameter name scopeId here holds a scope-type id.
+            // Scope types are keyed by FID.
             DynamicObject[] scopeTypes = viewService.LoadFromCache(ctx,
                                                 "CR_ScopeType", // 核算维度类型表
                                                 SelectorItemInfo.CreateItems("FNumber"), // 查询字段：编码
-                                                OQLFilter.CreateHeadEntityFilter(string.Format("FID = {0}", scopeId)));
+                                                OQLFilter.CreateHeadEntityFilter(string.Format("FID = {0}", scopeTypeId)));
             if (scopeTypes.Length > 0)
                 return scopeTypes[0]["Number"].ToString();
             else
