@@ -244,7 +244,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             listParam.Add(new SqlParam("@FAcctSystemId", KDDbType.Int64, acctSysId));
             listParam.Add(new SqlParam("@FAccountOrgId", KDDbType.Int64, acctOrgId));
 
-            var dyObjs = DBUtils.ExecuteDynamicObject(ctx, strSql, null, null, System.Data.CommandType.Text, listParam.ToArray());
+            var dyObjs = DBUtils.ExecuteDynamicObject(ctx, strSql, null, null, CommandType.Text, listParam.ToArray());
             if (dyObjs.Count > 0)
             {
                 // Only the first row of that ordering is returned. Null means the system and
@@ -585,15 +585,15 @@ namespace Kingdee.BOS.App.KDSCaculateService
         /// <returns></returns>
         public static string GetCurrencyName(Context ctx, long cyID)
         {
-            string tempName = "";
+            string currencyName = "";
             string selectorItem = "FName";
             string filter = string.Format("FCurrencyID = {0}", cyID);
             DataTable dt = KDSCalSvcCommonFunction.GetInfoWithQueryService(ctx, "BD_Currency", selectorItem, filter, "");
             if (dt != null && dt.Rows.Count > 0)
             {
-                tempName = dt.Rows[0][0].ToString();
+                currencyName = dt.Rows[0][0].ToString();
             }
-            return tempName;
+            return currencyName;
         }
 
         /// <summary>
