@@ -388,8 +388,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 rpt.ProfitCenterNumber = KDSCalSvcCommonFunction.GetProfitCenterNumberByID(ctx, rpt.ProfitCenterId);
 
             // The formula default parameters are copied on every call, whatever the ids are.
-            var acctParams = report.GetEKDReportFormulaDefaultParams();
-            rpt.AcctParameter = acctParams;
+            rpt.AcctParameter = report.GetEKDReportFormulaDefaultParams();
 
             return rpt;
         }
@@ -760,9 +759,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             // data are returned.
             string strFilter = " FVALUETYPE <> 2"; // 过滤掉手工录入的
 
-            DataTable tableFlexItems = KDSCalSvcCommonFunction.GetInfoWithQueryService(ctx, strTable, strFields, strFilter, "");
-
-            return tableFlexItems;
+            return KDSCalSvcCommonFunction.GetInfoWithQueryService(ctx, strTable, strFields, strFilter, "");
         }
 
         /// <summary>
