@@ -94,7 +94,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             functionElement.Id = Convert.ToInt64(obj["Id"]);
 
             //函数名称
-            functionElement.Name = obj["Number"].ToString(); ;
+            functionElement.Name = obj["Number"].ToString();
 
             //使用类型：0查询函数（公式和选项卡定义使用），1参数函数（函数参数定义使用）
             functionElement.UseType = Convert.ToInt32(obj["UseType"]);
