@@ -72,12 +72,12 @@ namespace Kingdee.BOS.App.KDSCaculateService
         {
             IViewService viewService = ServiceFactory.GetViewService(ctx);
 
-            DynamicObject[] acctPolicys = viewService.LoadFromCache(ctx,
+            DynamicObject[] organizations = viewService.LoadFromCache(ctx,
                                                 "ORG_Organizations", // 组织表
                                                 SelectorItemInfo.CreateItems("FNumber"), // 查询字段：编码
                                                 OQLFilter.CreateHeadEntityFilter(string.Format("FOrgID = {0}", orgID)));
-            if (acctPolicys.Length > 0)
-                return acctPolicys[0]["Number"].ToString();
+            if (organizations.Length > 0)
+                return organizations[0]["Number"].ToString();
             else
                 return string.Empty;
         }
@@ -113,12 +113,12 @@ namespace Kingdee.BOS.App.KDSCaculateService
             IViewService viewService = ServiceFactory.GetViewService(ctx);
 
             // CR_Scope is keyed by its entry id (FEntryId), not by FID.
-            DynamicObject[] acctPolicys = viewService.LoadFromCache(ctx,
+            DynamicObject[] scopes = viewService.LoadFromCache(ctx,
                                                 "CR_Scope", // 账别表
                                                 SelectorItemInfo.CreateItems("FNumber"), // 查询字段：编码
                                                 OQLFilter.CreateHeadEntityFilter(string.Format("FEntryId = {0}", scopeId)));
-            if (acctPolicys.Length > 0)
-                return acctPolicys[0]["Number"].ToString();
+            if (scopes.Length > 0)
+                return scopes[0]["Number"].ToString();
             else
                 return string.Empty;
         }
@@ -127,17 +127,17 @@ namespace Kingdee.BOS.App.KDSCaculateService
         /// 获取核算维度类型编码
         /// </summary>
         /// <param name="ctx"></param>
-        /// <param name="scopeId"></param>
+        /// <param name="scopeTypeId"></param>
         /// <returns></returns>
-        public static string GetScopeTypeNumberByID(Context ctx, long scopeId)
+        public static string GetScopeTypeNumberByID(Context ctx, long scopeTypeId)
         {
             IViewService viewService = ServiceFactory.GetViewService(ctx);
 
-            // Scope types are keyed by FID. The parameter name scopeId here holds a scope-type id.
+            // Scope types are keyed by FID.
             DynamicObject[] scopeTypes = viewService.LoadFromCache(ctx,
                                                 "CR_ScopeType", // 核算维度类型表
                                                 SelectorItemInfo.CreateItems("FNumber"), // 查询字段：编码
-                                                OQLFilter.CreateHeadEntityFilter(string.Format("FID = {0}", scopeId)));
+                                                OQLFilter.CreateHeadEntityFilter(string.Format("FID = {0}", scopeTypeId)));
             if (scopeTypes.Length > 0)
                 return scopeTypes[0]["Number"].ToString();
             else
@@ -244,7 +244,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             listParam.Add(new SqlParam("@FAcctSystemId", KDDbType.Int64, acctSysId));
             listParam.Add(new SqlParam("@FAccountOrgId", KDDbType.Int64, acctOrgId));
 
-            var dyObjs = DBUtils.ExecuteDynamicObject(ctx, strSql, null, null, System.Data.CommandType.Text, listParam.ToArray());
+            var dyObjs = DBUtils.ExecuteDynamicObject(ctx, strSql, null, null, CommandType.Text, listParam.ToArray());
             if (dyObjs.Count > 0)
             {
                 // Only the first row of that ordering is returned. Null means the system and
@@ -388,8 +388,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 rpt.ProfitCenterNumber = KDSCalSvcCommonFunction.GetProfitCenterNumberByID(ctx, rpt.ProfitCenterId);
 
             // The formula default parameters are copied on every call, whatever the ids are.
-            var acctParams = report.GetEKDReportFormulaDefaultParams();
-            rpt.AcctParameter = acctParams;
+            rpt.AcctParameter = report.GetEKDReportFormulaDefaultParams();
 
             return rpt;
         }
@@ -585,15 +584,15 @@ namespace Kingdee.BOS.App.KDSCaculateService
         /// <returns></returns>
         public static string GetCurrencyName(Context ctx, long cyID)
         {
-            string tempName = "";
+            string currencyName = "";
             string selectorItem = "FName";
             string filter = string.Format("FCurrencyID = {0}", cyID);
             DataTable dt = KDSCalSvcCommonFunction.GetInfoWithQueryService(ctx, "BD_Currency", selectorItem, filter, "");
             if (dt != null && dt.Rows.Count > 0)
             {
-                tempName = dt.Rows[0][0].ToString();
+                currencyName = dt.Rows[0][0].ToString();
             }
-            return tempName;
+            return currencyName;
         }
 
         /// <summary>
@@ -760,9 +759,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             // data are returned.
             string strFilter = " FVALUETYPE <> 2"; // 过滤掉手工录入的
 
-            DataTable tableFlexItems = KDSCalSvcCommonFunction.GetInfoWithQueryService(ctx, strTable, strFields, strFilter, "");
-
-            return tableFlexItems;
+            return KDSCalSvcCommonFunction.GetInfoWithQueryService(ctx, strTable, strFields, strFilter, "");
         }
 
         /// <summary>
