@@ -29,7 +29,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
     public class CustomFunction : CustomFunctionInfo
     {
         private Context _ctx;
-        private Kingdee.BOS.KDSContext _kdsContext;
+        private KDSContext _kdsContext;
         private EKDReport _ekdReport;
         private KDSCalContext _caContext;
         private ReportProperty _reportProperty;
