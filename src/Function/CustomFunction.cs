@@ -284,16 +284,16 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
                                 }
                                 else if (objCheckObjKey != null && objCheckObjKey["ObjectKey"] != null && objCheckObjKey["ObjectKey"].ToString() == "AMB_CustomerGroup")
                                 {
-                                    var materialIds = executeSvc.GetDetailCustomerIdList(_ctx, functinArgsDsiplay);
-                                    var materialIdGroupByMaterialId = materialIds.Distinct().ToArray();
-                                    if (materialIdGroupByMaterialId.Length > 0)
+                                    var customerIds = executeSvc.GetDetailCustomerIdList(_ctx, functinArgsDsiplay);
+                                    var customerIdGroupByCustomerId = customerIds.Distinct().ToArray();
+                                    if (customerIdGroupByCustomerId.Length > 0)
                                     {
-                                        if (materialIdGroupByMaterialId.Length <= 100)
+                                        if (customerIdGroupByCustomerId.Length <= 100)
                                         {
                                             var strCheckObjKey = executeSvc.FunctionElement.GetCheckObjectKey(itmParam.Rules);
                                             var strCheckObjPkfieldName = executeSvc.FunctionElement.GetCheckObjectPKFieldName(itmParam.Rules, strCheckObjKey);
                                             string strCheckTable = itmParam.ParamFieldSQL.Split('.')[0];
-                                            builderWherePart.AppendFormat("{0}{1} IN({2})", strCheckTable, strCheckObjPkfieldName, string.Join(",", materialIdGroupByMaterialId));
+                                            builderWherePart.AppendFormat("{0}{1} IN({2})", strCheckTable, strCheckObjPkfieldName, string.Join(",", customerIdGroupByCustomerId));
                                         }
                                         else
                                         {
