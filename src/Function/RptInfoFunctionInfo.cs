@@ -65,13 +65,13 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
             string type = (args != null && args.Length > 0 ? args[0].ToString() : "");
             // The context, the report and the property are read from data slots of the current
             // thread, so they must have been set on this thread before evaluation.
-            var slot1 = Thread.GetNamedDataSlot("Context");
-            var ctx = Thread.GetData(slot1) as Context;
+            var ctxSlot = Thread.GetNamedDataSlot("Context");
+            var ctx = Thread.GetData(ctxSlot) as Context;
 
-            var slot2 = Thread.GetNamedDataSlot("EKDReport");
-            var ekdReport = Thread.GetData(slot2) as EKDReport;
-            var slot3 = Thread.GetNamedDataSlot("ReportProperty");
-            var reportProperty = Thread.GetData(slot3) as ReportProperty;
+            var reportSlot = Thread.GetNamedDataSlot("EKDReport");
+            var ekdReport = Thread.GetData(reportSlot) as EKDReport;
+            var propertySlot = Thread.GetNamedDataSlot("ReportProperty");
+            var reportProperty = Thread.GetData(propertySlot) as ReportProperty;
             if (ekdReport != null && reportProperty != null)
             {
                 bool isSample = reportProperty.IsSample;
@@ -113,12 +113,12 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
                 }
                 else if (type == ResManager.LoadKDString("开始期间", "002415030039492", SubSystemType.BOS) || type.Equals("SP", StringComparison.OrdinalIgnoreCase))
                 {
-                    int num = formulaDefaultParams.StartPeriod;
-                    if (num > 0)
+                    int startPeriod = formulaDefaultParams.StartPeriod;
+                    if (startPeriod > 0)
                     {
-                        value = num.ToString();
+                        value = startPeriod.ToString();
                     }
-                    else if (num == 0)
+                    else if (startPeriod == 0)
                     {
                         value = ekdReport.FPeriod.ToString();
                     }
@@ -126,23 +126,23 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
                     {
                         // A negative value is an offset from the report period: -1 with period 5
                         // gives "4".
-                        value = (num + ekdReport.FPeriod).ToString();
+                        value = (startPeriod + ekdReport.FPeriod).ToString();
                     }
                 }
                 else if (type == ResManager.LoadKDString("结束期间", "002415030039493", SubSystemType.BOS) || type.Equals("EP", StringComparison.OrdinalIgnoreCase))
                 {
-                    int num2 = formulaDefaultParams.EndPeriod;
-                    if (num2 > 0)
+                    int endPeriod = formulaDefaultParams.EndPeriod;
+                    if (endPeriod > 0)
                     {
-                        value = num2.ToString();
+                        value = endPeriod.ToString();
                     }
-                    else if (num2 == 0)
+                    else if (endPeriod == 0)
                     {
                         value = ekdReport.FPeriod.ToString();
                     }
                     else
                     {
-                        value = (num2 + ekdReport.FPeriod).ToString();
+                        value = (endPeriod + ekdReport.FPeriod).ToString();
                     }
                 }
                 else if (type == ResManager.LoadKDString("核算组织", "002407030020655", SubSystemType.BOS) || type.Equals("O", StringComparison.OrdinalIgnoreCase))
