@@ -70,11 +70,11 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
             // The report and the context come from named thread data slots, so this only works on
             // a thread where the caller stored "EKDReport" and "Context" beforehand. If the report
             // slot is empty, the sheet lookups below fail on the null report.
-            LocalDataStoreSlot localSlot = Thread.GetNamedDataSlot("EKDReport");
-            EKDReport ekdReport = Thread.GetData(localSlot) as EKDReport;
+            LocalDataStoreSlot reportSlot = Thread.GetNamedDataSlot("EKDReport");
+            EKDReport ekdReport = Thread.GetData(reportSlot) as EKDReport;
 
-            var sctx = Thread.GetNamedDataSlot("Context");
-            var ctx = Thread.GetData(sctx) as Context;
+            var ctxSlot = Thread.GetNamedDataSlot("Context");
+            var ctx = Thread.GetData(ctxSlot) as Context;
 
             string referSheetName = args[0].ToString();//sheetName 或 beginSheetName:endSheetName
             string takingContent = args[1].ToString();//sheetName为单个页签时为取数区域(如：E26)；beginSheetName:endSheetName为多个页签时为标准取数方式(如：year*period)
