@@ -86,8 +86,8 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
 
         private void InitArgs(object[] args)
         {
-            var currentSlot = System.Threading.Thread.GetNamedDataSlot("Year");
-            int currentYear = Convert.ToInt32(System.Threading.Thread.GetData(currentSlot));
+            var yearSlot = System.Threading.Thread.GetNamedDataSlot("Year");
+            int currentYear = Convert.ToInt32(System.Threading.Thread.GetData(yearSlot));
             var periodSlot = System.Threading.Thread.GetNamedDataSlot("Period");
             int currentPeriod = Convert.ToInt32(System.Threading.Thread.GetData(periodSlot));
 
