@@ -43,9 +43,9 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
                     decimal AmountPresent = new decimal(0);
                     decimal.TryParse(amountResult.ToString(), out AmountPresent);
                     //调整数金额
-                    var amountResult1 = itemMemoryData.ExecuteScalar(string.Format("select IFNULL({0},0) FAmount from {1} where {2}", "AdjustAmount", itemMemoryData.TableName, argsFilter));
+                    var adjustAmountResult = itemMemoryData.ExecuteScalar(string.Format("select IFNULL({0},0) FAmount from {1} where {2}", "AdjustAmount", itemMemoryData.TableName, argsFilter));
                     decimal AdjustAmountPresent = new decimal(0);
-                    decimal.TryParse(amountResult1.ToString(), out AdjustAmountPresent);
+                    decimal.TryParse(adjustAmountResult.ToString(), out AdjustAmountPresent);
                     totalAmount = AmountPresent + AdjustAmountPresent;
                 }
             }
