@@ -33,15 +33,15 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
             // report gives "#VALUE!".
             if (report == null || args == null || args.Length != MinArgs) { return res; }
 
-            string pType = args[0].ToString();
+            string sheetName = args[0].ToString();
             string cell = args[1].ToString();
 
             if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(cell)) { return res; }
-            if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(pType))
+            if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(sheetName))
             {
                 // Blank sheet name falls back to the active sheet; Single throws if no sheet or
                 // more than one sheet matches the active id.
-                pType = report.Sheets.Single(s => s.FSheetID.ToString() == reportProperty.ActiveSheetId).FName;
+                sheetName = report.Sheets.Single(s => s.FSheetID.ToString() == reportProperty.ActiveSheetId).FName;
             }
 
             // The spread is built fresh per call and disposed in finally, so no FpSpread outlives
@@ -55,7 +55,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
                 for (int i = 0; i < sheetview.Count; i++)
                 {
                     //取指定的sheet页，默认取当前激活页
-                    if (StringUtils.EqualsIgnoreCase(sheetview[i].SheetName, pType))
+                    if (StringUtils.EqualsIgnoreCase(sheetview[i].SheetName, sheetName))
                     {
                         Cell singleCell = sheetview[i].Cells[cell];
                         if (singleCell != null)
