@@ -106,12 +106,12 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
             // The year and period go into thread-local named slots before any formula is
             // evaluated, so functions evaluated on this thread can read them. Setting them after
             // the loop would leave those functions with whatever the thread held before.
-            var param = Thread.GetNamedDataSlot("Year");
-            Thread.SetData(param, this.Year);
-            var param2 = Thread.GetNamedDataSlot("Period");
-            Thread.SetData(param2, this.Period);
+            var yearSlot = Thread.GetNamedDataSlot("Year");
+            Thread.SetData(yearSlot, this.Year);
+            var periodSlot = Thread.GetNamedDataSlot("Period");
+            Thread.SetData(periodSlot, this.Period);
             bool result = true;  //最终的验证结果
-            bool seriousErrors = true;  //是否检查通过
+            bool allowNextStep = true;  //是否检查通过
             // With no item data, no rule is evaluated and both flags stay true, so the report
             // passes and work may continue.
             if (RelationItemData.Rows.Count > 0)
@@ -134,19 +134,19 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
                 int i = 0;
                 foreach (DataRow dr in VerifyRelations.Rows)
                 {
-                    var verifyResult1 = VerifyItemRelation(i, dr);
-                    var result1 = verifyResult1.Item1;
-                    var seriousErrors1 = verifyResult1.Item2;
+                    var relationResult = VerifyItemRelation(i, dr);
+                    var relationPassed = relationResult.Item1;
+                    var relationAllowNextStep = relationResult.Item2;
                     // Each flag only ever moves from true to false: once one rule fails or blocks,
                     // later rules cannot restore it, yet every rule is still checked so the
                     // message lists all of them.
                     if (result)
                     {
-                        result = result1;
+                        result = relationPassed;
                     }
-                    if (seriousErrors)
+                    if (allowNextStep)
                     {
-                        seriousErrors = seriousErrors1;
+                        allowNextStep = relationAllowNextStep;
                     }
                     i++;
                 }
@@ -158,7 +158,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
             VerifyResult.IsSuccess = result;
             // IsSuccess and IsAllowNextStep are separate: a rule whose control strength is not "1"
             // can fail while still allowing the next step.
-            VerifyResult.IsAllowNextStep = seriousErrors;
+            VerifyResult.IsAllowNextStep = allowNextStep;
             return VerifyResult;
         }
 
@@ -170,7 +170,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
         private Tuple<bool, bool> VerifyItemRelation(int index, DataRow dr)
         {
             bool result = true;    //公式检查是否通过
-            bool seriousErrors = true;    //检查公式是否发生严重错误
+            bool allowNextStep = true;    //检查公式是否发生严重错误
             var relationFormula = string.Format("{0}", dr["FName"]);   //公式名称
             var relationFormulaCode = string.Format("{0}", dr["FNumber"]);   //公式编码
             var leftexpress = string.Format("{0}", dr["FLExpress"]);   //左表达式
@@ -206,7 +206,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
                 return new Tuple<bool, bool>(false, false);
 
             }
-            Exception fexEception = null;
+            Exception evalException = null;
             try
             {
                 fexpress.FunctionsProvider = this.Functions;
@@ -214,14 +214,14 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
             }
             catch (Exception ex)
             {
-                fexEception = ex;
+                evalException = ex;
             }
             // Evaluate may report false only because of tiny differences, so the two sides are
             // compared again with rounding and the tolerance before the rule is judged failed.
             // Sides found equal pass only a comparison that admits equality (=, >=, <=).
-            if (fexEception != null || !result)    //不通过
+            if (evalException != null || !result)    //不通过
             {
-                if (fexEception == null)
+                if (evalException == null)
                 {
                     //只有左右表达式计算结果不一样时才会产生不通过
                     var relationExp = (fexpress.ParsedExpression as BinaryExpression);
@@ -236,13 +236,13 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
                         leftValue = MathUtil.Round(leftValue, DecimalPlaces, RoundMode.MidpointRounding);
                         rightValue = MathUtil.Round(rightValue, DecimalPlaces, RoundMode.MidpointRounding);
                     }
-                    var re = Math.Abs(leftValue - rightValue);
+                    var difference = Math.Abs(leftValue - rightValue);
                     var admitsEqual = fexpress.ParsedTree.Type == ExpressionTreeNodeType.Equal || fexpress.ParsedTree.Type == ExpressionTreeNodeType.GreaterOrEqual || fexpress.ParsedTree.Type == ExpressionTreeNodeType.LesserOrEqual;
-                    if (re == 0 && admitsEqual)
+                    if (difference == 0 && admitsEqual)
                     {
                         result = true;
                     }
-                    else if (re != 0 && errorRange > 0 && re <= errorRange)
+                    else if (difference != 0 && errorRange > 0 && difference <= errorRange)
                     {
                         result = true;
                     }
@@ -262,14 +262,14 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
                         rightdetail = GetExpressionDetailMessage(rightItems);
                         VerfiyMessage.AppendLine(GetItemDetailMessage(rightItems));
                         VerfiyMessage.AppendLine(string.Format(ResManager.LoadKDString("    绝对误差为：左表达式-右表达式 = {0} > 误差范围 {1}", "002407030026368", SubSystemType.KDS),
-                            re.TrimDecimalZero(), errorRange));
+                            difference.TrimDecimalZero(), errorRange));
                         VerfiyMessage.AppendLine(string.Format(ResManager.LoadKDString("    错误提示：{0}", "002407030020681", SubSystemType.KDS), promptMsg));
                         result = false;
                         // Only control strength "1" blocks the next step; any other value records
                         // the failure as a warning only.
                         if (controlstrength == "1")    //严重错误
                         {
-                            seriousErrors = false;
+                            allowNextStep = false;
                         }
                     }
                 }
@@ -278,11 +278,11 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
                     leftInfo = string.Format(ResManager.LoadKDString("    左表达式：{0}={1}", "002407030020670", SubSystemType.KDS), leftexpress, ResManager.LoadKDString("计算错误", "002407030020682", SubSystemType.KDS));   //左表达式
                     rightInfo = string.Format(ResManager.LoadKDString("    右表达式：{0}={1}", "002407030020671", SubSystemType.KDS), rightexpress, ResManager.LoadKDString("计算错误", "002407030020682", SubSystemType.KDS));   //右表达式
 
-                    VerfiyMessage.AppendLine(string.Format(ResManager.LoadKDString("    计算错误：{0}", "002407030020683", SubSystemType.KDS), fexEception.Message));
+                    VerfiyMessage.AppendLine(string.Format(ResManager.LoadKDString("    计算错误：{0}", "002407030020683", SubSystemType.KDS), evalException.Message));
                     result = false;
                     // An evaluation exception always blocks the next step, regardless of control
                     // strength.
-                    seriousErrors = false;
+                    allowNextStep = false;
                 }
             }
             //最终检查通过
@@ -307,7 +307,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
             VerifyResult.AddVerifyFormula(argF);
             // Item1 is whether the rule passed; Item2 is false when the rule should stop further
             // work.
-            return new Tuple<bool, bool>(result, seriousErrors); ;
+            return new Tuple<bool, bool>(result, allowNextStep);
         }
 
         /// <summary>
