@@ -121,7 +121,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
                 // data set.
                 if (!Functions.Functions.ContainsKey(ITEM))
                 {
-                    var itemFunc = new Kingdee.BOS.App.KDSCaculateService.Function.ItemFormulaFunction
+                    var itemFunc = new ItemFormulaFunction
                     {
                         ItemSourceData = RelationItemData,
                     };
@@ -129,7 +129,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
                 }
                 else
                 {
-                    ((Kingdee.BOS.App.KDSCaculateService.Function.ItemFormulaFunction)this.Functions.GetFunction(ITEM)).ItemSourceData = RelationItemData;
+                    ((ItemFormulaFunction)this.Functions.GetFunction(ITEM)).ItemSourceData = RelationItemData;
                 }
                 int i = 0;
                 foreach (DataRow dr in VerifyRelations.Rows)
@@ -371,8 +371,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
             StringBuilder sb = new StringBuilder();
             sb.AppendLine(string.Format("ItemNumber = '{0}' And Year = {1} ", EscapeFilterValue(itemNumber), year));
             sb.AppendLine(string.Format("And Period = {0} And ItemDataTypeNumber = '{1}'", period, EscapeFilterValue(itemDataTypeNumber)));
-            var itemRows = this.RelationItemData.Select(sb.ToString());
-            return itemRows;
+            return this.RelationItemData.Select(sb.ToString());
         }
 
         /// <summary>
