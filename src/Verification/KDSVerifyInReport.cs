@@ -160,9 +160,9 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
                     v_IsSuccess = false;
                     v_IsAllowNextStep = false;
                     v_IsFormulaSuccess = false;
-                    string temp = string.Format(ResManager.LoadKDString("    公式{0}不合法：{1}", "002407030020666", SubSystemType.KDSREPORT), v_FORMULA, exc.Message);
-                    this.VerfiyMessage.AppendLine(temp);
-                    v_FMESSAGE = temp;
+                    string invalidMessage = string.Format(ResManager.LoadKDString("    公式{0}不合法：{1}", "002407030020666", SubSystemType.KDSREPORT), v_FORMULA, exc.Message);
+                    this.VerfiyMessage.AppendLine(invalidMessage);
+                    v_FMESSAGE = invalidMessage;
                 }
 
                 if (v_IsFormulaSuccess)
@@ -230,7 +230,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
         private Tuple<bool, string> VerifyFormulaInSheet(Expression expr)
         {
   
-            Exception evalMenberObj = null;
+            Exception evalException = null;
             bool isBalance = false;
             StringBuilder messageInfo = new StringBuilder();
 
@@ -242,18 +242,18 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
             }
             catch (Exception ex)
             {
-                evalMenberObj = ex;
+                evalException = ex;
             }
 
             // An evaluation error counts as a failure just like an unbalanced result, but the left
             // and right values are printed only when evaluation finished. After an exception, the
             // partial results of the subexpressions are not shown.
-            if (evalMenberObj != null || !isBalance)
+            if (evalException != null || !isBalance)
             {
                 isBalance = false;
                 messageInfo.AppendLine(string.Format("    {0}", expr.ExpressionText));
 
-                if (evalMenberObj == null)
+                if (evalException == null)
                 {
                     var leftAndRightExpression = GetLeftRightExpression(expr.ExpressionText, expr.ParsedTree);
                     // ParseExpression has already required a comparison at the root, so the parsed
