@@ -223,8 +223,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
                 this.VerifyResult.AddVerifyFormula(verifyArgs);
             }
 
-            var sheetResult = new Tuple<bool, bool>(v_IsSuccess, v_IsAllowNextStep);
-            return sheetResult;
+            return new Tuple<bool, bool>(v_IsSuccess, v_IsAllowNextStep);
         }
 
         private Tuple<bool, string> VerifyFormulaInSheet(Expression expr)
@@ -316,8 +315,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
             // Text before the first '|' is the formula and text after it lists skipped rows. Empty
             // pieces are removed, so a leading '|' would make the skip list take the formula's
             // place.
-            var pairs = expression.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
-            return pairs;
+            return expression.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         private List<int> GetEscapeVar(string escapeStr)
