@@ -121,7 +121,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             return new KDSCaculateService().CalculateExpression(AppContext(db), formula, report);
         }
 
-        // ---- jobs ------------------------------------------------------------------------------
+        // ---- service calls and report functions ------------------------------------------------
 
         [Fact]
         public void VerifyInReport()

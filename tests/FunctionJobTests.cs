@@ -17,7 +17,7 @@ using Xunit;
 namespace Kingdee.BOS.App.KDSCaculateService.Tests
 {
     /// <summary>
-    /// Jobs 13-20 and 27-30: the function calculation service, the budget recalculation, the
+    /// The function calculation service, the budget recalculation, the
     /// function cache, the queue, the GL period, custom SQL functions, data-service plug-ins,
     /// ReAcct expansion and the function data services.
     /// </summary>

@@ -15,7 +15,7 @@ using Xunit;
 namespace Kingdee.BOS.App.KDSCaculateService.Tests
 {
     /// <summary>
-    /// Jobs 5-10, 12 and 26: recalculation of spread blobs, data models, reports, sheets, item
+    /// Recalculation of spread blobs, data models, reports, sheets, item
     /// formulas, background compute tasks and spreadsheet JSON, all through KDSCaculateService.
     /// </summary>
     public class RecalculationJobTests
@@ -99,7 +99,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             }
         }
 
-        // ---- Job 5 ----------------------------------------------------------------------------
+        // ---- BatchCalculateAll, reports -------------------------------------------------------
 
         /// <summary>
         /// Two reports of different content recalculated together (a thousand rows each, so that
@@ -138,7 +138,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             });
         }
 
-        // ---- Job 6 ----------------------------------------------------------------------------
+        // ---- BatchCalculateAll, data models ---------------------------------------------------
 
         [Fact]
         public void BatchCalculateAll_DataModels()
@@ -159,7 +159,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             });
         }
 
-        // ---- Job 7 ----------------------------------------------------------------------------
+        // ---- RecalculateReport ----------------------------------------------------------------
 
         /// <summary>
         /// Plain values, spreadsheet formulas, a custom SQL function, RptInfo and REF over two
@@ -274,7 +274,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             });
         }
 
-        // ---- Job 8 ----------------------------------------------------------------------------
+        // ---- RecalculateReportItem ------------------------------------------------------------
 
         /// <summary>
         /// Item formulas in cell tags take their values from the item rows, with year and period
@@ -316,7 +316,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             });
         }
 
-        // ---- Job 26 ---------------------------------------------------------------------------
+        // ---- RecalculateSheetItem -------------------------------------------------------------
 
         /// <summary>
         /// Item, DItem, SDItem, SFItem, GZDGItem, and Item as Summary (summary report) and
@@ -425,7 +425,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             });
         }
 
-        // ---- Job 9 ----------------------------------------------------------------------------
+        // ---- RecalculateSheet -----------------------------------------------------------------
 
         [Fact]
         public void RecalculateSheet()
@@ -447,7 +447,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             });
         }
 
-        // ---- Job 10 ---------------------------------------------------------------------------
+        // ---- compute tasks --------------------------------------------------------------------
 
         /// <summary>
         /// One task per sheet and one more for a single sheet, run in the background; each comes
@@ -483,7 +483,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             });
         }
 
-        // ---- Job 12 ---------------------------------------------------------------------------
+        // ---- RecalculateSpreadReport, RecalculateSpreadSheet, RecalculateFormula --------------
 
         /// <summary>
         /// The batch values of the custom (non-system) functions used in spreadsheet JSON: by
