@@ -18,7 +18,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
     /// Recalculation of spread blobs, data models, reports, sheets, item
     /// formulas, background compute tasks and spreadsheet JSON, all through KDSCaculateService.
     /// </summary>
-    public class RecalculationJobTests
+    public class RecalculationTests
     {
         private static KDSContext Kds()
         {

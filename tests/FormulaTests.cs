@@ -14,7 +14,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
     /// Relation checks, expression evaluation, book permission and the report functions REF,
     /// RptInfo, RptDate, RptPage and GetCellStyleAndFormula.
     /// </summary>
-    public class FormulaJobTests
+    public class FormulaTests
     {
         // ---- helpers -------------------------------------------------------------------------
 

@@ -21,7 +21,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
     /// function cache, the queue, the GL period, custom SQL functions, data-service plug-ins,
     /// ReAcct expansion and the function data services.
     /// </summary>
-    public class FunctionJobTests
+    public class FunctionTests
     {
         /// <summary>
         /// Sales rows (number, amount): A 10 and 5, B 7, C 2.5; and SALESUM summing them by number.
