@@ -53,11 +53,11 @@ namespace Kingdee.BOS.App.KDSCaculateService.Recalculate
             // 首先依据配置的重算sheetname的执行顺序进行多次循环， 需要注意sheet的重复名称
             foreach (var sheetName in reportProperty.AcctParameter.RecalSheetOrder.Values)
             {
-                var sheetJsonData = (rptJsonData["sheets"] as JSONObject);
+                var sheetsJsonData = (rptJsonData["sheets"] as JSONObject);
                 JSONObject objSheet = null;
                 // A sheet named in the order but absent from the JSON, or present with a null
                 // value, is skipped without error.
-                if (sheetJsonData.TryGetValue<JSONObject>(sheetName, null, ref objSheet) && objSheet != null)
+                if (sheetsJsonData.TryGetValue<JSONObject>(sheetName, null, ref objSheet) && objSheet != null)
                 {
                     var sheetCacheData = RecalculateSheet(ctx, kdsContext, objSheet);
                     // The first sheet's result is taken over as the accumulator itself. Because
