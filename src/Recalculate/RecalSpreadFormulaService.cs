@@ -187,7 +187,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Recalculate
         {
             // Names are compared without case so results merge with funcCategory, which uses the
             // same comparer.
-            Dictionary<string, Dictionary<string, object>> cacheData = new Dictionary<string, Dictionary<string, object>>(System.StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, Dictionary<string, object>> cacheData = new Dictionary<string, Dictionary<string, object>>(StringComparer.OrdinalIgnoreCase);
             ExpressionEvaluator visitor = new ExpressionEvaluator();
             visitor.FunctionProvider = funcFactory;
             foreach (string funcName in categoryFunctions.Keys)
