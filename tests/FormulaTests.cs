@@ -14,7 +14,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
     /// Relation checks, expression evaluation, book permission and the report functions REF,
     /// RptInfo, RptDate, RptPage and GetCellStyleAndFormula.
     /// </summary>
-    public class FormulaJobTests
+    public class FormulaTests
     {
         // ---- helpers -------------------------------------------------------------------------
 
@@ -121,7 +121,7 @@ namespace Kingdee.BOS.App.KDSCaculateService.Tests
             return new KDSCaculateService().CalculateExpression(AppContext(db), formula, report);
         }
 
-        // ---- jobs ------------------------------------------------------------------------------
+        // ---- service calls and report functions ------------------------------------------------
 
         [Fact]
         public void VerifyInReport()
