@@ -13,10 +13,10 @@ namespace Kingdee.BOS.KDSReportEntity.OuterFunc
 {
     /// <summary>
     /// The source types of a custom function, as CR_CustomFunction.FSourceType holds them. The
-    /// numbers follow the list of source kinds at FunctionElementFactory.cs:105 (1 common function,
-    /// 2 bill, 3 custom SQL, 4 report, 5 business entity): a data-service function is a common
+    /// numbers follow the list of source kinds in FunctionElementFactory.BuildFunctionElement (1 common
+    /// function, 2 bill, 3 custom SQL, 4 report, 5 business entity): a data-service function is a common
     /// function, a custom function is custom SQL, and the kinds 4 and 5, which have no member, are
-    /// the ones CustomFunction.cs:177 leaves out of the batch fetch. The cost and balance-sheet
+    /// the ones CustomFunction.GetFunctionsResults leaves out of the batch fetch. The cost and balance-sheet
     /// kinds come after them.
     /// </summary>
     public static class FunctionTypeEnum
