@@ -162,7 +162,7 @@ namespace FarPoint.Win.Spread
             Model.SetTag(row, column, tag);
         }
 
-        public void AddCustomFunction(FarPoint.CalcEngine.FunctionInfo function)
+        public void AddCustomFunction(FunctionInfo function)
         {
             Model.AddCustomFunction(function);
         }

@@ -61,7 +61,7 @@ namespace Kingdee.BOS.KDSReportEntity.OuterFunc
         /// </summary>
         public virtual string GenCacheKey(object[] args)
         {
-            return (args ?? new object[0]).Aggregate("", (string current, object t) => current + t + "__");
+            return (args ?? new object[0]).Aggregate("", (string current, object arg) => current + arg + "__");
         }
 
         /// <summary>
