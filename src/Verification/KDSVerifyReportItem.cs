@@ -320,12 +320,12 @@ namespace Kingdee.BOS.App.KDSCaculateService.Verification
         private bool IsRelationHaveValue(ExpressionTree parsedtree)
         {
             // Walks the parse tree depth first and stops at the first ITEM node whose item has no
-            // matching row. Function children are ITEM calls read as item number, year, period
+            // matching row. Children of type 10 are ITEM calls read as item number, year, period
             // and data type, in that order.
             bool result = true;
             foreach (var ef in parsedtree.Children)
             {
-                if (ef.Type == ExpressionTreeNodeType.Function)
+                if (ef.Type == 10)
                 {
                     // String arguments come back still quoted, so the quotes are stripped before
                     // the value is used as a filter.
