@@ -280,9 +280,9 @@ namespace Kingdee.BOS.App.KDSCaculateService
         }
 
 
-        public static string GetScopeTypeNumberByID(Context ctx, long scopeId)
+        public static string GetScopeTypeNumberByID(Context ctx, long scopeTypeId)
         {
-            string cachekey = GetCacheKey(ctx, scopeId, "GetScopeTypeNumberByID");
+            string cachekey = GetCacheKey(ctx, scopeTypeId, "GetScopeTypeNumberByID");
             object cache = CallContext.GetData(cachekey);
             if (cache != null)
             {
@@ -294,7 +294,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             // The scope type is looked up by FID here. GetScopeTypeIdByNumber returns
             // FVersionGroupId, so the two ids are not interchangeable unless they coincide.
             DynamicObject[] objs = viewService.LoadFromCache(ctx, "CR_ScopeType", SelectorItemInfo.CreateItems("FNumber"),
-                        OQLFilter.CreateHeadEntityFilter(string.Format("FID = {0}", scopeId)));
+                        OQLFilter.CreateHeadEntityFilter(string.Format("FID = {0}", scopeTypeId)));
             if (objs.Length > 0)
             {
                 result = objs[0]["Number"].ToString();
